@@ -432,12 +432,12 @@ public partial class EntityTracker : MonoBehaviour
         var request = UnityEngine.Networking.UnityWebRequestTexture.GetTexture(new Uri(url).AbsoluteUri);
         yield return request.SendWebRequest();
         if (request.isNetworkError || request.isHttpError) yield break;
-        interplanetaryRallyTexture = UnityEngine.Networking.DownloadHandlerTexture.GetContent(request);
-        if (interplanetaryRallyTexture != null)
+        interplanetaryVisualTexture = UnityEngine.Networking.DownloadHandlerTexture.GetContent(request);
+        if (interplanetaryVisualTexture != null)
         {
-            interplanetaryRallyTexture.name = "EntityTracker_RallyGuyInPlane";
-            interplanetaryRallyTexture.wrapMode = TextureWrapMode.Clamp;
-            MakeNearWhiteTransparent(interplanetaryRallyTexture);
+            interplanetaryVisualTexture.name = "EntityTracker_RallyGuyInPlane";
+            interplanetaryVisualTexture.wrapMode = TextureWrapMode.Clamp;
+            MakeNearWhiteTransparent(interplanetaryVisualTexture);
             interplanetaryRallyLoaded = true;
         }
     }

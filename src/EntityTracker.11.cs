@@ -73,6 +73,11 @@ public partial class EntityTracker : MonoBehaviour
     private readonly Dictionary<ProtoCrewMember, float> courageBeforeTerror = new Dictionary<ProtoCrewMember, float>();
     private readonly Dictionary<KerbalEVA, EvaSpeedState> evaSpeedBeforePanic = new Dictionary<KerbalEVA, EvaSpeedState>();
     private Rect panel = new Rect(18f, 120f, 275f, 145f);
+    private readonly string soundDirectory = Path.Combine(KSPUtil.ApplicationRootPath, "GameData", ModFolderName, "Sounds");
+    private readonly List<Texture2D> malignantEyeTextures = new List<Texture2D>();
+    private readonly List<Texture2D> malignantEyeBlinkTextures = new List<Texture2D>();
+    private readonly List<Texture2D> grabberIdleTextures = new List<Texture2D>();
+    private readonly List<Texture2D> grabberGrabTextures = new List<Texture2D>();
 
     private void UpdateEyeBillboard()
     {
@@ -266,13 +271,16 @@ public partial class EntityTracker : MonoBehaviour
         SetDebugWaterFogDisabled(false);
         DespawnGroundEntity();
         DespawnBulkEntity();
+        DespawnLaytheCreature();
         DespawnSeaEntity();
         DespawnBloopEntity();
         DespawnRakeEntity();
         DespawnEyeEntity();
         DespawnGrabberEntity();
+        DespawnDresSomething();
         if (bdArmoryGpsBridge != null) { bdArmoryGpsBridge.Clear(); }
         if (bdArmoryGroundRadarBridge != null) { bdArmoryGroundRadarBridge.Clear(); }
+        if (bdArmoryDamageBridge != null) { bdArmoryDamageBridge.Clear(); }
         DestroyGroundEntityDebugBeacons();
         // Each handler is removed so GameEvents does not call back into a destroyed component.
         GameEvents.onGUIApplicationLauncherReady.Remove(AddToolbarButton);

@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 
-[KSPAddon(KSPAddon.Startup.Flight, false)]
 public partial class EntityTracker : MonoBehaviour
 {
 	private IEnumerator LoadSeaGrowlClip()

@@ -29,6 +29,8 @@ public partial class EntityTracker : MonoBehaviour
             DrawSeaEntityRadar();
         if (groundEntityDebugRadar && bloopEntityActive)
             DrawBloopEntityRadar();
+        if (groundEntityDebugRadar && rakeEntityActive)
+            DrawRakeEntityRadar();
         if (groundEntityDebugRadar && dresSomethingActive)
             DrawDresSomethingRadar();
         if (groundEntityDebugRadar)
@@ -158,6 +160,7 @@ public partial class EntityTracker : MonoBehaviour
         GUILayout.Label("EVE OCEAN: " + seaEntityStatus);
         GUILayout.Label("LAYTHE BLOOP: " + bloopEntityStatus);
         GUILayout.Label("LAYTHE LAND: " + laytheCreatureStatus);
+        GUILayout.Label("RAKE: " + rakeEntityStatus);
         GUILayout.Label("JOOL EYE: " + (eyeEntityActive ? (eyeEntityChasing ? "CHASING" : "WATCHING") : "NONE"));
         GUILayout.Label("GRABBER: " + grabberEntityStatus);
         GUILayout.Label("DRES ANOMALY: " + dresSomethingStatus);

@@ -206,6 +206,7 @@ public partial class EntityTracker : MonoBehaviour
         DespawnRakeEntity();
         DespawnEyeEntity();
         DespawnGrabberEntity();
+        DespawnDresSomething();
         if (bdArmoryGpsBridge != null)
             bdArmoryGpsBridge.Clear();
         if (bdArmoryGroundRadarBridge != null)

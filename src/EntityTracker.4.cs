@@ -89,7 +89,7 @@ public partial class EntityTracker : MonoBehaviour
         groundEntityObject.transform.position = spawnPosition;
         groundEntityAnimation = groundEntityObject.GetComponent<GroundEntityGlitchAnimation>();
         groundEntityMimicAnimation = groundEntityObject.GetComponent<MimicImportedAnimation>();
-        if (groundVariant == GroundVariant.Mimic || groundVariant == GroundVariant.Engineer)
+        if (groundVariant == GroundVariant.Pilot || groundVariant == GroundVariant.Engineer)
         {
             // Footsteps can be heard out to the aggro distance. The scream reaches 2200 m, and the
             // one-shot spawn thump reaches 5000 m.
@@ -97,9 +97,9 @@ public partial class EntityTracker : MonoBehaviour
             groundScreamAudio = ConfigureGroundAudioSource(groundEntityObject.AddComponent<AudioSource>(), 2200f, 1f);
             AudioSource groundSpawnAudio = ConfigureGroundAudioSource(groundEntityObject.AddComponent<AudioSource>(), 5000f, 1f);
             groundSpawnAudio.loop = false;
-            StartCoroutine(LoadGroundSound("seek-footsteps-made-with-Voicemod.mp3", groundFootstepsAudio, true));
-            StartCoroutine(LoadGroundSound("mimic-chase.mp3", groundScreamAudio, false));
-            StartCoroutine(LoadGroundSpawnSound("horror-thump-made-with-Voicemod.mp3", groundSpawnAudio));
+            StartCoroutine(LoadGroundEntitySound("seek-footsteps-made-with-Voicemod.mp3", groundFootstepsAudio, true));
+            StartCoroutine(LoadGroundEntitySound("mimic-chase.mp3", groundScreamAudio, false));
+            StartCoroutine(LoadAndPlaySound("horror-thump-made-with-Voicemod.mp3", groundSpawnAudio));
         }
         // Every per-encounter flag and timer is reset here so nothing from an earlier entity
         // carries into this one.

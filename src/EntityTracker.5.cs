@@ -531,29 +531,6 @@ public partial class EntityTracker : MonoBehaviour
         laytheCreatureAnimation.CrossFade(clipName, GroundVisualClearanceMetres);
     }
 
-    private System.Collections.IEnumerator LoadLaytheCreatureSound(string filename, AudioSource target, bool footsteps)
-    {
-        string path = "file://" + KSPUtil.ApplicationRootPath + "GameData/Kraken's_Kreations/Sounds/" + filename;
-        WWW www = new WWW(path);
-        // This polls once per frame until the request finishes, without blocking the game.
-        while (!www.isDone)
-            yield return null;
-        if (!string.IsNullOrEmpty(www.error))
-        {
-            UnityEngine.Debug.Log("[EntityTracker] Failed to load Laythe creature sound " + filename + ": " + www.error);
-        }
-        else
-        {
-            // A loaded flag becomes true only when a clip was actually produced, so an empty
-            // result keeps the source silent.
-            target.clip = www.GetAudioClip(false, false);
-            if (footsteps)
-                laytheCreatureFootstepsLoaded = target.clip != null;
-            else
-                laytheCreatureScreamLoaded = target.clip != null;
-        }
-    }
-
     private void SpawnSeaEntity()
     {
         Vessel vessel = FlightGlobals.ActiveVessel;

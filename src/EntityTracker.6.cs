@@ -93,7 +93,7 @@ public partial class EntityTracker : MonoBehaviour
             // only along the sea surface and is projected back onto it, so it cannot leave the sea
             // while closing distance.
             if (distance <= 300d && toVessel.sqrMagnitude > 1d) { entityPosition += toVessel.normalized * GetSeaEntitySpeed(18f) * TimeWarp.deltaTime; }
-            else { Vector3d tangent = toVessel - radialUp * Vector3d.Dot(toVessel, radialUp); if (tangent.sqrMagnitude > 1d) { entityPosition += tangent.normalized * GetSeaEntitySpeed(18f) * TimeWarp.deltaTime; entityPosition = ProjectToBloopSea(entityPosition, bloopEntityBody); } }
+            else { Vector3d tangent = toVessel - (Vector3d)radialUp * Vector3d.Dot(toVessel, radialUp); if (tangent.sqrMagnitude > 1d) { entityPosition += tangent.normalized * GetSeaEntitySpeed(18f) * TimeWarp.deltaTime; entityPosition = ProjectToBloopSea(entityPosition, bloopEntityBody); } }
             bloopEntityRelativePosition = entityPosition - bloopEntityBody.position;
             bloopEntityStatus = "CHASING";
             bloopAnimationPhase += TimeWarp.deltaTime * 0.65f;

@@ -699,7 +699,7 @@ public partial class EntityTracker : MonoBehaviour
         // sight. An entity already standing down or retreating never restarts the chase.
         if (!rakeEntityChasing && !rakeEntityStandingDown && !rakeEntityRetreating &&
             vesselOnGround && vesselDistance <= 16000.0 &&
-            this.HasGroundLineOfSight(entityPosition, vessel.GetWorldPos3D(), rakeEntityBody))
+            HasGroundLineOfSight(entityPosition, vessel.GetWorldPos3D(), rakeEntityBody))
         {
             rakeEntityChasing = true;
             rakeChaseSoundRequested = true;

@@ -219,6 +219,13 @@ public partial class EntityTracker : MonoBehaviour
                 bloopEncounterCooldownTimer = bloopEncounterCooldownSeconds;
         }
 
+        if (!tracking && !groundEntityActive && !bulkEntityActive && !seaEntityActive && !bloopEntityActive && !laytheCreatureActive && !rakeEntityActive && rakeEncounterCooldownTimer <= 0f && IsEligibleForRakeEncounter(activeVessel) && UnityEngine.Random.value <= Mathf.Clamp01(rakeEncounterChance))
+        {
+            SpawnRakeEntity();
+            if (rakeEntityActive)
+                rakeEncounterCooldownTimer = rakeEncounterCooldownSeconds;
+        }
+
         if (!tracking && !groundEntityActive && !bulkEntityActive && !seaEntityActive && !bloopEntityActive && !laytheCreatureActive && !dresSomethingActive && dresSomethingEncounterCooldownTimer <= 0f && IsEligibleForDresSomething(activeVessel) && UnityEngine.Random.value <= Mathf.Clamp01(dresSomethingEncounterChance))
         {
             SpawnDresSomething(activeVessel);
@@ -479,6 +486,11 @@ public partial class EntityTracker : MonoBehaviour
         return source;
     }
 
+    private static void Log(string message)
+    {
+        Debug.Log("[EntityTracker] " + message);
+    }
+
     /// <summary>
     /// Coroutine. On a missing file, request error or unparsable clip it only logs and leaves
     /// targetAudio.clip unchanged, so callers must check the clip afterwards.
@@ -597,15 +609,6 @@ public partial class EntityTracker : MonoBehaviour
         }
 
         Log("Ground spawn sound loaded: " + filename);
-    }
-
-    private IEnumerator LoadRakeChaseSound()
-    {
-        yield return LoadGroundSound("groundrustle-2.mp3", rakeChaseAudio, false);
-        // The loaded flag comes from the clip actually present on the source, so a failed load
-        // leaves it false and the chase sound stays silent.
-        rakeChaseSoundLoaded = rakeChaseAudio != null && rakeChaseAudio.clip != null;
-        UpdateRakeChaseSound();
     }
 
     private IEnumerator LoadBulkFootsteps()
@@ -771,17 +774,17 @@ public partial class EntityTracker : MonoBehaviour
             // distantClip, and loading any other clip clears distantInterplanetaryClip.
             if (isDistantTrack && interplanetaryTrack)
             {
-                distantInterplanetaryClip = loadedClip;
-                distantClip = null;
+                interplanetaryDistantClip = loadedClip;
+                normalDistantClip = null;
             }
             else
             {
                 if (isDistantTrack)
-                    distantClip = loadedClip;
+                    normalDistantClip = loadedClip;
                 else
-                    nearbyClip = loadedClip;
+                    normalNearbyClip = loadedClip;
 
-                distantInterplanetaryClip = null;
+                interplanetaryDistantClip = null;
             }
         }
 
@@ -851,7 +854,7 @@ public partial class EntityTracker : MonoBehaviour
         // The spawn clip reuses whatever LoadEyeSound stored as the warning clip. If that load
         // failed, eyeSpawnClip is null and eyeSpawnLoaded is false.
         eyeSpawnClip = eyeWarningClip;
-        eyeSpawnLoaded = eyeSpawnClip != null;
+        eyeSpawnSoundLoaded = eyeSpawnClip != null;
 
         Log("Sauron spawn sound loaded and dependency removed: sauron.mp3");
     }

@@ -96,6 +96,7 @@ public partial class EntityTracker : MonoBehaviour
     const float RakeObservationEscapeSeconds = 20f;
     const float RakeModelRootBelowFeetMetres = 6.56f;
     const string RakeModelPath = "Kraken's Kreations/Models/the_rake";
+    const string MhmApproachingFourthWall = "?";
     /// <summary>
     /// SetWindowPos flags: keep the current size, keep the z-order, and do not activate the window,
     /// so a jolt only moves it.
@@ -254,11 +255,18 @@ public partial class EntityTracker : MonoBehaviour
     AudioClip interplanetaryDistantClip;
     AudioClip normalNearbyClip;
     AudioClip interplanetaryNearbyClip;
+    AudioClip eyeWarningClip;
+    AudioClip eyeSpawnClip;
+    AudioClip eyeChaseClip;
     Texture2D visualTexture;
     Texture2D interplanetaryVisualTexture;
     Texture2D eyeTexture;
     Texture2D eyeBlinkTexture;
     Texture2D eyeWarningTexture;
+    bool eyeLoaded;
+    bool eyeWarningLoaded;
+    bool malignantEyeLoaded;
+    bool interplanetaryRallyLoaded;
     CelestialBody dresSomethingBody;
     Vector3d dresSomethingRelativePosition;
     bool dresSomethingActive;
@@ -353,12 +361,13 @@ public partial class EntityTracker : MonoBehaviour
         // All assets load asynchronously through coroutines. Fields such as distantSoundLoaded and
         // nearbySoundLoaded record which loads finished, and the remaining bool arguments select
         // which slot each file fills.
-        StartCoroutine(LoadEntitySound("DistantA120.mp3.mpeg", true, false)); StartCoroutine(LoadEntitySound("orin-ayo-made-with-Voicemod.mp3", true, true)); StartCoroutine(LoadEntitySound("NearbyA120.mp3.mpeg", false, false)); StartCoroutine(LoadEntitySound("radio-glitch-sound-(loud)-made-with-Voicemod.mp3", false, true)); StartCoroutine(LoadVisual()); StartCoroutine(LoadInterplanetaryVisual()); StartCoroutine(LoadEyeVisual("eye.png", false)); StartCoroutine(LoadEyeVisual("eye blink.png", true)); StartCoroutine(LoadEyeWarningVisual()); StartCoroutine(LoadGrabberVisual("grabber-idle.png", false)); StartCoroutine(LoadGrabberVisual("grabber-grab.png", true)); StartCoroutine(LoadDresSomethingVisual("dres-something-1.png", 0, false, false)); StartCoroutine(LoadDresSomethingVisual("dres-something-2.png", 1, false, false)); StartCoroutine(LoadDresSomethingVisual("dres-something-3.png", 2, false, false)); StartCoroutine(LoadDresSomethingVisual("dres-something-open-1.png", 0, true, false)); StartCoroutine(LoadDresSomethingVisual("dres-something-open-2.png", 1, true, false)); StartCoroutine(LoadDresSomethingVisual("dres-something-open-3.png", 2, true, false)); StartCoroutine(LoadDresSomethingVisual("dres-something-hold-1.png", 0, false, true)); StartCoroutine(LoadDresSomethingVisual("dres-something-hold-2.png", 1, false, true)); StartCoroutine(LoadDresSomethingSound("dres-something-open.mp3", dresSomethingOpenAudio, false)); StartCoroutine(LoadDresSomethingSound("dres-something-ambient.wav", dresSomethingAmbientAudio, true)); StartCoroutine(LoadEyeSpawnSound()); StartCoroutine(LoadEyeSound("sound_artist_one-horrifying-entity-scream-216936.mp3", false)); StartCoroutine(LoadEyeSound("eye-chase.mp3", true)); StartCoroutine(LoadRandomHorrorSound()); StartCoroutine(LoadKerbinAmbientSound("audio-maker-two-creepy-distant-footsteps-482883.mp3")); StartCoroutine(LoadKerbinAmbientSound("sound_artist_one-distant-train-190312.mp3")); StartCoroutine(LoadKerbinAmbientSound("freesound_community-201110-distant-sirens-urban-night-quiet-roof-11pm-49901.mp3")); StartCoroutine(LoadLaytheAmbientSound()); StartCoroutine(LoadEveAmbientSound());
+        StartCoroutine(loadDistantSoundFile("DistantA120.mp3.mpeg", true, false)); StartCoroutine(loadDistantSoundFile("orin-ayo-made-with-Voicemod.mp3", true, true)); StartCoroutine(loadDistantSoundFile("NearbyA120.mp3.mpeg", false, false)); StartCoroutine(loadDistantSoundFile("radio-glitch-sound-(loud)-made-with-Voicemod.mp3", false, true)); StartCoroutine(LoadVisualSprite()); StartCoroutine(LoadInterplanetaryVisualSprite()); StartCoroutine(LoadEyeTextureFromFile("eye.png", false)); StartCoroutine(LoadEyeTextureFromFile("eye blink.png", true)); StartCoroutine(LoadEyeWarningVisual()); StartCoroutine(LoadGrabberTexture("grabber-idle.png", false)); StartCoroutine(LoadGrabberTexture("grabber-grab.png", true)); StartCoroutine(LoadDresSomethingVisual("dres-something-1.png", 0, false, false)); StartCoroutine(LoadDresSomethingVisual("dres-something-2.png", 1, false, false)); StartCoroutine(LoadDresSomethingVisual("dres-something-3.png", 2, false, false)); StartCoroutine(LoadDresSomethingVisual("dres-something-open-1.png", 0, true, false)); StartCoroutine(LoadDresSomethingVisual("dres-something-open-2.png", 1, true, false)); StartCoroutine(LoadDresSomethingVisual("dres-something-open-3.png", 2, true, false)); StartCoroutine(LoadDresSomethingVisual("dres-something-hold-1.png", 0, false, true)); StartCoroutine(LoadDresSomethingVisual("dres-something-hold-2.png", 1, false, true)); StartCoroutine(loadDresSomethingClip("dres-something-open.mp3", dresSomethingOpenAudio, false)); StartCoroutine(loadDresSomethingClip("dres-something-ambient.wav", dresSomethingAmbientAudio, true)); StartCoroutine(LoadEyeSpawnClip()); StartCoroutine(loadEyeSound("sound_artist_one-horrifying-entity-scream-216936.mp3", false)); StartCoroutine(loadEyeSound("eye-chase.mp3", true)); StartCoroutine(LoadRandomHorrorSound()); StartCoroutine(LoadKerbinAmbientClips("audio-maker-two-creepy-distant-footsteps-482883.mp3")); StartCoroutine(LoadKerbinAmbientClips("sound_artist_one-distant-train-190312.mp3")); StartCoroutine(LoadKerbinAmbientClips("freesound_community-201110-distant-sirens-urban-night-quiet-roof-11pm-49901.mp3")); StartCoroutine(LoadLaytheAmbientSound()); StartCoroutine(LoadEveAmbientSound());
     }
     public void Update()
     {
         // These UI timers count down in unscaled time so that messages and shake still expire
         // while the game is paused or warping, and they are clamped at zero.
+        if (Input.GetKeyDown(KeyCode.P) && !IsTypingInControl()) ToggleTracking();
         UpdateWindowJolt(); UpdateDebugFogOverride(); countdownTextShakeTimer = Mathf.Max(0f, countdownTextShakeTimer - Time.unscaledDeltaTime); safeMessageTimer = Mathf.Max(0f, safeMessageTimer - Time.unscaledDeltaTime); eyeWarningTextTimer = Mathf.Max(0f, eyeWarningTextTimer - Time.unscaledDeltaTime);
         // Every active entity is despawned as soon as the scene leaves flight. Each `!(!x ||
         // flight)` reads as `x && !flight`. These checks run before the per-entity updates so that
