@@ -29,7 +29,7 @@ public static class HighLogic
     public static bool LoadedSceneIsFlight => LoadedScene == GameScenes.FLIGHT;
     public static Game CurrentGame;
     /// <summary>Only records the request; the host performs the scene change.</summary>
-    public static void LoadScene(GameScenes scene) { LoadedScene = scene; Debug.Log("LoadScene: " + scene); }
+    public static void LoadScene(GameScenes scene) { LoadedScene = scene; Engine.Log.Add("LoadScene: " + scene); }
 }
 
 public static class TimeWarp
@@ -51,7 +51,11 @@ public class Planetarium
     public CelestialBody Sun;
     static double baseUT, baseTime;
     /// <summary>Game time: Time.time scaled by the warp rate in force since each rate change.</summary>
-    public static double GetUniversalTime() => baseUT + (Time.time - baseTime) * TimeWarp.CurrentRate;
+    public static double GetUniversalTime()
+    {
+        if (Time.time < baseTime) baseUT = baseTime = 0; // the engine's clock was reset
+        return baseUT + (Time.time - baseTime) * TimeWarp.CurrentRate;
+    }
     internal static void Rebase() { baseUT = GetUniversalTime(); baseTime = Time.time; }
 }
 
@@ -93,7 +97,7 @@ public class GameDatabase
         GameObject model = new GameObject(Path.GetFileName(url));
         GameObject mesh = new GameObject("mesh");
         mesh.transform.SetParent(model.transform, false);
-        mesh.AddComponent<MeshFilter>();
+        mesh.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "Cube" };
         mesh.AddComponent<MeshRenderer>();
         return model;
     }

@@ -9,11 +9,11 @@ public class Part : MonoBehaviour
     public AvailablePart partInfo;
     public Vessel vessel;
     public float mass;
-    public PartModuleList Modules;
+    internal List<PartModule> modules = new List<PartModule>();
+    /// <summary>View of this part's modules; Add also sets the module's part.</summary>
+    public PartModuleList Modules => new PartModuleList(this);
     public List<ProtoCrewMember> protoModuleCrew = new List<ProtoCrewMember>();
     public InternalModel internalModel;
-
-    public Part() { Modules = new PartModuleList(this); }
 
     public T FindModuleImplementing<T>() where T : class
     {
@@ -33,9 +33,9 @@ public class Part : MonoBehaviour
 
 public class PartModuleList : IEnumerable<PartModule>
 {
-    readonly List<PartModule> list = new List<PartModule>();
     readonly Part owner;
-    public PartModuleList(Part owner) { this.owner = owner; }
+    readonly List<PartModule> list;
+    public PartModuleList(Part owner) { this.owner = owner; list = owner.modules; }
     public int Count => list.Count;
     public PartModule this[int i] => list[i];
     /// <summary>Adds the module and sets its part to the owning part.</summary>
