@@ -421,6 +421,10 @@ public sealed class Host
         Vector3d direction = (vessel.GetWorldPos3D() - body.position).normalized;
         if (direction.sqrMagnitude < 0.5) direction = Vector3d.right;
         vessel.SetPosition(body.position + direction * (body.Radius + altitude));
+        // It arrives on a circular orbit around that body, as a craft that entered its sphere would.
+        Vector3d along = Vector3d.Cross(direction, Vector3d.up);
+        if (along.sqrMagnitude < 0.01) along = Vector3d.Cross(direction, Vector3d.forward);
+        vessel.velocity = along.normalized * Math.Sqrt(body.gravParameter / (body.Radius + altitude));
         vessel.situation = Vessel.Situations.ORBITING;
         Say($"vessel moved to {altitude:F0} m above {body.bodyName}");
     }
