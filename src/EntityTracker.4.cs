@@ -314,6 +314,13 @@ public partial class EntityTracker : MonoBehaviour
             // The stored offset is left alone when the entity is already on top of the target.
             if (toVessel.sqrMagnitude > 0.01) groundEntityRelativePosition = entityPosition - groundEntityBody.position;
             groundEntityStatus = "CHASING";
+            // Surviving the chase for survivalEscapeSeconds makes the mimic stand still, then retreat.
+            groundEntityChaseSurvivalTimer += TimeWarp.deltaTime;
+            if (groundEntityChaseSurvivalTimer >= survivalEscapeSeconds)
+            {
+                groundEntityStandingDown = true;
+                groundEntityWithdrawalTimer = WithdrawalStandSeconds;
+            }
         }
         else if (!groundEntityChasing && !groundEntityAggroPending && vesselOnGround && Time.timeScale > 0f)
         {

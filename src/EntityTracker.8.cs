@@ -361,6 +361,7 @@ public partial class EntityTracker : MonoBehaviour
         groundEntityRelativePosition = Vector3d.zero;
         groundEntityActive = false;
         groundEntityChasing = false;
+        groundEntityAggroPending = false;
         groundEntitySpottingTimer = 0.0f;
         groundSeenVesselIds.Clear();
         groundEntityFleeing = false;

@@ -771,7 +771,7 @@ public partial class EntityTracker : MonoBehaviour
             loadedClip.name = "EntityTrackerSound_" + filename;
 
             // Only one distant variant is kept. Loading the interplanetary clip clears
-            // distantClip, and loading any other clip clears distantInterplanetaryClip.
+            // normalDistantClip, and loading any other clip clears interplanetaryDistantClip.
             if (isDistantTrack && interplanetaryTrack)
             {
                 interplanetaryDistantClip = loadedClip;
@@ -852,7 +852,7 @@ public partial class EntityTracker : MonoBehaviour
         yield return LoadEyeSound("sauron.mp3", false);
 
         // The spawn clip reuses whatever LoadEyeSound stored as the warning clip. If that load
-        // failed, eyeSpawnClip is null and eyeSpawnLoaded is false.
+        // failed, eyeSpawnClip is null and eyeSpawnSoundLoaded is false.
         eyeSpawnClip = eyeWarningClip;
         eyeSpawnSoundLoaded = eyeSpawnClip != null;
 
