@@ -66,6 +66,22 @@ public class CreatureTests
 
     static int LoopsPlaying(string entity) => Host.Entity(entity).GetComponents<AudioSource>().Count(s => s.isPlaying && s.loop && s.clip != null);
 
+    // Job 4: a mimic chase survived for survivalEscapeSeconds ends in standing still, a retreat and a despawn.
+    [Fact]
+    public void SurvivedMimicStandsStillRetreatsAndDespawns()
+    {
+        Host host = Fly(TestHost.Start("survivalEscapeSeconds = 2"), "vessel Kerbin landed night");
+        Spawn(host, "Spawn ground entity 200 m ahead", PilotSeed);
+        Assert.True(RunUntil(host, "Label: GROUND: CHASING", 20));
+        Assert.True(RunUntil(host, "Label: GROUND: Pilot: STANDING STILL", 3));
+        double stood = Range(host);
+        Assert.True(RunUntil(host, "Label: GROUND: Pilot: RETREATING", 4));
+        host.Run("seconds 10");
+        Assert.True(Range(host) > stood + 200);
+        Assert.True(RunUntil(host, "Label: GROUND: NONE", 25));
+        Assert.NotNull(host.Vessel);
+    }
+
     // Job 4: a Pilot mimic stalks, aggroes inside 150 m, chases with its sounds and destroys a small vessel.
     [Fact]
     public void GroundMimicStalksAggroesChasesAndDestroysTheVessel()
