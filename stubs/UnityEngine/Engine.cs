@@ -38,6 +38,8 @@ namespace UnityEngine
             foreach (var b in snapshot)
             {
                 if (!Runs(b)) continue;
+                // A behaviour whose object was destroyed before it started (e.g. in its own Awake) never starts.
+                if (!b.started && pendingDestroy.Any(p => p.Value <= Time.timeD && (p.Key == b || p.Key == b.go))) continue;
                 if (!b.started) { b.started = true; Send(b, "Start"); }
                 if (Runs(b)) Send(b, "Update");
             }

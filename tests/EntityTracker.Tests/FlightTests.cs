@@ -105,7 +105,7 @@ public class FlightTests
         host.Run("vessel Kerbin landed day eva", "flight", "frames 2", "science received evaReport@KerbinSrfLandedGrasslands");
         Assert.Equal(0f, ResearchAndDevelopment.Instance.Science);
         host.Run("key P", "frames 1", "science received evaReport@KerbinSrfLandedGrasslands", "science deployed evaReport@KerbinSrfLandedGrasslands",
-            "science received seismicScan@KerbinSrfLandedGrasslands");
+            "science deployed seismicScan@KerbinSrfLandedGrasslands");
         Assert.Equal(8f, ResearchAndDevelopment.Instance.Science);
         Assert.Single(host.Messages, m => m.StartsWith("EVA REPORT\nTo mission control, I see something. It's like a... black box?") && m.EndsWith("\n+8 science"));
     }
@@ -228,8 +228,9 @@ public class FlightTests
         Assert.False(HasKKTargets());
         Assert.Equal(0.5f, kerbal.courage);
         Assert.Empty(host.Screen);
-        host.Run("vessel Kerbin landed day", "flight", "frames 2", "click launcher", "frames 1");
+        host.Run("vessel Eve landed night", "flight", "frames 2", "click launcher", "frames 1");
         Assert.Contains("Label: NO ACTIVE SIGNAL", host.Screen);
+        Assert.Contains("Label: MOHO/EVE: NONE", host.Screen);
         Assert.Single(ApplicationLauncher.Instance.Buttons);
     }
 
