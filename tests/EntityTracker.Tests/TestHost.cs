@@ -9,12 +9,23 @@ using Xunit;
 static class TestHost
 {
     public static readonly string RepositoryRoot = Host.FindRepositoryRoot();
+    static string copiedRoot;
+
+    // A new host resets the engine, so the previous copy is no longer read; the last goes at exit.
+    static TestHost() { System.AppDomain.CurrentDomain.ProcessExit += (sender, e) => RemoveCopy(); }
+
+    static void RemoveCopy()
+    {
+        if (copiedRoot != null && Directory.Exists(copiedRoot)) Directory.Delete(copiedRoot, true);
+        copiedRoot = null;
+    }
 
     /// <summary>A host on a game root whose settings.cfg has these "key = value" lines changed.</summary>
     public static Host Start(params string[] settings)
     {
+        RemoveCopy();
         if (settings.Length == 0) return new Host(RepositoryRoot);
-        string root = Path.Combine(Path.GetTempPath(), "entitytracker-" + Path.GetRandomFileName());
+        string root = copiedRoot = Path.Combine(Path.GetTempPath(), "entitytracker-" + Path.GetRandomFileName());
         foreach (string file in Directory.GetFiles(Path.Combine(RepositoryRoot, "GameData"), "*", SearchOption.AllDirectories))
         {
             string copy = Path.Combine(root, Path.GetRelativePath(RepositoryRoot, file));
