@@ -344,14 +344,8 @@ public sealed class Host
         vessel.vesselType = eva ? VesselType.EVA : VesselType.Ship;
         for (int i = 0; i < Math.Max(1, partCount); i++)
         {
-            GameObject partObject = new GameObject(eva ? "kerbalEVA" : "part " + (i + 1));
-            partObject.transform.SetParent(go.transform, false);
-            Part part = partObject.AddComponent<Part>();
-            part.partName = partObject.name;
-            part.vessel = vessel;
-            part.mass = eva ? 0.09f : 1f;
-            if (eva) part.Modules.Add(partObject.AddComponent<KerbalEVA>());
-            vessel.parts.Add(part);
+            Part part = AddPart(vessel, eva ? "kerbalEVA" : "part " + (i + 1), eva ? 0.09f : 1f);
+            if (eva) part.Modules.Add(part.gameObject.AddComponent<KerbalEVA>());
         }
         for (int i = 0; i < crew; i++)
         {
@@ -582,28 +576,24 @@ public sealed class Host
     void AddRadar(float clutterFactor)
     {
         Vessel vessel = Vessel;
-        GameObject partObject = new GameObject("radar");
-        partObject.transform.SetParent(vessel.transform, false);
-        Part part = partObject.AddComponent<Part>();
-        part.vessel = vessel;
-        part.mass = 0.1f;
-        ModuleRadar radar = partObject.AddComponent<ModuleRadar>();
+        Part part = AddPart(vessel, "radar", 0.1f);
+        ModuleRadar radar = part.gameObject.AddComponent<ModuleRadar>();
         radar.radarGroundClutterFactor = clutterFactor;
         part.Modules.Add(radar);
-        vessel.parts.Add(part);
         VesselRadarData data = vessel.gameObject.GetComponent<VesselRadarData>() ?? vessel.gameObject.AddComponent<VesselRadarData>();
         data.myVessel = vessel;
         data.availableRadars.Add(radar);
     }
 
-    Part WeaponPart(string name)
+    /// <summary>A new part on its own GameObject under the vessel, in the vessel's part list.</summary>
+    static Part AddPart(Vessel vessel, string name, float mass)
     {
-        Vessel vessel = Vessel;
         GameObject partObject = new GameObject(name);
         partObject.transform.SetParent(vessel.transform, false);
         Part part = partObject.AddComponent<Part>();
+        part.partName = name;
         part.vessel = vessel;
-        part.mass = 0.1f;
+        part.mass = mass;
         vessel.parts.Add(part);
         return part;
     }
@@ -614,7 +604,7 @@ public sealed class Host
         ModuleWeapon weapon = Vessel.parts.Select(p => p.FindModuleImplementing<ModuleWeapon>()).FirstOrDefault(w => w != null && w.caliber == caliber);
         if (weapon == null)
         {
-            Part part = WeaponPart("gun " + caliber.ToString(Inv));
+            Part part = AddPart(Vessel, "gun " + caliber.ToString(Inv), 0.1f);
             part.Modules.Add(weapon = part.gameObject.AddComponent<ModuleWeapon>());
             weapon.caliber = caliber;
             weapon.fireTransforms = new[] { part.transform };
@@ -625,7 +615,7 @@ public sealed class Host
     /// <summary>missile NAME: a missile leaves the vessel and flies to the named creature at 600 m/s.</summary>
     void FireMissile(string target)
     {
-        Part part = WeaponPart("missile");
+        Part part = AddPart(Vessel, "missile", 0.1f);
         MissileBase missile = part.gameObject.AddComponent<MissileBase>();
         part.Modules.Add(missile);
         part.transform.SetParent(null, true);
