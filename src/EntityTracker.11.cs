@@ -109,8 +109,7 @@ public partial class EntityTracker : MonoBehaviour
             renderer.material = eyeBillboardMaterial;
             renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             renderer.receiveShadows = false;
-            // The renderer starts disabled; creating the quad alone does not make it visible, so
-            // visibility is left to whatever enables it later.
+            // The renderer starts disabled and is enabled once the quad has been placed below.
             renderer.enabled = false;
         }
 
@@ -136,6 +135,7 @@ public partial class EntityTracker : MonoBehaviour
         }
         // Fixed world size with width 6; the height keeps the proportions of the eye image.
         eyeBillboardObject.transform.localScale = new Vector3(6f, 3.6757345f, 1f);
+        eyeBillboardObject.GetComponent<Renderer>().enabled = true;
     }
 
     private void UpdateGrabberBillboard()

@@ -255,7 +255,7 @@ public partial class EntityTracker : MonoBehaviour
             // The id is dropped before destruction so the next selection does not pick up the dead
             // craft's entry.
             groundSeenVesselIds.Remove(vessel.id);
-            DestroyCaughtVessel(vessel);
+            HandleEntityCatch(vessel);
             groundEntityStatus = "SEEKING NEXT TARGET";
             return;
         }

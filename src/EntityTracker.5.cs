@@ -16,6 +16,11 @@ public partial class EntityTracker : MonoBehaviour
         Vessel vessel = FlightGlobals.ActiveVessel;
         if (vessel == null)
             return;
+        if (vessel.mainBody != bulkEntityBody)
+        {
+            DespawnBulkEntity();
+            return;
+        }
 
         Vector3d bodyPosition = bulkEntityBody.position;
         // The position is stored relative to the body centre, so the entity follows the body's
@@ -73,7 +78,7 @@ public partial class EntityTracker : MonoBehaviour
             // The id is dropped before the vessel is destroyed, so the seen set never keeps a
             // vessel that no longer exists.
             bulkSeenVesselIds.Remove(vessel.id);
-            DestroyCaughtVessel(vessel);
+            HandleEntityCatch(vessel);
             bulkEntityStatus = "SEEKING NEXT TARGET";
             // After a kill the frame ends. The next frame picks the next seen target.
             return;
@@ -401,7 +406,7 @@ public partial class EntityTracker : MonoBehaviour
             }
 
             laytheSeenVesselIds.Remove(vessel.id);
-            DestroyCaughtVessel(vessel);
+            HandleEntityCatch(vessel);
             laytheCreatureStatus = "SEEKING NEXT TARGET";
         }
         else

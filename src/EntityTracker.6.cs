@@ -163,8 +163,8 @@ public partial class EntityTracker : MonoBehaviour
 
     private void HandleEntityCatch(Vessel vessel)
     {
-        // debugImmortality prevents any damage from a catch, but callers have already despawned
-        // the creature.
+        // debugImmortality prevents any damage from a catch; what becomes of the creature is left
+        // to the caller.
         if (debugImmortality) return;
         DestroyCaughtVessel(vessel);
     }
@@ -271,7 +271,7 @@ public partial class EntityTracker : MonoBehaviour
                 DespawnEyeEntity();
                 // A kerbal on EVA is sent to the main menu instead of being exploded.
                 if (vessel.isEVA) HighLogic.LoadScene(GameScenes.MAINMENU);
-                else DestroyCaughtVessel(vessel);
+                else HandleEntityCatch(vessel);
             }
             UpdateEyeBillboard();
             return;

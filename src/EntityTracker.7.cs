@@ -388,13 +388,6 @@ public partial class EntityTracker : MonoBehaviour
             return;
         }
 
-        eyeEntityPosition = eyeChaseReferenceBody.position + eyeChaseRelativePosition;
-
-        Vector3d directChaseVelocity = (vessel.GetWorldPos3D() - eyeEntityPosition);
-        // When already on the vessel, the chase term is zero so no NaN direction is produced.
-        directChaseVelocity = directChaseVelocity.sqrMagnitude > 0.01 ?
-            directChaseVelocity.normalized * chaseSpeed : Vector3d.zero;
-
         double radiusSqr = eyeChaseRelativePosition.sqrMagnitude;
 
         if (radiusSqr > 1.0)
@@ -404,9 +397,12 @@ public partial class EntityTracker : MonoBehaviour
             eyeChaseBaseVelocity += gravitationalAccel * TimeWarp.deltaTime;
         }
 
-        eyeChaseRelativePosition += (eyeChaseBaseVelocity + directChaseVelocity) *
-            TimeWarp.deltaTime;
+        eyeChaseRelativePosition += eyeChaseBaseVelocity * TimeWarp.deltaTime;
         eyeEntityPosition = eyeChaseReferenceBody.position + eyeChaseRelativePosition;
+
+        // The chase step then aims at where the vessel is now and stops on it rather than past it.
+        MoveEyeToward(vessel.GetWorldPos3D(), chaseSpeed);
+        eyeChaseRelativePosition = eyeEntityPosition - eyeChaseReferenceBody.position;
     }
 
     /// <summary>
@@ -687,6 +683,11 @@ public partial class EntityTracker : MonoBehaviour
         Vessel vessel = FlightGlobals.ActiveVessel;
         if (vessel == null)
         {
+            return;
+        }
+        if (vessel.mainBody != rakeEntityBody)
+        {
+            DespawnRakeEntity();
             return;
         }
 

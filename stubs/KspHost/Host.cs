@@ -318,7 +318,7 @@ public sealed class Host
         Vector3d facing = args.Contains("night") ? -toSun : toSun;
         double lat = Option(args, "lat", 0), lon = Option(args, "lon", Math.Atan2(facing.z, facing.x) * Mathf.Rad2Deg);
         double defaultAltitude = situation == Vessel.Situations.LANDED || situation == Vessel.Situations.PRELAUNCH ? body.terrainAltitude
-            : situation == Vessel.Situations.SPLASHED ? 0 : situation == Vessel.Situations.FLYING ? 1000 : 100000;
+            : situation == Vessel.Situations.SPLASHED ? -1 : situation == Vessel.Situations.FLYING ? 1000 : 100000;
         double altitude = Option(args, "alt", defaultAltitude);
         vessel.situation = situation;
         vessel.relativePosition = body.GetSurfaceNVector(lat, lon) * (body.Radius + altitude);
@@ -370,9 +370,12 @@ public sealed class Host
     void AddOtherVessel(string[] args)
     {
         Vessel active = Vessel;
-        Vessel vessel = NewVessel(args[0], active.mainBody, (int)Option(args, "parts", 3), 0, false);
+        // The arguments are read before the vessel is made; an argument with "=" is no RIGHT.
+        int parts = (int)Option(args, "parts", 3);
+        double ahead = Num(args, 1), right = args.Length > 2 && !args[2].Contains("=") ? Num(args, 2) : 0;
+        Vessel vessel = NewVessel(args[0], active.mainBody, parts, 0, false);
         vessel.situation = Vessel.Situations.LANDED;
-        Vector3d world = active.GetWorldPos3D() + (Vector3d)active.transform.forward * Num(args, 1) + (Vector3d)active.transform.right * Num(args, 2);
+        Vector3d world = active.GetWorldPos3D() + (Vector3d)active.transform.forward * ahead + (Vector3d)active.transform.right * right;
         vessel.relativePosition = Surface(active.mainBody, world, active.altitude - active.mainBody.terrainAltitude) - active.mainBody.position;
         Orient(vessel, 0);
         Say($"vessel {vessel.vesselName} landed {(vessel.GetWorldPos3D() - active.GetWorldPos3D()).magnitude:F0} m away");
@@ -437,10 +440,18 @@ public sealed class Host
 
     void EnterFlight()
     {
+        // Flight from flight reloads the scene: the old scene goes as on leaving, but the vessels are loaded again.
+        if (HighLogic.LoadedSceneIsFlight) CloseScene(true);
         HighLogic.LoadedScene = GameScenes.FLIGHT;
         ApplicationLauncher.Instance = new ApplicationLauncher();
         ApplicationLauncher.Ready = true;
         GameEvents.onGUIApplicationLauncherReady.Fire();
+        // The game's own music player, which the add-on's horror music mutes while it plays.
+        AudioSource music = new GameObject("MusicLogic").AddComponent<AudioSource>();
+        music.clip = AudioClip.Create("music", 44100 * 60, 1, 44100, false);
+        music.loop = true;
+        music.volume = 0.5f;
+        music.Play();
         CreateAddons(KSPAddon.Startup.Flight);
         Say("entered flight");
     }
@@ -462,19 +473,24 @@ public sealed class Host
     /// <summary>A scene change away from flight: the launcher goes, and every object of the flight scene with it.</summary>
     void LeaveFlight(GameScenes scene)
     {
+        HighLogic.LoadedScene = scene;
+        CloseScene(false);
+        FlightGlobals.Vessels.Clear();
+        FlightGlobals.ActiveVessel = null;
+        MapView.MapIsEnabled = false;
+        Say("scene: " + scene);
+    }
+
+    void CloseScene(bool keepVessels)
+    {
         if (ApplicationLauncher.Instance != null)
         {
             GameEvents.onGUIApplicationLauncherDestroyed.Fire();
             ApplicationLauncher.Ready = false;
             ApplicationLauncher.Instance = null;
         }
-        HighLogic.LoadedScene = scene;
-        Engine.DestroySceneObjects();
+        Engine.DestroySceneObjects(g => keepVessels && g.GetComponent<Vessel>() != null);
         Engine.FlushDestroyed();
-        FlightGlobals.Vessels.Clear();
-        FlightGlobals.ActiveVessel = null;
-        MapView.MapIsEnabled = false;
-        Say("scene: " + scene);
     }
 
     void DestroyAddon()
@@ -645,9 +661,22 @@ public sealed class Host
                 if (Vessel == null) Say("no active vessel");
                 break;
             case "entities":
-                foreach (GameObject g in Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).Where(g => g.name.StartsWith("EntityTracker_") && g.transform.parent == null))
-                    Say($"{g.name}: {(Vessel != null ? (g.transform.position - Vessel.transform.position).magnitude.ToString("F0", Inv) + " m away" : "")}");
+                foreach (GameObject g in Object.FindObjectsOfType<Transform>().Select(t => t.gameObject).Where(g => (g.name.StartsWith("EntityTracker_") || g.name.EndsWith("DebugGroundBeacon")) && g.transform.parent == null))
+                    Say($"{g.name}: {(Vessel != null ? (g.transform.position - Vessel.transform.position).magnitude.ToString("F0", Inv) + " m away" : "")}{(g.GetComponent<Renderer>() is Renderer r && !r.enabled ? " (hidden)" : "")}");
                 break;
+            case "crew":
+                foreach (Vessel v in FlightGlobals.Vessels.Where(v => v != null && (v == Vessel || v.isEVA)))
+                    foreach (Part part in v.parts)
+                    {
+                        kerbalExpressionSystem[] faces = part.GetComponentsInChildren<kerbalExpressionSystem>(true);
+                        KerbalEVA eva = part.FindModuleImplementing<KerbalEVA>();
+                        for (int i = 0; i < part.protoModuleCrew.Count; i++)
+                            Say($"{part.protoModuleCrew[i].name}: courage {part.protoModuleCrew[i].courage:F2}"
+                                + (i < faces.Length ? $", panic {faces[i].panicLevel:F2}, fear {faces[i].fearFactor:F2}" : "")
+                                + (eva != null ? $", run {eva.runSpeed:F2}, bound {eva.boundSpeed:F2}" : ""));
+                    }
+                break;
+            case "fog": Say("fog " + (RenderSettings.fog ? "on" : "off")); break;
             case "gps":
                 foreach (var team in BDATargetManager.GPSTargets)
                     foreach (GPSTargetInfo target in team.Value) Say($"{team.Key}: {target.name} at {target.gpsCoordinates}");
@@ -662,7 +691,7 @@ public sealed class Host
                     Say($"{source.gameObject.name}: {(source.clip != null ? source.clip.name : "no clip")} volume {source.volume:F2}");
                 break;
             case "log": foreach (string line in Engine.Log) Say(line); break;
-            default: Say("print screen|messages|science|vessels|entities|gps|radar|tufx|sounds|log"); break;
+            default: Say("print screen|messages|science|vessels|entities|crew|fog|gps|radar|tufx|sounds|log"); break;
         }
     }
 }

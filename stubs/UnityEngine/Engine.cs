@@ -67,9 +67,9 @@ namespace UnityEngine
             coroutines.RemoveAll(c => c.done);
         }
 
-        public static void DestroySceneObjects()
+        public static void DestroySceneObjects(Func<GameObject, bool> keep = null)
         {
-            foreach (var g in objects.OfType<GameObject>().Where(g => !g.destroyed && g.transform.parentT == null && !g.dontDestroy).ToArray())
+            foreach (var g in objects.OfType<GameObject>().Where(g => !g.destroyed && g.transform.parentT == null && !g.dontDestroy && (keep == null || !keep(g))).ToArray())
                 Object.DestroyNow(g);
             objects.RemoveAll(o => o.destroyed);
             behaviours.RemoveAll(b => b.destroyed);

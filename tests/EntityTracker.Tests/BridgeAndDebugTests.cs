@@ -64,7 +64,7 @@ public class BridgeAndDebugTests
     [InlineData("Laythe landed night", "Spawn Laythe land creature", "LandCreature", "LAYTHE LAND", 50, 100 / 4.5)]
     [InlineData("Laythe landed night", "Spawn Laythe land creature", "LandCreature", "LAYTHE LAND", 5, 100 / 1.2)]
     [InlineData("Moho landed night", "Spawn Moho/Eve entity", "MohoEve", "MOHO/EVE", 50, 150 / 4.5)]
-    [InlineData("Eve splashed night", "Spawn Eve sea entity 200 m ahead", "EveSea", "EVE OCEAN", 50, 140 / 4.5)]
+    [InlineData("Eve splashed night alt=0", "Spawn Eve sea entity 200 m ahead", "EveSea", "EVE OCEAN", 50, 140 / 4.5)]
     public void SmallGunsDealAPerSecondRateAgainstEachCreaturesHealth(string vessel, string spawn, string entity, string label, int calibre, double seconds)
     {
         Host host = Flight(vessel);
@@ -217,15 +217,19 @@ public class BridgeAndDebugTests
         Assert.True(RenderSettings.fog);
     }
 
-    // With immortality on, a catch spares the vessel and the creature is gone.
-    [Fact]
-    public void ImmortalitySparesTheVesselFromACatch()
+    // With immortality on, every creature's catch spares the vessel.
+    [Theory]
+    [InlineData("Laythe splashed night alt=-150", "Spawn Laythe Bloop 200 m ahead", "seconds 15", "LAYTHE BLOOP", "NONE")]
+    [InlineData("Kerbin landed night", "Spawn ground entity 200 m ahead", "click Debug: teleport to active monster", "GROUND", "SEEKING NEXT TARGET")]
+    [InlineData("Moho landed", "Spawn Moho/Eve entity 200 m ahead", "click Debug: teleport to active monster", "MOHO/EVE", "SEEKING NEXT TARGET")]
+    [InlineData("Laythe landed", "Spawn Laythe land creature 200 m ahead", "seconds 30", "LAYTHE LAND", "SEEKING NEXT TARGET")]
+    [InlineData("Bop orbit alt=20000", "Spawn Jool Eye", "seconds 30", "JOOL EYE", "NONE")]
+    public void ImmortalitySparesTheVesselFromACatch(string vessel, string spawn, string approach, string creature, string status)
     {
-        Host host = Flight("Laythe splashed night alt=-150");
-        host.Run("click Debug: immortality", "click Spawn Laythe Bloop 200 m ahead", "seconds 15");
+        Host host = Flight(vessel);
+        host.Run("click Debug: immortality", "click " + spawn, "frames 2", approach, "seconds 10");
         Assert.NotNull(host.Vessel);
-        Assert.Null(Host.Entity("Bloop"));
-        Assert.Equal("NONE", Status(host, "LAYTHE BLOOP"));
+        Assert.Equal(status, Status(host, creature));
     }
 
     // The radar shows the chase; its toggle hides it and the spawn panel; the panel lists each spawn condition.

@@ -216,7 +216,7 @@ public class CreatureTests
     [Fact]
     public void EveSeaCreatureChasesSplashedVesselAndGrowls()
     {
-        Host host = Fly(TestHost.Start(), "body Eve terrain -500", "vessel Eve splashed alt=-2");
+        Host host = Fly(TestHost.Start(), "body Eve terrain -500", "vessel Eve splashed");
         Spawn(host, "Spawn Eve sea entity");
         double spawned = Range(host);
         Assert.InRange(spawned, 900, 2200);
@@ -306,6 +306,19 @@ public class CreatureTests
         Assert.True(RunUntil(host, "Label: RAKE: NONE", 20.5));
         Assert.Null(Host.Entity("Rake"));
         Assert.NotNull(host.Vessel);
+    }
+
+    // Jobs 5 and 9: a creature goes when the vessel leaves its body.
+    [Theory]
+    [InlineData("vessel Moho landed", "click Spawn Moho/Eve entity", "MOHO/EVE")]
+    [InlineData("vessel Ike landed", "camera away Rake", "RAKE")]
+    public void CreatureGoesWhenTheVesselLeavesItsBody(string vessel, string spawn, string creature)
+    {
+        Host host = Fly(TestHost.Start("rakeEncounterChance = 1", "randomCheckSeconds = 1", "baseEncounterChance = 0"), vessel);
+        host.Run(spawn, "seconds 1.5");
+        Assert.DoesNotContain($"Label: {creature}: NONE", host.Screen);
+        host.Run("goto Kerbin 100000", "frames 3");
+        Assert.Contains($"Label: {creature}: NONE", host.Screen);
     }
 
     // Land spawns need land: on a body with an ocean and terrain below sea level none is found; without an ocean anywhere is land.

@@ -169,12 +169,13 @@ public class EncounterTests
         Assert.Contains("Texture: EntityTracker_GravityEyeWarning", host.Screen);
         Assert.Contains("Texture: ", host.Screen); // the eye overlay (its image has no name)
         Assert.InRange(EntityDistance(host, "JoolEye"), 38, 62);
+        Assert.True(Host.Entity("JoolEye").GetComponent<Renderer>().enabled);
         host.Run("seconds 10");
         Assert.DoesNotContain("Texture: EntityTracker_GravityEyeWarning", host.Screen);
         Assert.Contains("Label: JOOL EYE: WATCHING", host.Screen);
-        host.Run("goto Bop 20000", "dt 0.02", "frames 2");
+        host.Run("goto Bop 20000", "frames 2");
         Assert.Contains("Label: JOOL EYE: CHASING", host.Screen);
-        host.Run("seconds 8");
+        host.Run("seconds 15");
         Assert.Null(host.Vessel);
         Assert.Contains("Label: JOOL EYE: NONE", host.Screen);
     }

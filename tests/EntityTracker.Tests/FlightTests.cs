@@ -165,11 +165,7 @@ public class FlightTests
     {
         Host host = TestHost.Start("randomEncounters = False");
         host.Run("vessel Kerbin landed night", "flight", "frames 2");
-        AudioSource music = new GameObject("Menu Music").AddComponent<AudioSource>();
-        music.clip = AudioClip.Create("theme", 44100 * 600, 1, 44100, false);
-        music.loop = true;
-        music.volume = 0.7f;
-        music.Play();
+        AudioSource music = Object.FindObjectsOfType<AudioSource>().Single(s => s.gameObject.name == "MusicLogic");
         host.Run("seed 2175", "dt 1");
         int mutedAt = -1, ambienceAt = -1;
         for (int second = 1; second <= 50; second++)
@@ -180,7 +176,7 @@ public class FlightTests
         }
         Assert.InRange(mutedAt, 30, 31);
         Assert.InRange(ambienceAt, 45, 46);
-        Assert.Equal(0.7f, music.volume);
+        Assert.Equal(0.5f, music.volume);
         Assert.True(music.isPlaying);
     }
 
