@@ -72,7 +72,7 @@ public sealed class BDArmoryGpsBridge
         if (unavailable)
             return false;
 
-        if (gpsInfoConstructor != null && gpsTargetsField != null)
+        if (gpsInfoConstructor != null && gpsTargetsField != null && gpsCoordinatesField != null)
             return true;
 
         if (Time.realtimeSinceStartup < nextLookupTime)

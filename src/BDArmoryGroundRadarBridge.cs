@@ -46,9 +46,10 @@ public sealed class BDArmoryGroundRadarBridge
             contacts.Add(name, state);
         }
 
-        // The 0.02 s floor keeps a tiny or zero frame time from inflating velocity; a 1 m move
-        // over a 0 s frame reads as 50 m/s.
-        float dt = Mathf.Max(Time.unscaledDeltaTime, 0.02f);
+        // Game time, so a time scale or physics warp leaves speeds in metres per game second. The
+        // 0.02 s floor keeps a tiny or zero frame time from inflating velocity; a 1 m move over a
+        // 0 s frame reads as 50 m/s.
+        float dt = Mathf.Max(Time.deltaTime, 0.02f);
         // The first sample has no previous position, so it reports zero velocity rather than a
         // jump from the origin.
         Vector3 velocity = state.hasPosition
@@ -76,7 +77,8 @@ public sealed class BDArmoryGroundRadarBridge
             return false;
 
         // Once resolved, later calls skip the assembly scan entirely.
-        if (addRadarContact != null && targetSignatureConstructor != null)
+        if (addRadarContact != null && targetSignatureConstructor != null && myVesselField != null
+            && availableRadarsField != null && radarGroundClutterFactorField != null)
             return true;
 
         if (Time.realtimeSinceStartup < nextLookupTime)

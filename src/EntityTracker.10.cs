@@ -550,8 +550,8 @@ public partial class EntityTracker : MonoBehaviour
             distantAudio.spatialBlend = 1.0f;
             nearbyAudio.spatialBlend = 1.0f;
             // Above 0.55 proximity the distant layer is reduced as the nearby layer (from 0.35 on)
-            // takes over. The SmoothStep upper bound comes from GrabberBreakoutSustainSeconds.
-            distantAudio.volume = distantCurve * (1.0f - Mathf.SmoothStep(0.0f, GrabberBreakoutSustainSeconds, Mathf.InverseLerp(0.55f, 1.0f, proximity)));
+            // takes over, down to a quarter of its curve at the entity.
+            distantAudio.volume = distantCurve * (1.0f - Mathf.SmoothStep(0.0f, 0.75f, Mathf.InverseLerp(0.55f, 1.0f, proximity)));
             nearbyAudio.volume = Mathf.SmoothStep(0.0f, 0.95f, Mathf.InverseLerp(0.35f, 1.0f, proximity));
         }
         PlayIfLoaded(distantAudio, distantSoundLoaded);

@@ -348,7 +348,7 @@ public partial class EntityTracker : MonoBehaviour
         WWW request = new WWW("file:///" + path.Replace("\\", "/"));
         yield return request;
 
-        if (string.IsNullOrEmpty(request.error))
+        if (string.IsNullOrEmpty(request.error) && target != null)
         {
             target.clip = request.GetAudioClip(false, false, AudioType.MPEG);
             if (footsteps) { laytheCreatureFootstepsLoaded = target.clip != null; }

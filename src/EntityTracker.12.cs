@@ -256,7 +256,9 @@ public partial class EntityTracker : MonoBehaviour
 		{
 			WWW requestw = new WWW(new Uri(path).AbsoluteUri);
 			yield return requestw;
-			if (string.IsNullOrEmpty(requestw.error) && requestw.texture != null)
+			// Each read of texture makes a new texture, so it is read once.
+			Texture2D texture = string.IsNullOrEmpty(requestw.error) ? requestw.texture : null;
+			if (texture != null)
 			{
 				// Opening wins over holding if both flags are set. With neither flag, the texture
 				// goes to the main frame set.
@@ -264,15 +266,15 @@ public partial class EntityTracker : MonoBehaviour
 				{
 					// Frame must lie within the target array. An out-of-range index throws inside
 					// the coroutine and the texture is lost.
-					dresSomethingOpenFrames[frame] = requestw.texture;
+					dresSomethingOpenFrames[frame] = texture;
 				}
 				else if (holding)
 				{
-					dresSomethingHoldFrames[frame] = requestw.texture;
+					dresSomethingHoldFrames[frame] = texture;
 				}
 				else
 				{
-					dresSomethingFrames[frame] = requestw.texture;
+					dresSomethingFrames[frame] = texture;
 				}
 			}
 		}
@@ -318,9 +320,9 @@ public partial class EntityTracker : MonoBehaviour
 		{
 			WWW request = new WWW(new Uri(path).AbsoluteUri);
 			yield return request;
-			if (string.IsNullOrEmpty(request.error) && request.texture != null)
+			Texture2D sprite = string.IsNullOrEmpty(request.error) ? request.texture : null;
+			if (sprite != null)
 			{
-				Texture2D sprite = request.texture;
 				// The texture is altered in place before it is stored, so both eye textures get
 				// the transparency pass.
 				MakeNearWhiteTransparent(sprite);

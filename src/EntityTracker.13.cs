@@ -45,8 +45,10 @@ public partial class EntityTracker : MonoBehaviour
         WWW www = new WWW(new Uri(path).AbsoluteUri);
         yield return www;
 
-        if (string.IsNullOrEmpty(www.error) && www.texture != null)
-            eyeWarningTexture = www.texture;
+        // Each read of texture makes a new texture, so it is read once.
+        Texture2D texture = string.IsNullOrEmpty(www.error) ? www.texture : null;
+        if (texture != null)
+            eyeWarningTexture = texture;
     }
 
     /// <summary>
@@ -70,9 +72,9 @@ public partial class EntityTracker : MonoBehaviour
         yield return www;
 
         // On error or a null texture neither field is assigned and any earlier texture is kept.
-        if (string.IsNullOrEmpty(www.error) && www.texture != null)
+        Texture2D texture = string.IsNullOrEmpty(www.error) ? www.texture : null;
+        if (texture != null)
         {
-            Texture2D texture = www.texture;
             if (grabbing)
                 grabberGrabTexture = texture;
             else

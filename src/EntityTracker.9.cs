@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
 using UnityEngine;
@@ -95,15 +96,15 @@ public partial class EntityTracker : MonoBehaviour
     }
 
     /// <summary>
-    /// The value is changed only when the key exists and parses as a float, so a bad or missing
-    /// entry leaves the caller's current value.
+    /// The value is changed only when the key exists and parses as a float with a decimal point,
+    /// whatever the system's culture, so a bad or missing entry leaves the caller's current value.
     /// </summary>
     private static void ReadFloatSetting(ConfigNode settings, string name, ref float value)
     {
         if (settings == null || !settings.HasValue(name))
             return;
 
-        if (float.TryParse(settings.GetValue(name), out float loadedValue))
+        if (float.TryParse(settings.GetValue(name), NumberStyles.Float, CultureInfo.InvariantCulture, out float loadedValue))
             value = loadedValue;
     }
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using KSP.UI.Screens;
 using UnityEngine;
@@ -261,6 +262,17 @@ public class FlightTests
         host.Run("vessel Kerbin landed day", "flight", "frames 2", "click launcher", "frames 1");
         Assert.Contains("Label: NEXT SHARED CHECK: 12 s", host.Screen);
         Assert.Contains("Button: Force encounter", host.Screen);
+
+        // The file's decimal point holds on a machine whose culture writes a decimal comma.
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            host = TestHost.Start("randomCheckSeconds = 12.5");
+            host.Run("vessel Kerbin landed day", "flight", "frames 2", "click launcher", "frames 1");
+            Assert.Contains("Label: NEXT SHARED CHECK: 13 s", host.Screen);
+        }
+        finally { CultureInfo.CurrentCulture = culture; }
     }
 
     // Job 3 (rules): body lists are trimmed and case-blind: " KERBIN " in immuneBodies blocks a certain roll that the default lists allow.
