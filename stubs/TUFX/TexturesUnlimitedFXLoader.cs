@@ -1,5 +1,5 @@
 // Stand-in for the TUFX post-processing add-on's loader: the non-public singleton and profile switch
-// that TryActivateTufxGlitch (src/EntityTracker.9.cs) reaches by reflection.
+// that TryActivateTufxGlitch (src/EntityTracker.SettingsAndEncounters.cs) reaches by reflection.
 using UnityEngine;
 
 namespace TUFX
