@@ -28,7 +28,7 @@ public partial class EntityTracker : MonoBehaviour
 		yield break;
 	}
 
-	private IEnumerator loadBloopBurrowSoundFile()
+	private IEnumerator LoadBloopBurrowSoundFile()
 	{
 		string path = Path.Combine(KSPUtil.ApplicationRootPath, "GameData", ModFolderName, "Sounds", "earth-leviathan-burrow-1-made-with-Voicemod.mp3");
 		if (File.Exists(path) && bloopBurrowAudio != null)
@@ -44,7 +44,7 @@ public partial class EntityTracker : MonoBehaviour
 		yield break;
 	}
 
-	private IEnumerator loadDistantSoundFile(string filename, bool isDistantTrack = false, bool interplanetaryTrack = false)
+	private IEnumerator LoadDistantSoundFile(string filename, bool isDistantTrack = false, bool interplanetaryTrack = false)
 	{
 		string path = Path.Combine(KSPUtil.ApplicationRootPath, "GameData", ModFolderName, "Sounds", filename);
 		if (File.Exists(path))
@@ -92,7 +92,7 @@ public partial class EntityTracker : MonoBehaviour
 		yield break;
 	}
 
-	private IEnumerator loadEyeSound(string filename, bool isChaseSound)
+	private IEnumerator LoadEyeSoundFile(string filename, bool isChaseSound)
 	{
 		string path = Path.Combine(KSPUtil.ApplicationRootPath, "GameData", ModFolderName, "Sounds", filename);
 		AudioSource targetSource = isChaseSound ? eyeChaseAudio : eyeWarningAudio;
@@ -224,7 +224,7 @@ public partial class EntityTracker : MonoBehaviour
 		yield break;
 	}
 
-	private IEnumerator loadDresSomethingClip(string filename, AudioSource targetAudio, bool ambient)
+	private IEnumerator LoadDresSomethingClip(string filename, AudioSource targetAudio, bool ambient)
 	{
 		string path = Path.Combine(KSPUtil.ApplicationRootPath, "GameData", ModFolderName, "Sounds", filename);
 		if (File.Exists(path) && targetAudio != null)
@@ -254,10 +254,10 @@ public partial class EntityTracker : MonoBehaviour
 		string path = Path.Combine(KSPUtil.ApplicationRootPath, "GameData", ModFolderName, "Visuals", filename);
 		if (File.Exists(path))
 		{
-			WWW requestw = new WWW(new Uri(path).AbsoluteUri);
-			yield return requestw;
+			WWW request = new WWW(new Uri(path).AbsoluteUri);
+			yield return request;
 			// Each read of texture makes a new texture, so it is read once.
-			Texture2D texture = string.IsNullOrEmpty(requestw.error) ? requestw.texture : null;
+			Texture2D texture = string.IsNullOrEmpty(request.error) ? request.texture : null;
 			if (texture != null)
 			{
 				// Opening wins over holding if both flags are set. With neither flag, the texture

@@ -389,15 +389,15 @@ public partial class EntityTracker : MonoBehaviour
         try
         {
             Orbit orbit = new Orbit();
-            Vector3d position_r = position - dresSomethingBody.position;
+            Vector3d relativePosition = position - dresSomethingBody.position;
             Vector3d velocity = activeVessel.GetObtVelocity();
-            orbit.UpdateFromStateVectors(position_r, velocity, dresSomethingBody, Planetarium.GetUniversalTime());
+            orbit.UpdateFromStateVectors(relativePosition, velocity, dresSomethingBody, Planetarium.GetUniversalTime());
             // launchID is incremented after it is read, so every spawned part gets a new ID.
-            ConfigNode configNode = ProtoVessel.CreatePartNode(chosen.name, HighLogic.CurrentGame.launchID++, (ProtoCrewMember[])null);
+            ConfigNode partNode = ProtoVessel.CreatePartNode(chosen.name, HighLogic.CurrentGame.launchID++, (ProtoCrewMember[])null);
             // The part is made a real DroppedPart vessel on an orbit that matches the active
             // vessel's velocity at the drop point, so it starts out moving with the player.
-            ConfigNode configNode2 = ProtoVessel.CreateVesselNode($"Unclaimed {chosen.title}", VesselType.DroppedPart, orbit, 0, new ConfigNode[] { configNode }, (ConfigNode[])null);
-            ProtoVessel protoVessel = new ProtoVessel(configNode2, HighLogic.CurrentGame);
+            ConfigNode vesselNode = ProtoVessel.CreateVesselNode($"Unclaimed {chosen.title}", VesselType.DroppedPart, orbit, 0, new ConfigNode[] { partNode }, (ConfigNode[])null);
+            ProtoVessel protoVessel = new ProtoVessel(vesselNode, HighLogic.CurrentGame);
             HighLogic.CurrentGame.flightState.protoVessels.Add(protoVessel);
             protoVessel.Load(HighLogic.CurrentGame.flightState);
             return true;

@@ -30,10 +30,10 @@ public partial class EntityTracker : MonoBehaviour
         double distance = toVessel.magnitude;
         // Under 10 m above terrain counts as on the surface. Movement and facing are gated on it,
         // so a craft in flight is never chased through the air.
-        bool bothOnSurface = vessel.heightFromTerrain < 10f;
+        bool vesselOnGround = vessel.heightFromTerrain < 10f;
         // A chase starts only from idle, within 16 km, with the target on the surface and in
         // ground line of sight. Standing down or retreating blocks a new chase.
-        if (!bulkEntityChasing && !bulkEntityStandingDown && !bulkEntityRetreating && bothOnSurface &&
+        if (!bulkEntityChasing && !bulkEntityStandingDown && !bulkEntityRetreating && vesselOnGround &&
             (distance <= 16000.0 && HasGroundLineOfSight(entityPosition, vessel.GetWorldPos3D(), bulkEntityBody)))
         {
             bulkEntityChasing = true;
@@ -57,7 +57,7 @@ public partial class EntityTracker : MonoBehaviour
                 // test and the movement below use that vessel.
                 toVessel = vessel.GetWorldPos3D() - entityPosition;
                 distance = toVessel.magnitude;
-                bothOnSurface = vessel.heightFromTerrain < 10f;
+                vesselOnGround = vessel.heightFromTerrain < 10f;
             }
         }
 
@@ -100,7 +100,7 @@ public partial class EntityTracker : MonoBehaviour
         else if (bulkEntityRetreating)
         {
             bulkWithdrawalTimer -= TimeWarp.deltaTime;
-            if (bothOnSurface && Time.timeScale > 0f)
+            if (vesselOnGround && Time.timeScale > 0f)
             {
                 Vector3d up = (entityPosition - bodyPosition).normalized;
                 // The reverse of toVessel, flattened onto the local horizontal plane, points
@@ -122,7 +122,7 @@ public partial class EntityTracker : MonoBehaviour
                 return;
             }
         }
-        else if (bulkEntityChasing && bothOnSurface && Time.timeScale > 0f)
+        else if (bulkEntityChasing && vesselOnGround && Time.timeScale > 0f)
         {
             Vector3d up = (entityPosition - bulkEntityBody.position).normalized;
             // Within 20 m the step goes straight along toVessel, height included, and is not
@@ -157,7 +157,7 @@ public partial class EntityTracker : MonoBehaviour
         float bodyBob = 0f;
 
         Quaternion visualRotation = bulkEntityObject.transform.rotation;
-        if (bothOnSurface && toVessel.sqrMagnitude > 0.01)
+        if (vesselOnGround && toVessel.sqrMagnitude > 0.01)
         {
             // Face the target, or away from it while retreating.
             Vector3d faceDirection = bulkEntityRetreating ? -toVessel : toVessel;
@@ -362,11 +362,11 @@ public partial class EntityTracker : MonoBehaviour
         Vector3d entityPosition = bodyPosition + laytheCreatureRelativePosition;
         Vector3d toVessel = vessel.GetWorldPos3D() - entityPosition;
         double distance = toVessel.magnitude;
-        bool bothOnSurface = vessel.heightFromTerrain < 10f;
+        bool vesselOnGround = vessel.heightFromTerrain < 10f;
 
         // Activation needs the same surface and line-of-sight tests as the bulk entity, within
         // LaytheCreatureActivationMetres.
-        if (!laytheCreatureChasing && bothOnSurface &&
+        if (!laytheCreatureChasing && vesselOnGround &&
             (distance <= LaytheCreatureActivationMetres &&
              HasGroundLineOfSight(entityPosition, vessel.GetWorldPos3D(), laytheCreatureBody)))
             laytheCreatureChasing = true;
@@ -388,7 +388,7 @@ public partial class EntityTracker : MonoBehaviour
                 vessel = nextTarget;
                 toVessel = vessel.GetWorldPos3D() - entityPosition;
                 distance = toVessel.magnitude;
-                bothOnSurface = vessel.heightFromTerrain < 10f;
+                vesselOnGround = vessel.heightFromTerrain < 10f;
             }
         }
 
@@ -411,10 +411,10 @@ public partial class EntityTracker : MonoBehaviour
         }
         else
         {
-            Vector3d toVesselUp = (entityPosition - bodyPosition).normalized;
-            if (laytheCreatureChasing && bothOnSurface && Time.timeScale > 0f)
+            Vector3d radialUp = (entityPosition - bodyPosition).normalized;
+            if (laytheCreatureChasing && vesselOnGround && Time.timeScale > 0f)
             {
-                Vector3d horizontal = toVessel - toVesselUp * Vector3d.Dot(toVessel, toVesselUp);
+                Vector3d horizontal = toVessel - radialUp * Vector3d.Dot(toVessel, radialUp);
                 if (horizontal.sqrMagnitude > 1.0)
                 {
                     entityPosition += horizontal.normalized *
@@ -423,7 +423,7 @@ public partial class EntityTracker : MonoBehaviour
                     laytheCreatureRelativePosition = entityPosition - bodyPosition;
                     // Up is taken again at the new position so the facing and feet alignment below
                     // use the local vertical.
-                    toVesselUp = (entityPosition - bodyPosition).normalized;
+                    radialUp = (entityPosition - bodyPosition).normalized;
                 }
                 laytheCreatureStatus = "CHASING";
                 laytheCreatureAnimationPhase += TimeWarp.deltaTime * 9f;
@@ -432,22 +432,22 @@ public partial class EntityTracker : MonoBehaviour
             {
                 laytheCreatureStatus = "CANNOT REACH";
             }
-            else if (bothOnSurface && Time.timeScale > 0f)
+            else if (vesselOnGround && Time.timeScale > 0f)
             {
-                Vector3d horizontal = toVessel - toVesselUp * Vector3d.Dot(toVessel, toVesselUp);
+                Vector3d horizontal = toVessel - radialUp * Vector3d.Dot(toVessel, radialUp);
                 // When idle it drifts toward the vessel at 2.4 m/s but stops at 400 m. It starts
                 // the chase only through the activation test.
                 if (distance > 400.0 && horizontal.sqrMagnitude > 1.0)
                 {
                     Vector3d forward = horizontal.normalized;
-                    Vector3d side = Vector3d.Cross(toVesselUp, forward).normalized;
+                    Vector3d side = Vector3d.Cross(radialUp, forward).normalized;
                     // A sideways offset of ±0.3 swings the heading by up to about 17°, giving a
                     // meandering path.
                     float sway = Mathf.Sin(laytheCreatureAnimationPhase * 0.55f) * 0.3f;
                     entityPosition += (forward + side * sway).normalized * 2.4f * TimeWarp.deltaTime;
                     entityPosition = ProjectToGround(entityPosition, laytheCreatureBody);
                     laytheCreatureRelativePosition = entityPosition - bodyPosition;
-                    toVesselUp = (entityPosition - bodyPosition).normalized;
+                    radialUp = (entityPosition - bodyPosition).normalized;
                     // toVessel is taken again after the move so the facing below points from the
                     // new position.
                     toVessel = vessel.GetWorldPos3D() - entityPosition;
@@ -456,16 +456,16 @@ public partial class EntityTracker : MonoBehaviour
                 laytheCreatureStatus = "ROAMING NEARBY";
             }
 
-            Vector3d facing = toVessel - toVesselUp * Vector3d.Dot(toVessel, toVesselUp);
+            Vector3d facing = toVessel - radialUp * Vector3d.Dot(toVessel, radialUp);
             // When the target is almost straight up or down, the current forward is kept so
             // LookRotation gets no zero vector.
             Vector3 forwardDirection = facing.sqrMagnitude > 0.01 ? (Vector3)facing.normalized : laytheCreatureObject.transform.forward;
-            Quaternion visualRotation = Quaternion.LookRotation(forwardDirection, (Vector3)toVesselUp) * LaytheCreatureModelAxisCorrection;
+            Quaternion visualRotation = Quaternion.LookRotation(forwardDirection, (Vector3)radialUp) * LaytheCreatureModelAxisCorrection;
             laytheCreatureObject.transform.rotation = visualRotation;
             laytheCreatureObject.transform.localScale = LaytheCreatureVisualScaleVector;
             // Lift slightly off the ground before bounds alignment.
-            laytheCreatureObject.transform.position = (Vector3)(entityPosition + toVesselUp * 0.02d);
-            AlignVisualFeetToGround(laytheCreatureObject, entityPosition, (Vector3)toVesselUp, 0.02f);
+            laytheCreatureObject.transform.position = (Vector3)(entityPosition + radialUp * 0.02d);
+            AlignVisualFeetToGround(laytheCreatureObject, entityPosition, (Vector3)radialUp, 0.02f);
 
             if (laytheCreatureBoneAnimation != null)
                 laytheCreatureBoneAnimation.SetState(laytheCreatureChasing, !laytheCreatureChasing);

@@ -25,13 +25,13 @@ public partial class EntityTracker : MonoBehaviour
         GUI.Label(new Rect(center.x - 8f, center.y - 8f, 16f, 16f), "+");
         // Scale is 72 px per 10 km, capped at the 72 px ring. For example, 5000 m plots 36 px from
         // centre, and anything past 10 km sits on the rim.
-        float radarX = Mathf.Min(72f, new Vector2(localRadar.x, localRadar.z).magnitude * (72f / 10000f));
+        float radarScale = Mathf.Min(72f, new Vector2(localRadar.x, localRadar.z).magnitude * (72f / 10000f));
         // Below 0.01 m of planar offset the direction is left at zero rather than normalised, so a
         // target straight above or below plots at the centre.
         Vector2 radarDir = new Vector2(localRadar.x, localRadar.z).magnitude > 0.01f ? new Vector2(localRadar.x, localRadar.z).normalized : Vector2.zero;
         // GUI y grows downward, so local z (ahead) is negated to put targets ahead above the
         // centre.
-        Vector2 blip = center + new Vector2(radarDir.x * radarX, -radarDir.y * radarX);
+        Vector2 blip = center + new Vector2(radarDir.x * radarScale, -radarDir.y * radarScale);
         GUIStyle labelStyle = new GUIStyle(GUI.skin.label);
         labelStyle.fontSize = 22;
         labelStyle.fontStyle = FontStyle.Bold;
@@ -60,9 +60,9 @@ public partial class EntityTracker : MonoBehaviour
         float planarMagnitude = new Vector2(localRadar.x, localRadar.z).magnitude;
         // Same radar layout with a wider scale of 72 px per 18 km. For example, 9000 m plots 36 px
         // out.
-        float radarX = Mathf.Min(72f, planarMagnitude * (72f / 18000f));
+        float radarScale = Mathf.Min(72f, planarMagnitude * (72f / 18000f));
         Vector2 radarDir = planarMagnitude > 0.01f ? new Vector2(localRadar.x, localRadar.z).normalized : Vector2.zero;
-        Vector2 blip = center + new Vector2(radarDir.x * radarX, -radarDir.y * radarX);
+        Vector2 blip = center + new Vector2(radarDir.x * radarScale, -radarDir.y * radarScale);
         GUIStyle labelStyle = new GUIStyle(GUI.skin.label);
         labelStyle.fontSize = 22;
         labelStyle.fontStyle = FontStyle.Bold;

@@ -72,7 +72,7 @@ public partial class EntityTracker : MonoBehaviour
     private string grabberEntityStatus = "NONE";
     private readonly Dictionary<ProtoCrewMember, float> courageBeforeTerror = new Dictionary<ProtoCrewMember, float>();
     private readonly Dictionary<KerbalEVA, EvaSpeedState> evaSpeedBeforePanic = new Dictionary<KerbalEVA, EvaSpeedState>();
-    private Rect panel = new Rect(18f, 120f, 275f, 145f);
+    private Rect trackerPanel = new Rect(18f, 120f, 275f, 145f);
     private readonly string soundDirectory = Path.Combine(KSPUtil.ApplicationRootPath, "GameData", ModFolderName, "Sounds");
     private readonly List<Texture2D> malignantEyeTextures = new List<Texture2D>();
     private readonly List<Texture2D> malignantEyeBlinkTextures = new List<Texture2D>();

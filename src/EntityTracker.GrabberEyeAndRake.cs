@@ -445,7 +445,7 @@ public partial class EntityTracker : MonoBehaviour
 
     #endregion
 
-    #region Vertical rule helpers
+    #region Sea rule helpers
 
     /// <summary>
     /// Moves a point to a fixed depth of 18 m below the surface at the same latitude and longitude.

@@ -276,15 +276,15 @@ public partial class EntityTracker : MonoBehaviour
         else if (groundEntityRetreating)
         {
             groundEntityWithdrawalTimer -= TimeWarp.deltaTime;
-            Vector3d spawnGroundNormal = (entityPosition - groundEntityBody.position).normalized;
-            Vector3d toRetreating = vessel.GetWorldPos3D() - entityPosition;
+            Vector3d groundNormal = (entityPosition - groundEntityBody.position).normalized;
+            Vector3d toVessel = vessel.GetWorldPos3D() - entityPosition;
             if (vesselOnGround && Time.timeScale > 0f)
             {
-                Vector3d awayFromVessel = -toRetreating;
+                Vector3d awayFromVessel = -toVessel;
                 // Removing the component along the surface normal keeps movement flat on the
                 // ground. For example, a 100 m offset that is 30 m vertical leaves a flat part of
                 // about 95 m before the result is projected back down.
-                Vector3d tangentialAway = awayFromVessel - spawnGroundNormal * Vector3d.Dot(awayFromVessel, spawnGroundNormal);
+                Vector3d tangentialAway = awayFromVessel - groundNormal * Vector3d.Dot(awayFromVessel, groundNormal);
                 // When the flat distance is 1 m or less, there is no usable direction, so the
                 // entity holds its position.
                 if (tangentialAway.sqrMagnitude > 1.0)

@@ -61,7 +61,7 @@ public partial class EntityTracker : MonoBehaviour
         // The tracker window can also open when only the Dres anomaly is active, even with
         // tracking off.
         if (debugTools && trackerVisible)
-            panel = GUI.Window(windowId, panel, DrawTracker, "ENTITY TRACKER");
+            trackerPanel = GUI.Window(windowId, trackerPanel, DrawTracker, "ENTITY TRACKER");
     }
 
     /// <summary>

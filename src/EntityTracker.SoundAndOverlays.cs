@@ -32,9 +32,9 @@ public partial class EntityTracker : MonoBehaviour
         // Drops the radial part of forward, leaving only the horizontal component. When the vessel
         // points straight up or down this is near zero and cannot be normalized, so the next line
         // falls back to the vessel's right axis.
-        var hdg = vessel.transform.forward - (Vector3)outward * Vector3.Dot(vessel.transform.forward, outward);
-        if (hdg.sqrMagnitude < 0.01f) hdg = vessel.transform.right;
-        ambientSoundObject.transform.position = vessel.GetWorldPos3D() + (Vector3d)hdg.normalized * UnityEngine.Random.Range(SeaSpawnMaximumMetres, 4200.0f);
+        var heading = vessel.transform.forward - (Vector3)outward * Vector3.Dot(vessel.transform.forward, outward);
+        if (heading.sqrMagnitude < 0.01f) heading = vessel.transform.right;
+        ambientSoundObject.transform.position = vessel.GetWorldPos3D() + (Vector3d)heading.normalized * UnityEngine.Random.Range(SeaSpawnMaximumMetres, 4200.0f);
         // Places the emitter ahead of the vessel along its heading projected onto the local
         // horizontal plane, between SeaSpawnMaximumMetres and 4200 m out, so the sound seems to
         // come from the horizon in front.
@@ -92,9 +92,9 @@ public partial class EntityTracker : MonoBehaviour
         else if (String.Equals(bodyName, "Eve", StringComparison.OrdinalIgnoreCase) && eveAmbientLoaded) source = eveAmbientAudio;
         if (source == null) return;
         var outward = (vessel.GetWorldPos3D() - vessel.mainBody.position).normalized;
-        var hdg = vessel.transform.forward - (Vector3)outward * Vector3.Dot(vessel.transform.forward, outward);
-        if (hdg.sqrMagnitude < 0.01f) hdg = vessel.transform.right;
-        ambientSoundObject.transform.position = vessel.GetWorldPos3D() + (Vector3d)hdg.normalized * 1500.0f;
+        var heading = vessel.transform.forward - (Vector3)outward * Vector3.Dot(vessel.transform.forward, outward);
+        if (heading.sqrMagnitude < 0.01f) heading = vessel.transform.right;
+        ambientSoundObject.transform.position = vessel.GetWorldPos3D() + (Vector3d)heading.normalized * 1500.0f;
         if (source == kerbinAmbientAudio) SelectKerbinAmbientClip();
         // Stop before Play restarts the clip from the start even if it is already playing.
         source.Stop();
@@ -147,8 +147,8 @@ public partial class EntityTracker : MonoBehaviour
         if (laytheAmbientCheckTimer < 45.0f) return;
         laytheAmbientCheckTimer = 0.0f;
         if (UnityEngine.Random.value > 0.06f) return;
-        var baseAlt = (vessel.GetWorldPos3D() - vessel.mainBody.position).normalized;
-        var heading = vessel.transform.forward - (Vector3)baseAlt * Vector3.Dot(vessel.transform.forward, baseAlt);
+        var outward = (vessel.GetWorldPos3D() - vessel.mainBody.position).normalized;
+        var heading = vessel.transform.forward - (Vector3)outward * Vector3.Dot(vessel.transform.forward, outward);
         if (heading.sqrMagnitude < 0.01f) heading = vessel.transform.right;
         ambientSoundObject.transform.position = vessel.GetWorldPos3D() + (Vector3d)heading.normalized * UnityEngine.Random.Range(SeaSpawnMaximumMetres, 4200.0f);
         laytheAmbientAudio.Play();
@@ -193,8 +193,8 @@ public partial class EntityTracker : MonoBehaviour
         if (eveAmbientCheckTimer < 45.0f) return;
         eveAmbientCheckTimer = 0.0f;
         if (UnityEngine.Random.value > 0.06f) return;
-        var baseAlt = (vessel.GetWorldPos3D() - vessel.mainBody.position).normalized;
-        var heading = vessel.transform.forward - (Vector3)baseAlt * Vector3.Dot(vessel.transform.forward, baseAlt);
+        var outward = (vessel.GetWorldPos3D() - vessel.mainBody.position).normalized;
+        var heading = vessel.transform.forward - (Vector3)outward * Vector3.Dot(vessel.transform.forward, outward);
         if (heading.sqrMagnitude < 0.01f) heading = vessel.transform.right;
         ambientSoundObject.transform.position = vessel.GetWorldPos3D() + (Vector3d)heading.normalized * UnityEngine.Random.Range(SeaSpawnMaximumMetres, 4200.0f);
         eveAmbientAudio.Play();
@@ -381,11 +381,11 @@ public partial class EntityTracker : MonoBehaviour
         var fileUrl = System.IO.Path.Combine(
             System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(KSPUtil.ApplicationRootPath)),
             "GameData/ZalrenexUnityAssets/gigeye.png");
-        var wareyeUrl = System.IO.Path.Combine(
+        var blinkUrl = System.IO.Path.Combine(
             System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(KSPUtil.ApplicationRootPath)),
             "GameData/ZalrenexUnityAssets/gravityanomalyblinkwar.png");
         var uri = new Uri(fileUrl);
-        var warUri = new Uri(wareyeUrl);
+        var blinkUri = new Uri(blinkUrl);
         var request = UnityEngine.Networking.UnityWebRequestTexture.GetTexture(uri.AbsoluteUri);
         yield return request.SendWebRequest();
 
@@ -398,11 +398,11 @@ public partial class EntityTracker : MonoBehaviour
         // Set here so a failed blink load below leaves the idle texture in its place.
         eyeBlinkTexture = eyeTexture;
 
-        var warRequest = UnityEngine.Networking.UnityWebRequestTexture.GetTexture(warUri.AbsoluteUri);
-        yield return warRequest.SendWebRequest();
-        if (!warRequest.isNetworkError && !warRequest.isHttpError)
+        var blinkRequest = UnityEngine.Networking.UnityWebRequestTexture.GetTexture(blinkUri.AbsoluteUri);
+        yield return blinkRequest.SendWebRequest();
+        if (!blinkRequest.isNetworkError && !blinkRequest.isHttpError)
         {
-            eyeBlinkTexture = UnityEngine.Networking.DownloadHandlerTexture.GetContent(warRequest);
+            eyeBlinkTexture = UnityEngine.Networking.DownloadHandlerTexture.GetContent(blinkRequest);
         }
 
         if (eyeTexture != null)

@@ -82,13 +82,13 @@ public partial class EntityTracker : MonoBehaviour
         // vessel, so that the rough ground right at either end does not block the line by itself.
         Vector3d endpointB = vesselPosition + vesselUp * 6.0;
 
-        double sightTest2Distance = (endpointB - endpointA).magnitude;
+        double sightLineLength = (endpointB - endpointA).magnitude;
 
         // The sample count is one per 350 m of line, clamped to between 12 and 72. For example, 7
         // km of line gives 20 samples, 1 km still gives 12, and 50 km gives 72, so the sample
         // spacing grows on very long lines.
         int steps = Mathf.Clamp(
-            Mathf.CeilToInt((float)(sightTest2Distance / 350.0)),
+            Mathf.CeilToInt((float)(sightLineLength / 350.0)),
             12,
             72);
 
@@ -188,9 +188,9 @@ public partial class EntityTracker : MonoBehaviour
             GameObject[] idleFrames = LoadBakedMimicFrames(importedParent, "kerbal_mimic_idle_", 4);
             GameObject[] aggroFrames = LoadBakedMimicFrames(importedParent, "kerbal_mimic_aggro_", 6);
             GameObject[] chaseFrames = LoadBakedMimicFrames(importedParent, "kerbal_mimic_chase_", 4);
-            MimicImportedAnimation bakedClip = importedParent.AddComponent<MimicImportedAnimation>();
-            bakedClip.Configure(importedParent.GetComponentInChildren<Animation>(true));
-            bakedClip.ConfigureBakedAnimations(idleFrames, aggroFrames, chaseFrames, mimicRenderers);
+            MimicImportedAnimation mimicAnimation = importedParent.AddComponent<MimicImportedAnimation>();
+            mimicAnimation.Configure(importedParent.GetComponentInChildren<Animation>(true));
+            mimicAnimation.ConfigureBakedAnimations(idleFrames, aggroFrames, chaseFrames, mimicRenderers);
             return importedParent;
         }
 
@@ -436,7 +436,7 @@ public partial class EntityTracker : MonoBehaviour
                 screen.y < 0f || screen.y > Screen.height) continue;
             // GUI coordinates run from the top down, so the screen y value is flipped.
             GUI.Label(new Rect(screen.x - 10f, Screen.height - screen.y - 10f, 20f, 20f),
-                MhmApproachingFourthWall, style);
+                UnknownMapContactLabel, style);
         }
     }
 
