@@ -57,7 +57,7 @@ public partial class EntityTracker : MonoBehaviour
         bloopEntityActive = true;
         bloopEntityChasing = false;
         bloopAnimationPhase = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
-        bloopBurrowTimer = UnityEngine.Random.Range(10f, DresSomethingHoverHeightMetres);
+        bloopBurrowTimer = UnityEngine.Random.Range(10f, 24f);
         bloopCloseCuePlayed = false;
         bloopEntityStatus = "DORMANT";
     }
@@ -263,7 +263,7 @@ public partial class EntityTracker : MonoBehaviour
             // The speed grows exponentially with chase time: 1000^(t/10), so 1x at t=0, about
             // 31.6x at t=5 and 1000x from t=10 onward, then scaled by the clamped
             // eyeSpeedMultiplier.
-            float speedMultiplier = Mathf.Min(1000f, Mathf.Pow(1000f, Mathf.Min(eyeChaseTimer, 10f) / 10f)) * Mathf.Clamp(eyeSpeedMultiplier, 0.05f, RakeObservationEscapeSeconds);
+            float speedMultiplier = Mathf.Min(1000f, Mathf.Pow(1000f, Mathf.Min(eyeChaseTimer, 10f) / 10f)) * Mathf.Clamp(eyeSpeedMultiplier, 0.05f, 20f);
             UpdateEyeChaseOrbit(vessel, speedMultiplier);
             if (eyeChaseAudio != null && eyeChaseSoundLoaded && Time.timeScale > 0f && !eyeChaseAudio.isPlaying) eyeChaseAudio.Play();
             if ((eyeEntityPosition - vessel.GetWorldPos3D()).magnitude <= 3d)
@@ -277,7 +277,7 @@ public partial class EntityTracker : MonoBehaviour
             return;
         }
 
-        float height = 50f + Mathf.Sin(Time.realtimeSinceStartup * 0.45f) * GrabberVisualWorldSizeMetres;
+        float height = 50f + Mathf.Sin(Time.realtimeSinceStartup * 0.45f) * 12f;
         eyeEntityPosition = vessel.GetWorldPos3D() + (eyeWatchDirection * height);
         UpdateEyeBillboard();
     }

@@ -533,7 +533,7 @@ public partial class EntityTracker : MonoBehaviour
         // each frame do not restart the fade.
         if (laytheCreatureAnimation == null || laytheCreatureAnimation[clipName] == null || laytheCreatureAnimation.IsPlaying(clipName))
             return;
-        laytheCreatureAnimation.CrossFade(clipName, GroundVisualClearanceMetres);
+        laytheCreatureAnimation.CrossFade(clipName, 0.12f);
     }
 
     private void SpawnSeaEntity()
@@ -599,8 +599,8 @@ public partial class EntityTracker : MonoBehaviour
         seaEntityRelativePosition = visualPosition - seaEntityBody.position;
         seaEntityObject.transform.position = (Vector3)visualPosition;
 
-        // The growl carries as far as the Laythe creature's activation range.
-        seaGrowlAudio = ConfigureGroundAudioSource(seaEntityObject.AddComponent<AudioSource>(), LaytheCreatureActivationMetres, 0.8f);
+        // The growl carries 2500 m.
+        seaGrowlAudio = ConfigureGroundAudioSource(seaEntityObject.AddComponent<AudioSource>(), 2500f, 0.8f);
         StartCoroutine(LoadSeaGrowl());
 
         seaEntityActive = true;

@@ -234,13 +234,13 @@ public partial class EntityTracker : MonoBehaviour
         // is about 935, so a 6 m object at 1000 m is about 5.6 px.
         float focalLength = Screen.height / (2f * Mathf.Tan(camera.fieldOfView * Mathf.Deg2Rad * 0.5f));
         double distance = (entityPosition - FlightGlobals.ActiveVessel.GetWorldPos3D()).magnitude;
-        float diameter = 6f * (IsInterplanetaryEncounter() ? ScientistFleeDistanceMetres : 1f);
+        float diameter = VisualWorldSizeMetres * (IsInterplanetaryEncounter() ? 100f : 1f);
         // The 0.01 m floor on distance avoids dividing by zero when the vessel sits on the entity.
         float size = diameter * focalLength / Mathf.Max(0.01f, (float)distance);
         // With alwaysVisible the sprite never shrinks below 3 px, so it stays visible at any
         // range; the cap on the next line still applies.
         if (alwaysVisible) { size = Mathf.Max(size, 3f); }
-        size = Mathf.Min(size, SeaSpawnMinimumMetres);
+        size = Mathf.Min(size, 900f);
 
         float radius = size * 0.5f;
         float x = screenPoint.x;

@@ -527,9 +527,8 @@ public partial class EntityTracker : MonoBehaviour
         bulkEntityObject.transform.position = spawnPosition;
         bulkEntityBoneAnimation = bulkEntityObject.AddComponent<BulkEntityBoneAnimation>();
         bulkEntityBoneAnimation.Configure(bulkEntityObject);
-        // The footstep range uses SeaSpawnMaximumMetres, so the entity can be heard across its
-        // whole spawn ring.
-        bulkFootstepsAudio = ConfigureGroundAudioSource(bulkEntityObject.AddComponent<AudioSource>(), SeaSpawnMaximumMetres, 0.85f);
+        // The footsteps carry 2200 m.
+        bulkFootstepsAudio = ConfigureGroundAudioSource(bulkEntityObject.AddComponent<AudioSource>(), 2200f, 0.85f);
         StartCoroutine(LoadBulkFootsteps());
         bulkEntityActive = true;
         bulkEvaScienceAwarded = false;

@@ -187,7 +187,7 @@ public partial class EntityTracker : MonoBehaviour
             return;
         }
 
-        UpdateGroundEntityDebugBeacon(ref mimicDebugBeacon, groundEntityActive && groundEntityObject != null, groundEntityObject != null ? groundEntityObject.transform.position : Vector3.zero, groundEntityBody, new Color(1f, 0.05f, GrabberBreakoutSustainSeconds, 0.9f));
+        UpdateGroundEntityDebugBeacon(ref mimicDebugBeacon, groundEntityActive && groundEntityObject != null, groundEntityObject != null ? groundEntityObject.transform.position : Vector3.zero, groundEntityBody, new Color(1f, 0.05f, 0.75f, 0.9f));
         UpdateGroundEntityDebugBeacon(ref bulkDebugBeacon, bulkEntityActive && bulkEntityObject != null, bulkEntityObject != null ? bulkEntityObject.transform.position : Vector3.zero, bulkEntityBody, new Color(1f, 0.2f, 0.05f, 0.9f));
         UpdateGroundEntityDebugBeacon(ref laytheDebugBeacon, laytheCreatureActive && laytheCreatureObject != null, laytheCreatureObject != null ? laytheCreatureObject.transform.position : Vector3.zero, laytheCreatureBody, new Color(0.05f, 0.9f, 1f, 0.9f));
         // The Dres anomaly has no GameObject. Its position comes from the body position plus its
@@ -214,8 +214,8 @@ public partial class EntityTracker : MonoBehaviour
             LineRenderer line = beacon.AddComponent<LineRenderer>();
             line.useWorldSpace = true;
             line.positionCount = 2;
-            line.startWidth = GroundRoamSpeedMetresPerSecond;
-            line.endWidth = SeaVisualElevationMetres;
+            line.startWidth = 2.5f;
+            line.endWidth = 16f;
             line.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             line.receiveShadows = false;
             // Falls back to the sprite shader if the additive particle shader cannot be found.
@@ -269,7 +269,7 @@ public partial class EntityTracker : MonoBehaviour
         Rect rect = new Rect(Screen.width - 190f - 18f, Screen.height - 190f - 18f, 190f, 190f);
         GUI.Box(rect, "GROUND ENTITY DEBUG RADAR");
         Vector2 center = new Vector2(rect.x + 95f, rect.y + 106f);
-        GUI.Label(new Rect(center.x - 8f, center.y - 8f, SeaVisualElevationMetres, SeaVisualElevationMetres), "+");
+        GUI.Label(new Rect(center.x - 8f, center.y - 8f, 16f, 16f), "+");
         float flat = new Vector2(offset.x, offset.z).magnitude;
         // Linear scale: 72 px at 18 km, so 9 km gives 36 px. Anything beyond that stays pinned at
         // the 72 px edge.
@@ -284,7 +284,7 @@ public partial class EntityTracker : MonoBehaviour
         dotStyle.fontStyle = FontStyle.Bold;
         dotStyle.normal.textColor = Color.magenta;
         dotStyle.alignment = TextAnchor.MiddleCenter;
-        GUI.Label(new Rect(dot.x - GrabberVisualWorldSizeMetres, dot.y - GrabberVisualWorldSizeMetres, DresSomethingHoverHeightMetres, DresSomethingHoverHeightMetres), "●", dotStyle);
+        GUI.Label(new Rect(dot.x - 12f, dot.y - 12f, 24f, 24f), "●", dotStyle);
         GUIStyle labelStyle = new GUIStyle(GUI.skin.label);
         labelStyle.fontSize = 11;
         labelStyle.normal.textColor = Color.white;
@@ -303,7 +303,7 @@ public partial class EntityTracker : MonoBehaviour
         Rect rect = new Rect(Screen.width - 190f - 18f, Screen.height - 190f - 18f, 190f, 190f);
         GUI.Box(rect, "DRES ANOMALY DEBUG RADAR");
         Vector2 center = new Vector2(rect.x + 95f, rect.y + 106f);
-        GUI.Label(new Rect(center.x - 8f, center.y - 8f, SeaVisualElevationMetres, SeaVisualElevationMetres), "+");
+        GUI.Label(new Rect(center.x - 8f, center.y - 8f, 16f, 16f), "+");
         float flat = new Vector2(offset.x, offset.z).magnitude;
         // The Dres radar fills its 72 px radius at 10 km instead of 18 km.
         float radarScale = Mathf.Min(72f, flat * 72f / 10000f);
@@ -314,7 +314,7 @@ public partial class EntityTracker : MonoBehaviour
         dotStyle.fontStyle = FontStyle.Bold;
         dotStyle.normal.textColor = Color.red;
         dotStyle.alignment = TextAnchor.MiddleCenter;
-        GUI.Label(new Rect(dot.x - GrabberVisualWorldSizeMetres, dot.y - GrabberVisualWorldSizeMetres, DresSomethingHoverHeightMetres, DresSomethingHoverHeightMetres), "●", dotStyle);
+        GUI.Label(new Rect(dot.x - 12f, dot.y - 12f, 24f, 24f), "●", dotStyle);
         // Opening takes priority over dropping when both flags are set.
         string state = dresSomethingOpening ? "STATE: OPENING" : dresSomethingDropping ? "STATE: FADING" : "STATE: WATCHING";
         GUIStyle labelStyle = new GUIStyle(GUI.skin.label);
@@ -335,7 +335,7 @@ public partial class EntityTracker : MonoBehaviour
         Rect rect = new Rect(Screen.width - 190f - 18f, Screen.height - 190f - 18f, 190f, 190f);
         GUI.Box(rect, "MOHO/EVE ENTITY DEBUG RADAR");
         Vector2 center = new Vector2(rect.x + 95f, rect.y + 106f);
-        GUI.Label(new Rect(center.x - 8f, center.y - 8f, SeaVisualElevationMetres, SeaVisualElevationMetres), "+");
+        GUI.Label(new Rect(center.x - 8f, center.y - 8f, 16f, 16f), "+");
         float flat = new Vector2(offset.x, offset.z).magnitude;
         float radarScale = Mathf.Min(72f, flat * 72f / 18000f);
         Vector2 heading = flat > 0.01f ? new Vector2(offset.x, offset.z).normalized : Vector2.zero;
@@ -345,7 +345,7 @@ public partial class EntityTracker : MonoBehaviour
         dotStyle.fontStyle = FontStyle.Bold;
         dotStyle.normal.textColor = Color.red;
         dotStyle.alignment = TextAnchor.MiddleCenter;
-        GUI.Label(new Rect(dot.x - GrabberVisualWorldSizeMetres, dot.y - GrabberVisualWorldSizeMetres, DresSomethingHoverHeightMetres, DresSomethingHoverHeightMetres), "●", dotStyle);
+        GUI.Label(new Rect(dot.x - 12f, dot.y - 12f, 24f, 24f), "●", dotStyle);
         GUIStyle labelStyle = new GUIStyle(GUI.skin.label);
         labelStyle.fontSize = 11;
         labelStyle.normal.textColor = Color.white;
@@ -365,7 +365,7 @@ public partial class EntityTracker : MonoBehaviour
         Rect rect = new Rect(Screen.width - 190f - 18f, Screen.height - 190f - 18f, 190f, 190f);
         GUI.Box(rect, "LAYTHE LAND CREATURE RADAR");
         Vector2 center = new Vector2(rect.x + 95f, rect.y + 106f);
-        GUI.Label(new Rect(center.x - 8f, center.y - 8f, SeaVisualElevationMetres, SeaVisualElevationMetres), "+");
+        GUI.Label(new Rect(center.x - 8f, center.y - 8f, 16f, 16f), "+");
         float flat = new Vector2(offset.x, offset.z).magnitude;
         float radarScale = Mathf.Min(72f, flat * 72f / 18000f);
         Vector2 heading = flat > 0.01f ? new Vector2(offset.x, offset.z).normalized : Vector2.zero;
@@ -375,7 +375,7 @@ public partial class EntityTracker : MonoBehaviour
         dotStyle.fontStyle = FontStyle.Bold;
         dotStyle.normal.textColor = Color.yellow;
         dotStyle.alignment = TextAnchor.MiddleCenter;
-        GUI.Label(new Rect(dot.x - GrabberVisualWorldSizeMetres, dot.y - GrabberVisualWorldSizeMetres, DresSomethingHoverHeightMetres, DresSomethingHoverHeightMetres), "*", dotStyle);
+        GUI.Label(new Rect(dot.x - 12f, dot.y - 12f, 24f, 24f), "*", dotStyle);
         GUIStyle labelStyle = new GUIStyle(GUI.skin.label);
         labelStyle.fontSize = 11;
         labelStyle.normal.textColor = Color.white;
@@ -395,7 +395,7 @@ public partial class EntityTracker : MonoBehaviour
         Rect rect = new Rect(Screen.width - 190f - 18f, Screen.height - 190f - 18f, 190f, 190f);
         GUI.Box(rect, "EVE OCEAN ENTITY RADAR");
         Vector2 center = new Vector2(rect.x + 95f, rect.y + 106f);
-        GUI.Label(new Rect(center.x - 8f, center.y - 8f, SeaVisualElevationMetres, SeaVisualElevationMetres), "+");
+        GUI.Label(new Rect(center.x - 8f, center.y - 8f, 16f, 16f), "+");
         float flat = new Vector2(offset.x, offset.z).magnitude;
         // The sea radar scale is tied to SeaSpawnMaximumMetres, so a sea entity at that distance
         // lands on the 72 px edge.
@@ -407,7 +407,7 @@ public partial class EntityTracker : MonoBehaviour
         dotStyle.fontStyle = FontStyle.Bold;
         dotStyle.normal.textColor = new Color(0.15f, 0.8f, 0.9f);
         dotStyle.alignment = TextAnchor.MiddleCenter;
-        GUI.Label(new Rect(dot.x - GrabberVisualWorldSizeMetres, dot.y - GrabberVisualWorldSizeMetres, DresSomethingHoverHeightMetres, DresSomethingHoverHeightMetres), "●", dotStyle);
+        GUI.Label(new Rect(dot.x - 12f, dot.y - 12f, 24f, 24f), "●", dotStyle);
         GUIStyle labelStyle = new GUIStyle(GUI.skin.label);
         labelStyle.fontSize = 11;
         labelStyle.normal.textColor = Color.white;

@@ -110,12 +110,12 @@ public partial class EntityTracker : MonoBehaviour
 
     private float GetGroundEntitySpeed(float baseSpeed)
     {
-        return baseSpeed * Mathf.Clamp(groundEntitySpeedMultiplier, 0.05f, RakeObservationEscapeSeconds);
+        return baseSpeed * Mathf.Clamp(groundEntitySpeedMultiplier, 0.05f, 20f);
     }
 
     private float GetSeaEntitySpeed(float baseSpeed)
     {
-        return baseSpeed * Mathf.Clamp(seaEntitySpeedMultiplier, 0.05f, RakeObservationEscapeSeconds);
+        return baseSpeed * Mathf.Clamp(seaEntitySpeedMultiplier, 0.05f, 20f);
     }
 
     /// <summary>
@@ -667,9 +667,9 @@ public partial class EntityTracker : MonoBehaviour
         {
             Vector3d seaPosition = seaEntityBody.position + seaEntityRelativePosition;
             double distance = (seaPosition - activeVessel.GetWorldPos3D()).magnitude;
-            // Volume blends from 0.04 at 1800 m to 0.80 at the other bound. InverseLerp clamps
+            // Volume blends from 0.04 at 1800 m to 0.80 at 100 m. InverseLerp clamps
             // outside that range, and SmoothStep eases both ends.
-            float distanceBlend = Mathf.InverseLerp(1800f, ScientistFleeDistanceMetres, (float)distance);
+            float distanceBlend = Mathf.InverseLerp(1800f, 100f, (float)distance);
             seaGrowlAudio.volume = Mathf.SmoothStep(0.04f, 0.80f, distanceBlend);
         }
 
@@ -718,7 +718,7 @@ public partial class EntityTracker : MonoBehaviour
         if (bloopBurrowTimer > 0f)
             return;
 
-        bloopBurrowTimer = UnityEngine.Random.Range(GrabberVisualWorldSizeMetres, 30f);
+        bloopBurrowTimer = UnityEngine.Random.Range(12f, 30f);
         // When the timer expires there is a 35% roll, and a cue already playing is not restarted.
         if (!bloopBurrowAudio.isPlaying && UnityEngine.Random.value <= 0.35f)
             bloopBurrowAudio.Play();

@@ -34,9 +34,9 @@ public partial class EntityTracker : MonoBehaviour
         // falls back to the vessel's right axis.
         var heading = vessel.transform.forward - (Vector3)outward * Vector3.Dot(vessel.transform.forward, outward);
         if (heading.sqrMagnitude < 0.01f) heading = vessel.transform.right;
-        ambientSoundObject.transform.position = vessel.GetWorldPos3D() + (Vector3d)heading.normalized * UnityEngine.Random.Range(SeaSpawnMaximumMetres, 4200.0f);
+        ambientSoundObject.transform.position = vessel.GetWorldPos3D() + (Vector3d)heading.normalized * UnityEngine.Random.Range(2200.0f, 4200.0f);
         // Places the emitter ahead of the vessel along its heading projected onto the local
-        // horizontal plane, between SeaSpawnMaximumMetres and 4200 m out, so the sound seems to
+        // horizontal plane, between 2200 and 4200 m out, so the sound seems to
         // come from the horizon in front.
         SelectKerbinAmbientClip();
         kerbinAmbientAudio.Play();
@@ -150,7 +150,7 @@ public partial class EntityTracker : MonoBehaviour
         var outward = (vessel.GetWorldPos3D() - vessel.mainBody.position).normalized;
         var heading = vessel.transform.forward - (Vector3)outward * Vector3.Dot(vessel.transform.forward, outward);
         if (heading.sqrMagnitude < 0.01f) heading = vessel.transform.right;
-        ambientSoundObject.transform.position = vessel.GetWorldPos3D() + (Vector3d)heading.normalized * UnityEngine.Random.Range(SeaSpawnMaximumMetres, 4200.0f);
+        ambientSoundObject.transform.position = vessel.GetWorldPos3D() + (Vector3d)heading.normalized * UnityEngine.Random.Range(2200.0f, 4200.0f);
         laytheAmbientAudio.Play();
     }
 
@@ -196,7 +196,7 @@ public partial class EntityTracker : MonoBehaviour
         var outward = (vessel.GetWorldPos3D() - vessel.mainBody.position).normalized;
         var heading = vessel.transform.forward - (Vector3)outward * Vector3.Dot(vessel.transform.forward, outward);
         if (heading.sqrMagnitude < 0.01f) heading = vessel.transform.right;
-        ambientSoundObject.transform.position = vessel.GetWorldPos3D() + (Vector3d)heading.normalized * UnityEngine.Random.Range(SeaSpawnMaximumMetres, 4200.0f);
+        ambientSoundObject.transform.position = vessel.GetWorldPos3D() + (Vector3d)heading.normalized * UnityEngine.Random.Range(2200.0f, 4200.0f);
         eveAmbientAudio.Play();
     }
 

@@ -382,8 +382,8 @@ public partial class EntityTracker : MonoBehaviour
             mapContacts.Add(new UnknownMapContact
             {
                 phase = Random.Range(0f, 360f),
-                radius = SelectSolarOrbitRadius() * Random.Range(GrabberBreakoutSustainSeconds, 1.25f),
-                inclination = Random.Range(-0.12f, GroundVisualClearanceMetres),
+                radius = SelectSolarOrbitRadius() * Random.Range(0.75f, 1.25f),
+                inclination = Random.Range(-0.12f, 0.12f),
                 angularRate = Random.Range(0.002f, 0.012f),
                 visibleStart = Random.Range(0f, 210f)
             });
@@ -623,7 +623,7 @@ public partial class EntityTracker : MonoBehaviour
         bdArmoryGroundRadarBridge.Sync("KK Laythe Land Creature",
             laytheCreatureActive && laytheCreatureObject != null,
             laytheCreatureObject != null ? laytheCreatureObject.transform.position : Vector3.zero,
-            DresSomethingHoverHeightMetres);
+            24f);
     }
 
     private void UpdateBDArmoryWeaponDamage()
@@ -635,15 +635,15 @@ public partial class EntityTracker : MonoBehaviour
         }
         if (bdArmoryDamageBridge == null) bdArmoryDamageBridge = new BDArmoryDamageBridge();
         bdArmoryDamageBridge.Sync("Mimic", groundEntityActive, groundEntityObject,
-            GrabberVisualWorldSizeMetres, DestroyGroundEntityFromBda);
+            12f, DestroyGroundEntityFromBda);
         bdArmoryDamageBridge.Sync("Moho-Eve Creature", bulkEntityActive, bulkEntityObject,
-            GroundAggroDistanceMetres, DestroyBulkEntityFromBda);
+            150f, DestroyBulkEntityFromBda);
         bdArmoryDamageBridge.Sync("Eve Sea Creature", seaEntityActive, seaEntityObject,
             140f, DestroySeaEntityFromBda);
         bdArmoryDamageBridge.Sync("Laythe Bloop", bloopEntityActive, bloopEntityObject,
             600f, DestroyBloopEntityFromBda);
         bdArmoryDamageBridge.Sync("Laythe Land Creature", laytheCreatureActive, laytheCreatureObject,
-            ScientistFleeDistanceMetres, DestroyLaytheCreatureFromBda);
+            100f, DestroyLaytheCreatureFromBda);
         // All creatures are synced before Update runs. Each callback despawns its creature and
         // then marks its status as destroyed.
         bdArmoryDamageBridge.Update();

@@ -389,7 +389,7 @@ public partial class EntityTracker : MonoBehaviour
     /// 0.5, giving the midpoint of the two speeds. The blackbox multiplier is clamped to 0.05–20,
     /// and interplanetary encounters go 40 times faster.
     /// </summary>
-    float GetApproachSpeed(double distance) { float closeness = Mathf.InverseLerp(SlowdownDistanceMetres, currentSpawnDistanceMetres, (float)distance); float speed = Mathf.Lerp(approachSpeedMetresPerSecond, MaximumApproachSpeedMetresPerSecond, closeness); speed *= Mathf.Clamp(blackboxSpeedMultiplier, 0.05f, RakeObservationEscapeSeconds); return IsInterplanetaryEncounter() ? speed * InterplanetarySpeedMultiplier : speed; }
+    float GetApproachSpeed(double distance) { float closeness = Mathf.InverseLerp(SlowdownDistanceMetres, currentSpawnDistanceMetres, (float)distance); float speed = Mathf.Lerp(approachSpeedMetresPerSecond, MaximumApproachSpeedMetresPerSecond, closeness); speed *= Mathf.Clamp(blackboxSpeedMultiplier, 0.05f, 20f); return IsInterplanetaryEncounter() ? speed * InterplanetarySpeedMultiplier : speed; }
     static float GetPursuitSpeedMultiplier(Vessel vessel) { if (vessel == null) return 1f; if (IsInterplanetaryOrbit(vessel)) return InterplanetarySpeedMultiplier; return IsOrbital(vessel) ? OrbitalSpeedMultiplier : 1f; }
     /// <summary>
     /// Sub-orbital and escaping flight count as orbital here, so they also get the orbital speed
