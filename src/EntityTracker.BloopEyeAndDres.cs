@@ -27,7 +27,7 @@ public partial class EntityTracker : MonoBehaviour
         if (spawnDirection.sqrMagnitude < 0.01f) spawnDirection = Vector3.Cross(radialUp, Vector3.right);
         spawnDirection.Normalize();
         // Spawns 3 to 10 km away along that direction and then snaps onto the sea surface.
-        Vector3d spawnStart = vessel.GetWorldPos3D() + (Vector3d)(spawnDirection * UnityEngine.Random.Range(3000f, 10000f));
+        Vector3d spawnStart = vessel.GetWorldPos3D() + (Vector3d)(spawnDirection * UnityEngine.Random.Range(BloopSpawnMinimumMetres, BloopSpawnMaximumMetres));
         Vector3d spawnPosition = ProjectToBloopSea(spawnStart, bloopEntityBody);
         bloopEntityObject = GameDatabase.Instance != null ? GameDatabase.Instance.GetModel(BloopModelPath) : null;
         // Without a model, bloopEntityBody is cleared so UpdateBloopEntity's guard keeps the
@@ -35,7 +35,7 @@ public partial class EntityTracker : MonoBehaviour
         if (bloopEntityObject == null) { bloopEntityBody = null; bloopEntityStatus = "MODEL UNAVAILABLE"; return; }
         bloopEntityObject.name = "EntityTracker_LaytheBloop";
         bloopEntityObject.SetActive(true);
-        bloopEntityObject.transform.localScale = Vector3.one * 6f;
+        bloopEntityObject.transform.localScale = Vector3.one * BloopVisualScale;
         Transform[] visualTransforms = bloopEntityObject.GetComponentsInChildren<Transform>(true);
         // Every child is switched on and moved to layer 0, so parts of the model that start
         // inactive or on other layers still render.
@@ -74,11 +74,11 @@ public partial class EntityTracker : MonoBehaviour
         double distance = toVessel.magnitude;
         bool eligible = CanBloopTarget(vessel);
         if (!eligible) { bloopEntityChasing = false; bloopEntityStatus = "WAITING BELOW -100 M"; }
-        else if (!bloopEntityChasing && distance <= 8000d) bloopEntityChasing = true;
+        else if (!bloopEntityChasing && distance <= BloopActivationMetres) bloopEntityChasing = true;
         double visibleDistance = (vessel.GetWorldPos3D() - GetBloopVisibleCentre()).magnitude;
         // A catch needs both the logical position and the visible mesh centre within 120 m, so a
         // model whose pivot is far from its mesh cannot catch the vessel from out of sight.
-        if (eligible && bloopEntityChasing && distance <= 120d && visibleDistance <= 120d)
+        if (eligible && bloopEntityChasing && distance <= BloopArrivalDistanceMetres && visibleDistance <= BloopArrivalDistanceMetres)
         {
             DespawnBloopEntity();
             HandleEntityCatch(vessel);
@@ -92,8 +92,8 @@ public partial class EntityTracker : MonoBehaviour
             // Within 300 m the creature heads straight for the vessel in 3D; farther out it moves
             // only along the sea surface and is projected back onto it, so it cannot leave the sea
             // while closing distance.
-            if (distance <= 300d && toVessel.sqrMagnitude > 1d) { entityPosition += toVessel.normalized * GetSeaEntitySpeed(18f) * TimeWarp.deltaTime; }
-            else { Vector3d tangent = toVessel - (Vector3d)radialUp * Vector3d.Dot(toVessel, radialUp); if (tangent.sqrMagnitude > 1d) { entityPosition += tangent.normalized * GetSeaEntitySpeed(18f) * TimeWarp.deltaTime; entityPosition = ProjectToBloopSea(entityPosition, bloopEntityBody); } }
+            if (distance <= BloopCloseLungeDistanceMetres && toVessel.sqrMagnitude > 1d) { entityPosition += toVessel.normalized * GetSeaEntitySpeed(BloopChaseSpeedMetresPerSecond) * TimeWarp.deltaTime; }
+            else { Vector3d tangent = toVessel - (Vector3d)radialUp * Vector3d.Dot(toVessel, radialUp); if (tangent.sqrMagnitude > 1d) { entityPosition += tangent.normalized * GetSeaEntitySpeed(BloopChaseSpeedMetresPerSecond) * TimeWarp.deltaTime; entityPosition = ProjectToBloopSea(entityPosition, bloopEntityBody); } }
             bloopEntityRelativePosition = entityPosition - bloopEntityBody.position;
             bloopEntityStatus = "CHASING";
             bloopAnimationPhase += TimeWarp.deltaTime * 0.65f;
@@ -115,7 +115,7 @@ public partial class EntityTracker : MonoBehaviour
     private void PositionBloopVisual(Vector3d logicalPosition, Vector3 radialUp, float swim)
     {
         if (bloopEntityObject == null) return;
-        Vector3 target = (Vector3)(logicalPosition + (radialUp * (0f + swim)));
+        Vector3 target = (Vector3)(logicalPosition + (radialUp * (BloopVisualElevationMetres + swim)));
         bloopEntityObject.transform.position = target;
         Renderer[] renderers = bloopEntityObject.GetComponentsInChildren<Renderer>(true);
         if (renderers.Length == 0) return;
@@ -294,12 +294,12 @@ public partial class EntityTracker : MonoBehaviour
         // zero, forward is used instead.
         Vector3 initialDoorDirection = (vessel.transform.forward * UnityEngine.Random.Range(-1f, 1f) + vessel.transform.right * UnityEngine.Random.Range(-1f, 1f)).normalized;
         if (initialDoorDirection.sqrMagnitude < 0.01f) initialDoorDirection = vessel.transform.forward.normalized;
-        Vector3d target = vessel.GetWorldPos3D() + (Vector3d)initialDoorDirection * UnityEngine.Random.Range(3000f, 10000f);
+        Vector3d target = vessel.GetWorldPos3D() + (Vector3d)initialDoorDirection * UnityEngine.Random.Range(DresSomethingSpawnMinimumMetres, DresSomethingSpawnMaximumMetres);
         Vector3d planetSurface = ProjectToGround(target, vessel.mainBody);
         Vector3d radialUp = (planetSurface - vessel.mainBody.position).normalized;
         dresSomethingBody = vessel.mainBody;
         // The apparition hovers 24 m above the projected ground point.
-        dresSomethingRelativePosition = (planetSurface + radialUp * 24d) - dresSomethingBody.position;
+        dresSomethingRelativePosition = (planetSurface + radialUp * DresSomethingHoverHeightMetres) - dresSomethingBody.position;
         dresSomethingActive = true;
         dresSomethingDropping = false;
         dresSomethingFadeTimer = 0f;
@@ -339,7 +339,7 @@ public partial class EntityTracker : MonoBehaviour
                 dresSomethingOpening = false;
                 DropDresSomethingPart(hoverPosition);
                 dresSomethingDropping = true;
-                dresSomethingFadeTimer = 7f;
+                dresSomethingFadeTimer = DresSomethingFadeSeconds;
                 dresSomethingStatus = "LEAVING SOMETHING BEHIND";
             }
             return;
@@ -349,7 +349,7 @@ public partial class EntityTracker : MonoBehaviour
         {
             // A vessel within 30 m triggers the opening, and this happens only once, because
             // dropping blocks it afterwards.
-            if ((hoverPosition - vessel.GetWorldPos3D()).magnitude <= 30d)
+            if ((hoverPosition - vessel.GetWorldPos3D()).magnitude <= DresSomethingTriggerDistanceMetres)
             {
                 dresSomethingOpening = true; dresSomethingOpeningTimer = 0f; dresSomethingFrameTimer = 0f; dresSomethingStatus = "OPENING";
                 if (dresSomethingOpenSoundLoaded && dresSomethingOpenAudio != null) { dresSomethingOpenAudio.Stop(); dresSomethingOpenAudio.Play(); }
@@ -483,7 +483,7 @@ public partial class EntityTracker : MonoBehaviour
         // Only orbital vessels above Jool between 0 and 1,000 km altitude qualify.
         return vessel != null && vessel.mainBody != null && IsOrbital(vessel)
             && string.Equals(vessel.mainBody.bodyName, "Jool", StringComparison.OrdinalIgnoreCase)
-            && vessel.altitude > 0d && vessel.altitude <= 1000000d;
+            && vessel.altitude > 0d && vessel.altitude <= GrabberLowJoolOrbitMaximumAltitude;
     }
 
     private void SpawnGrabberEntity(Vessel vessel)
@@ -495,7 +495,7 @@ public partial class EntityTracker : MonoBehaviour
         grabberEntityBody = vessel.mainBody;
         // Starts 50 km away in a random direction and records the vessel's orbital velocity as the
         // base velocity for the chase.
-        grabberEntityPosition = vessel.GetWorldPos3D() + (Vector3d)awayFromVessel * 50000d;
+        grabberEntityPosition = vessel.GetWorldPos3D() + (Vector3d)awayFromVessel * GrabberSpawnDistanceMetres;
         grabberVisualPosition = grabberEntityPosition;
         grabberHasVisualPosition = true;
         grabberRelativePosition = grabberEntityPosition - grabberEntityBody.position;

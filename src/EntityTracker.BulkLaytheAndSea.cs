@@ -30,11 +30,11 @@ public partial class EntityTracker : MonoBehaviour
         double distance = toVessel.magnitude;
         // Under 10 m above terrain counts as on the surface. Movement and facing are gated on it,
         // so a craft in flight is never chased through the air.
-        bool vesselOnGround = vessel.heightFromTerrain < 10f;
+        bool vesselOnGround = vessel.heightFromTerrain < GroundIgnoreAltitudeMetres;
         // A chase starts only from idle, within 16 km, with the target on the surface and in
         // ground line of sight. Standing down or retreating blocks a new chase.
         if (!bulkEntityChasing && !bulkEntityStandingDown && !bulkEntityRetreating && vesselOnGround &&
-            (distance <= 16000.0 && HasGroundLineOfSight(entityPosition, vessel.GetWorldPos3D(), bulkEntityBody)))
+            (distance <= BulkActivationMetres && HasGroundLineOfSight(entityPosition, vessel.GetWorldPos3D(), bulkEntityBody)))
         {
             bulkEntityChasing = true;
         }
@@ -43,7 +43,7 @@ public partial class EntityTracker : MonoBehaviour
             // While chasing, the target is the nearest vessel in bulkSeenVesselIds, not the active
             // vessel. A null result ends the chase and empties the set so the next sighting starts
             // afresh.
-            Vessel nextTarget = SelectNearestSeenGroundVessel(entityPosition, bulkEntityBody, 16000f, bulkSeenVesselIds);
+            Vessel nextTarget = SelectNearestSeenGroundVessel(entityPosition, bulkEntityBody, BulkActivationMetres, bulkSeenVesselIds);
             if (nextTarget == null)
             {
                 bulkEntityChasing = false;
@@ -57,13 +57,13 @@ public partial class EntityTracker : MonoBehaviour
                 // test and the movement below use that vessel.
                 toVessel = vessel.GetWorldPos3D() - entityPosition;
                 distance = toVessel.magnitude;
-                vesselOnGround = vessel.heightFromTerrain < 10f;
+                vesselOnGround = vessel.heightFromTerrain < GroundIgnoreAltitudeMetres;
             }
         }
 
         // A catch is within 8 m. A craft of 18 or more parts ends the entity instead of being
         // destroyed.
-        if (bulkEntityChasing && !bulkEntityStandingDown && !bulkEntityRetreating && distance <= 8.0)
+        if (bulkEntityChasing && !bulkEntityStandingDown && !bulkEntityRetreating && distance <= BulkArrivalDistanceMetres)
         {
             if (vessel.parts != null && vessel.parts.Count > 17)
             {
@@ -94,7 +94,7 @@ public partial class EntityTracker : MonoBehaviour
             {
                 bulkEntityStandingDown = false;
                 bulkEntityRetreating = true;
-                bulkWithdrawalTimer = 30f;
+                bulkWithdrawalTimer = WithdrawalFleeSeconds;
             }
         }
         else if (bulkEntityRetreating)
@@ -275,7 +275,7 @@ public partial class EntityTracker : MonoBehaviour
         DespawnLaytheCreature();
         laytheCreatureBody = vessel.mainBody;
         Vector3d spawnPosition;
-        if (!TryFindLandSpawnPosition(vessel, laytheCreatureBody, 6000f, 18000f, out spawnPosition))
+        if (!TryFindLandSpawnPosition(vessel, laytheCreatureBody, LaytheCreatureSpawnMinimumMetres, LaytheCreatureSpawnMaximumMetres, out spawnPosition))
         {
             // The body is cleared on every failure, so the update guard treats the creature as
             // absent.
@@ -362,7 +362,7 @@ public partial class EntityTracker : MonoBehaviour
         Vector3d entityPosition = bodyPosition + laytheCreatureRelativePosition;
         Vector3d toVessel = vessel.GetWorldPos3D() - entityPosition;
         double distance = toVessel.magnitude;
-        bool vesselOnGround = vessel.heightFromTerrain < 10f;
+        bool vesselOnGround = vessel.heightFromTerrain < GroundIgnoreAltitudeMetres;
 
         // Activation needs the same surface and line-of-sight tests as the bulk entity, within
         // LaytheCreatureActivationMetres.
@@ -388,12 +388,12 @@ public partial class EntityTracker : MonoBehaviour
                 vessel = nextTarget;
                 toVessel = vessel.GetWorldPos3D() - entityPosition;
                 distance = toVessel.magnitude;
-                vesselOnGround = vessel.heightFromTerrain < 10f;
+                vesselOnGround = vessel.heightFromTerrain < GroundIgnoreAltitudeMetres;
             }
         }
 
         // A catch is within 3 m. A craft of 11 or more parts ends the creature.
-        if (laytheCreatureChasing && distance <= 3.0)
+        if (laytheCreatureChasing && distance <= LaytheCreatureArrivalDistanceMetres)
         {
             if (vessel.parts != null && vessel.parts.Count > 10)
             {
@@ -444,7 +444,7 @@ public partial class EntityTracker : MonoBehaviour
                     // A sideways offset of ±0.3 swings the heading by up to about 17°, giving a
                     // meandering path.
                     float sway = Mathf.Sin(laytheCreatureAnimationPhase * 0.55f) * 0.3f;
-                    entityPosition += (forward + side * sway).normalized * 2.4f * TimeWarp.deltaTime;
+                    entityPosition += (forward + side * sway).normalized * LaytheCreatureRoamSpeedMetresPerSecond * TimeWarp.deltaTime;
                     entityPosition = ProjectToGround(entityPosition, laytheCreatureBody);
                     laytheCreatureRelativePosition = entityPosition - bodyPosition;
                     radialUp = (entityPosition - bodyPosition).normalized;
@@ -637,11 +637,11 @@ public partial class EntityTracker : MonoBehaviour
         }
         else
         {
-            if (!seaEntityChasing && distance <= 1500.0)
+            if (!seaEntityChasing && distance <= SeaActivationMetres)
                 seaEntityChasing = true;
         }
 
-        if (targetable && seaEntityChasing && distance <= 18.0)
+        if (targetable && seaEntityChasing && distance <= SeaArrivalDistanceMetres)
         {
             // The entity is removed before HandleEntityCatch runs, so it is already gone whatever
             // that call does.

@@ -25,7 +25,7 @@ public partial class EntityTracker : MonoBehaviour
         GUI.Label(new Rect(center.x - 8f, center.y - 8f, 16f, 16f), "+");
         // Scale is 72 px per 10 km, capped at the 72 px ring. For example, 5000 m plots 36 px from
         // centre, and anything past 10 km sits on the rim.
-        float radarScale = Mathf.Min(72f, new Vector2(localRadar.x, localRadar.z).magnitude * (72f / 10000f));
+        float radarScale = Mathf.Min(72f, new Vector2(localRadar.x, localRadar.z).magnitude * (72f / BloopSpawnMaximumMetres));
         // Below 0.01 m of planar offset the direction is left at zero rather than normalised, so a
         // target straight above or below plots at the centre.
         Vector2 radarDir = new Vector2(localRadar.x, localRadar.z).magnitude > 0.01f ? new Vector2(localRadar.x, localRadar.z).normalized : Vector2.zero;
@@ -60,7 +60,7 @@ public partial class EntityTracker : MonoBehaviour
         float planarMagnitude = new Vector2(localRadar.x, localRadar.z).magnitude;
         // Same radar layout with a wider scale of 72 px per 18 km. For example, 9000 m plots 36 px
         // out.
-        float radarScale = Mathf.Min(72f, planarMagnitude * (72f / 18000f));
+        float radarScale = Mathf.Min(72f, planarMagnitude * (72f / RakeSpawnMaximumMetres));
         Vector2 radarDir = planarMagnitude > 0.01f ? new Vector2(localRadar.x, localRadar.z).normalized : Vector2.zero;
         Vector2 blip = center + new Vector2(radarDir.x * radarScale, -radarDir.y * radarScale);
         GUIStyle labelStyle = new GUIStyle(GUI.skin.label);
@@ -97,7 +97,7 @@ public partial class EntityTracker : MonoBehaviour
 
         bool onKerbin = string.Equals(vessel.mainBody.bodyName, "Kerbin", StringComparison.OrdinalIgnoreCase);
         // Splashed vessels never count as grounded, even when they are under 10 m above terrain.
-        bool onGround = !vessel.Splashed && vessel.heightFromTerrain < 10f;
+        bool onGround = !vessel.Splashed && vessel.heightFromTerrain < GroundIgnoreAltitudeMetres;
         string biomeName = GetCurrentBiomeName(vessel);
         bool allowedBiome = !IsBlockedGroundBiome(biomeName);
         bool night = IsNightAtVessel(vessel);
@@ -177,7 +177,7 @@ public partial class EntityTracker : MonoBehaviour
         orbitalTetherOffset = Vector3d.zero;
         orbitalTetherActive = false;
         // Resets the next black box approach to start from 50 km.
-        currentSpawnDistanceMetres = 50000f;
+        currentSpawnDistanceMetres = SpawnDistanceMetres;
         closestEncounterDistance = 0d;
         survivalTimerStarted = false;
         survivalTimer = 0f;

@@ -7,7 +7,7 @@ using UnityEngine;
 
 public partial class EntityTracker : MonoBehaviour
 {
-    private float currentSpawnDistanceMetres = 50000f;
+    private float currentSpawnDistanceMetres = SpawnDistanceMetres;
     private bool alwaysVisible = true;
     private bool tufxGlitchOnArrival = true;
     private bool randomEncounters = true;
@@ -134,7 +134,7 @@ public partial class EntityTracker : MonoBehaviour
             eyeBillboardObject.transform.rotation = Quaternion.LookRotation(toCamera.normalized, camera.transform.up);
         }
         // Fixed world size with width 6; the height keeps the proportions of the eye image.
-        eyeBillboardObject.transform.localScale = new Vector3(6f, 3.6757345f, 1f);
+        eyeBillboardObject.transform.localScale = new Vector3(EyeVisualWorldSizeMetres, 3.6757345f, 1f);
         eyeBillboardObject.GetComponent<Renderer>().enabled = true;
     }
 
@@ -312,7 +312,7 @@ public partial class EntityTracker : MonoBehaviour
         typeof(kerbalExpressionSystem).GetField("expression", ExpressionFieldFlags);
     private static readonly FieldInfo EvaRunSpeedField = typeof(KerbalEVA).GetField("runSpeed", ExpressionFieldFlags);
     private static readonly FieldInfo EvaBoundSpeedField = typeof(KerbalEVA).GetField("boundSpeed", ExpressionFieldFlags);
-    private static readonly Vector3 LaytheCreatureVisualScaleVector = new Vector3(0.42f, 0.21f, 0.42f);
+    private static readonly Vector3 LaytheCreatureVisualScaleVector = new Vector3(LaytheCreatureVisualScale, 0.21f, LaytheCreatureVisualScale);
     private static readonly Quaternion LaytheCreatureModelAxisCorrection = Quaternion.identity;
     private static readonly Quaternion SeaModelAxisCorrection = Quaternion.Euler(90f, 0f, 0f);
     private static readonly Quaternion BloopModelAxisCorrection = Quaternion.Euler(90f, 0f, 0f);

@@ -39,14 +39,14 @@ public partial class EntityTracker : MonoBehaviour
             // Fleeing runs for a fixed time rather than a fixed distance: at 1250 m/s for 7 s it
             // covers about 8750 m before despawning.
             grabberFleeTimer += TimeWarp.deltaTime;
-            grabberEntityPosition += grabberFleeDirection * 1250.0 *
+            grabberEntityPosition += grabberFleeDirection * GrabberFleeSpeedMetresPerSecond *
                 TimeWarp.deltaTime;
             grabberRelativePosition = grabberEntityPosition -
                 grabberEntityBody.position;
             this.SmoothGrabberVisualPosition();
             grabberEntityStatus = "RETREATING";
 
-            if (grabberFleeTimer >= 7f)
+            if (grabberFleeTimer >= GrabberFleeDurationSeconds)
             {
                 DespawnGrabberEntity();
             }
@@ -100,7 +100,7 @@ public partial class EntityTracker : MonoBehaviour
 
                 // Loss is measured from the speed at contact, so the grabber lets go after
                 // draining 300 m/s in total however long that takes.
-                if (grabberGrabStartOrbitalSpeed - orbitalVelocity.magnitude >= 300.0)
+                if (grabberGrabStartOrbitalSpeed - orbitalVelocity.magnitude >= GrabberReleaseSpeedLossMetresPerSecond)
                 {
                     ScreenMessages.PostScreenMessage("The Grabber lets go.", 4f,
                         ScreenMessageStyle.UPPER_LEFT);
@@ -112,7 +112,7 @@ public partial class EntityTracker : MonoBehaviour
                 float mass = Mathf.Max(0.1f, activeVessel.GetTotalMass());
                 // The drain is 35 / mass m/s². For a 10 t vessel that is 3.5 m/s², or 0.07 m/s
                 // over a 0.02 s frame. The 0.1 t floor caps it at 350 m/s².
-                double drag = 35f / mass;
+                double drag = GrabberBrakingForceKilonewtons / mass;
                 // The Min stops one frame from taking more than the current speed, so the velocity
                 // shrinks toward zero but never reverses.
                 double speedLoss = Math.Min(startingSpeed, drag * TimeWarp.deltaTime);
@@ -137,7 +137,7 @@ public partial class EntityTracker : MonoBehaviour
 
         // Contact within 28 m switches to grabbing on this frame; this frame does no orbit or
         // chase step.
-        if (distance <= 28.0)
+        if (distance <= GrabberCatchDistanceMetres)
         {
             grabberEntityGrabbing = true;
             grabberGrabStartOrbitalSpeed = activeVessel.GetObtVelocity().magnitude;
@@ -164,7 +164,7 @@ public partial class EntityTracker : MonoBehaviour
 
         // The chase speed is 650 m/s times a multiplier clamped to 0.05–20, so from 32.5 to 13000
         // m/s.
-        Vector3d chaseVelocity = toVessel.normalized * 650.0 *
+        Vector3d chaseVelocity = toVessel.normalized * GrabberChaseSpeedMetresPerSecond *
             Mathf.Clamp(grabberSpeedMultiplier, 0.05f, 20f);
         grabberRelativePosition += (grabberBaseVelocity + chaseVelocity) *
             TimeWarp.deltaTime;
@@ -245,8 +245,8 @@ public partial class EntityTracker : MonoBehaviour
 
         float mass = Mathf.Max(0.1f, vessel.GetTotalMass());
         float thrustAcceleration = thrust / mass;
-        float grabberAcceleration = 35f / mass;
-        return thrustAcceleration >= grabberAcceleration + 8f;
+        float grabberAcceleration = GrabberBrakingForceKilonewtons / mass;
+        return thrustAcceleration >= grabberAcceleration + GrabberBreakoutAccelerationMetresPerSecondSquared;
     }
 
     /// <summary>
@@ -454,7 +454,7 @@ public partial class EntityTracker : MonoBehaviour
     {
         double latitude = body.GetLatitude(worldPosition);
         double longitude = body.GetLongitude(worldPosition);
-        return body.GetWorldSurfacePosition(latitude, longitude, -18.0);
+        return body.GetWorldSurfacePosition(latitude, longitude, -SeaDepthMetres);
     }
 
     private static bool IsSeaEntityActiveRange(Vessel vessel)
@@ -479,7 +479,7 @@ public partial class EntityTracker : MonoBehaviour
     {
         double latitude = body.GetLatitude(worldPosition);
         double longitude = body.GetLongitude(worldPosition);
-        return body.GetWorldSurfacePosition(latitude, longitude, -70.0);
+        return body.GetWorldSurfacePosition(latitude, longitude, -BloopDepthMetres);
     }
 
     /// <summary>
@@ -517,7 +517,7 @@ public partial class EntityTracker : MonoBehaviour
         rakeEntityBody = vessel.mainBody;
         Vector3d spawnPosition;
         // The spawn point is searched for between 6 km and 18 km from the vessel.
-        if (!TryFindLandSpawnPosition(vessel, rakeEntityBody, 6000f, 18000f, out spawnPosition))
+        if (!TryFindLandSpawnPosition(vessel, rakeEntityBody, RakeSpawnMinimumMetres, RakeSpawnMaximumMetres, out spawnPosition))
         {
             rakeEntityBody = null;
             rakeEntityStatus = "NO LAND SPAWN POSITION";
@@ -599,7 +599,7 @@ public partial class EntityTracker : MonoBehaviour
     private static bool IsEligibleForRakeEncounter(Vessel vessel)
     {
         if (vessel == null || vessel.mainBody == null || vessel.Splashed ||
-            vessel.heightFromTerrain >= 10f)
+            vessel.heightFromTerrain >= GroundIgnoreAltitudeMetres)
         {
             return false;
         }
@@ -694,12 +694,12 @@ public partial class EntityTracker : MonoBehaviour
         Vector3d entityPosition = rakeEntityBody.position + rakeEntityRelativePosition;
         Vector3d toVessel = vessel.GetWorldPos3D() - entityPosition;
         double vesselDistance = toVessel.magnitude;
-        bool vesselOnGround = vessel.heightFromTerrain < 10f;
+        bool vesselOnGround = vessel.heightFromTerrain < GroundIgnoreAltitudeMetres;
 
         // The chase starts once: the vessel must be grounded, within 16 km and in ground line of
         // sight. An entity already standing down or retreating never restarts the chase.
         if (!rakeEntityChasing && !rakeEntityStandingDown && !rakeEntityRetreating &&
-            vesselOnGround && vesselDistance <= 16000.0 &&
+            vesselOnGround && vesselDistance <= RakeActivationMetres &&
             HasGroundLineOfSight(entityPosition, vessel.GetWorldPos3D(), rakeEntityBody))
         {
             rakeEntityChasing = true;
@@ -721,7 +721,7 @@ public partial class EntityTracker : MonoBehaviour
             {
                 rakeEntityStandingDown = true;
                 rakeEntityVisible = false;
-                rakeWithdrawalTimer = 3f;
+                rakeWithdrawalTimer = WithdrawalStandSeconds;
             }
         }
         else
@@ -736,7 +736,7 @@ public partial class EntityTracker : MonoBehaviour
         // The catch happens only while unseen and within 8 m. Being seen at touching distance does
         // not catch the vessel.
         if (rakeEntityChasing && !rakeEntityStandingDown && !rakeEntityRetreating &&
-            !rakeEntityVisible && vesselDistance <= 8.0)
+            !rakeEntityVisible && vesselDistance <= RakeArrivalDistanceMetres)
         {
             this.DespawnRakeEntity();
             this.HandleEntityCatch(vessel);
@@ -755,7 +755,7 @@ public partial class EntityTracker : MonoBehaviour
             {
                 rakeEntityStandingDown = false;
                 rakeEntityRetreating = true;
-                rakeWithdrawalTimer = 30f;
+                rakeWithdrawalTimer = WithdrawalFleeSeconds;
             }
         }
         else if (rakeEntityRetreating)
@@ -918,7 +918,7 @@ public partial class EntityTracker : MonoBehaviour
         double groundAltitude = body.TerrainAltitude(latitude, longitude);
         // The position is lifted 0.12 m above the sampled terrain.
         Vector3d groundedPosition = body.GetWorldSurfacePosition(latitude, longitude,
-            groundAltitude + 0.12f);
+            groundAltitude + GroundVisualClearanceMetres);
         return KeepOutsideSpaceCenter(groundedPosition, body);
     }
 
@@ -974,7 +974,7 @@ public partial class EntityTracker : MonoBehaviour
         double safeLongitude = body.GetLongitude(safeCandidate);
         double safeAltitude = body.TerrainAltitude(safeLatitude, safeLongitude);
         return body.GetWorldSurfacePosition(safeLatitude, safeLongitude,
-            safeAltitude + 0.12f);
+            safeAltitude + GroundVisualClearanceMetres);
     }
 
     #endregion

@@ -9,7 +9,7 @@ public partial class EntityTracker : MonoBehaviour
         Vessel vessel = FlightGlobals.ActiveVessel;
         // 10 m above terrain is the "on the ground" threshold used everywhere here. Spawning needs
         // a landed or nearly landed craft.
-        if (vessel == null || vessel.mainBody == null || vessel.heightFromTerrain >= 10f)
+        if (vessel == null || vessel.mainBody == null || vessel.heightFromTerrain >= GroundIgnoreAltitudeMetres)
         {
             groundEntityStatus = "REQUIRES GROUND";
             return;
@@ -54,12 +54,12 @@ public partial class EntityTracker : MonoBehaviour
             if (candidateDirection.sqrMagnitude < 0.01f) candidateDirection = vessel.transform.forward.normalized;
             // Candidates are thrown 6 to 18 km out. Projecting to the ground can pull a point
             // closer, so the distance is checked again after projection.
-            Vector3d candidatePosition = vessel.GetWorldPos3D() + (Vector3d)(candidateDirection * UnityEngine.Random.Range(6000f, 18000f));
+            Vector3d candidatePosition = vessel.GetWorldPos3D() + (Vector3d)(candidateDirection * UnityEngine.Random.Range(GroundSpawnMinimumMetres, GroundSpawnMaximumMetres));
             spawnPosition = ProjectToGround(candidatePosition, groundEntityBody);
             if (!IsLandAt(spawnPosition, groundEntityBody)) continue;
             // The 6000 m floor stops the entity from appearing right beside the craft. Water
             // points were already skipped by the IsLandAt test.
-            if ((spawnPosition - vessel.GetWorldPos3D()).magnitude >= 6000.0)
+            if ((spawnPosition - vessel.GetWorldPos3D()).magnitude >= GroundSpawnMinimumMetres)
             {
                 foundPosition = true;
                 break;
@@ -149,7 +149,7 @@ public partial class EntityTracker : MonoBehaviour
         // it follows the body while world coordinates shift underneath it.
         Vector3d entityPosition = groundEntityBody.position + groundEntityRelativePosition;
         double distance = (vessel.GetWorldPos3D() - entityPosition).magnitude;
-        bool vesselOnGround = vessel.heightFromTerrain < 10f;
+        bool vesselOnGround = vessel.heightFromTerrain < GroundIgnoreAltitudeMetres;
 
         if (groundVariant == GroundVariant.Scientist)
         {
@@ -171,7 +171,7 @@ public partial class EntityTracker : MonoBehaviour
                 // Classic spotting needs a landed craft within 16 km with unbroken ground line of
                 // sight. Losing sight resets the timer, so spotting time must be built up without
                 // a break.
-                bool hasLineOfSight = vesselOnGround && distance <= 16000d && HasGroundLineOfSight(entityPosition, vessel.GetWorldPos3D(), groundEntityBody);
+                bool hasLineOfSight = vesselOnGround && distance <= GroundActivationMetres && HasGroundLineOfSight(entityPosition, vessel.GetWorldPos3D(), groundEntityBody);
                 if (!hasLineOfSight)
                 {
                     groundEntitySpottingTimer = 0f;
@@ -224,7 +224,7 @@ public partial class EntityTracker : MonoBehaviour
             // The chase target can be any landed craft in range that has ever been seen, not only
             // the active one. Seen ids stay in the set after line of sight is lost, until the
             // chase ends or the craft is caught.
-            Vessel sightedTarget = SelectNearestSeenGroundVessel(entityPosition, groundEntityBody, 16000f, groundSeenVesselIds);
+            Vessel sightedTarget = SelectNearestSeenGroundVessel(entityPosition, groundEntityBody, GroundActivationMetres, groundSeenVesselIds);
             if (sightedTarget == null)
             {
                 groundEntityChasing = false;
@@ -238,12 +238,12 @@ public partial class EntityTracker : MonoBehaviour
                 // all act on that craft.
                 vessel = sightedTarget;
                 distance = (vessel.GetWorldPos3D() - entityPosition).magnitude;
-                vesselOnGround = vessel.heightFromTerrain < 10f;
+                vesselOnGround = vessel.heightFromTerrain < GroundIgnoreAltitudeMetres;
             }
         }
 
         // The catch radius is 2 m and only counts while the target is landed.
-        if (groundEntityChasing && !groundEntityStandingDown && !groundEntityRetreating && vesselOnGround && distance <= 2.0)
+        if (groundEntityChasing && !groundEntityStandingDown && !groundEntityRetreating && vesselOnGround && distance <= GroundArrivalDistanceMetres)
         {
             // A craft of more than 10 parts ends the encounter instead of being destroyed.
             if (vessel.parts != null && vessel.parts.Count > 10)
@@ -270,7 +270,7 @@ public partial class EntityTracker : MonoBehaviour
             {
                 groundEntityStandingDown = false;
                 groundEntityRetreating = true;
-                groundEntityWithdrawalTimer = 30f;
+                groundEntityWithdrawalTimer = WithdrawalFleeSeconds;
             }
         }
         else if (groundEntityRetreating)
@@ -289,7 +289,7 @@ public partial class EntityTracker : MonoBehaviour
                 // entity holds its position.
                 if (tangentialAway.sqrMagnitude > 1.0)
                 {
-                    entityPosition += tangentialAway.normalized * (double)GetGroundEntitySpeed(30f) * TimeWarp.deltaTime;
+                    entityPosition += tangentialAway.normalized * GetGroundEntitySpeed(GroundChaseSpeedMetresPerSecond) * TimeWarp.deltaTime;
                     entityPosition = ProjectToGround(entityPosition, groundEntityBody);
                     groundEntityRelativePosition = entityPosition - groundEntityBody.position;
                 }
@@ -308,7 +308,7 @@ public partial class EntityTracker : MonoBehaviour
             Vector3d tangentialDirection = toVessel - groundNormal * Vector3d.Dot(toVessel, groundNormal);
             if (tangentialDirection.sqrMagnitude > 1.0)
             {
-                entityPosition += tangentialDirection.normalized * (double)GetGroundEntitySpeed(30f) * TimeWarp.deltaTime;
+                entityPosition += tangentialDirection.normalized * GetGroundEntitySpeed(GroundChaseSpeedMetresPerSecond) * TimeWarp.deltaTime;
                 entityPosition = ProjectToGround(entityPosition, groundEntityBody);
             }
             // The stored offset is left alone when the entity is already on top of the target.
@@ -330,7 +330,7 @@ public partial class EntityTracker : MonoBehaviour
                 if (groundRoamDirectionTimer <= 0f) ChooseGroundRoamDirection(entityPosition);
                 // Classic roaming moves at 2.5 m/s in a random direction that is picked again when
                 // its timer runs out. It ignores the craft.
-                entityPosition += groundRoamDirection * 2.5d * TimeWarp.deltaTime;
+                entityPosition += groundRoamDirection * GroundRoamSpeedMetresPerSecond * TimeWarp.deltaTime;
                 groundEntityStatus = "CLASSIC: ROAMING";
             }
             else
@@ -340,7 +340,7 @@ public partial class EntityTracker : MonoBehaviour
                 Vector3d tangentialDirection = toVessel - groundNormal * Vector3d.Dot(toVessel, groundNormal);
                 // A non-classic stalk walks toward the craft at 6 m/s, which is much slower than a
                 // chase.
-                if (tangentialDirection.sqrMagnitude > 1.0) entityPosition += tangentialDirection.normalized * 6.0d * TimeWarp.deltaTime;
+                if (tangentialDirection.sqrMagnitude > 1.0) entityPosition += tangentialDirection.normalized * GroundStalkSpeedMetresPerSecond * TimeWarp.deltaTime;
                 groundEntityStatus = "STALKING (WALK)";
             }
             entityPosition = ProjectToGround(entityPosition, groundEntityBody);
@@ -391,7 +391,7 @@ public partial class EntityTracker : MonoBehaviour
         foreach (Vessel candidate in FlightGlobals.Vessels)
         {
             // Dead craft, and craft 10 m or more above terrain, can never be targets.
-            if (candidate == null || candidate.mainBody != body || candidate.state == Vessel.State.DEAD || candidate.heightFromTerrain >= 10f) continue;
+            if (candidate == null || candidate.mainBody != body || candidate.state == Vessel.State.DEAD || candidate.heightFromTerrain >= GroundIgnoreAltitudeMetres) continue;
             double distance = (candidate.GetWorldPos3D() - entityPosition).magnitude;
             if (distance > range) continue;
             if (HasGroundLineOfSight(entityPosition, candidate.GetWorldPos3D(), body)) seenVesselIds.Add(candidate.id);
@@ -421,10 +421,10 @@ public partial class EntityTracker : MonoBehaviour
         Vector3d toVessel = vessel.GetWorldPos3D() - entityPosition;
         Vector3d groundNormal = (entityPosition - groundEntityBody.position).normalized;
         // Coming within 100 m scares the scientist for good. It flees for 5 s and then despawns.
-        if (!groundEntityFleeing && distance <= 100d)
+        if (!groundEntityFleeing && distance <= ScientistFleeDistanceMetres)
         {
             groundEntityFleeing = true;
-            groundEntityFleeTimer = 5f;
+            groundEntityFleeTimer = ScientistFleeSeconds;
         }
         if (Time.timeScale > 0f && vesselOnGround)
         {
@@ -433,7 +433,7 @@ public partial class EntityTracker : MonoBehaviour
             {
                 // The scientist flees at 28 m/s and follows at 9 m/s. Reversing the flattened
                 // vector turns following into fleeing.
-                float speed = groundEntityFleeing ? 28f : 9f;
+                float speed = groundEntityFleeing ? ScientistFleeSpeedMetresPerSecond : ScientistFollowSpeedMetresPerSecond;
                 if (groundEntityFleeing) tangential = -tangential;
                 entityPosition += tangential.normalized * speed * TimeWarp.deltaTime;
                 entityPosition = ProjectToGround(entityPosition, groundEntityBody);
@@ -472,7 +472,7 @@ public partial class EntityTracker : MonoBehaviour
         {
             groundRoamDirectionTimer -= TimeWarp.deltaTime;
             if (groundRoamDirectionTimer <= 0f) ChooseGroundRoamDirection(entityPosition);
-            entityPosition += groundRoamDirection * 2.5d * TimeWarp.deltaTime;
+            entityPosition += groundRoamDirection * GroundRoamSpeedMetresPerSecond * TimeWarp.deltaTime;
             entityPosition = ProjectToGround(entityPosition, groundEntityBody);
             groundEntityRelativePosition = entityPosition - groundEntityBody.position;
         }
@@ -493,7 +493,7 @@ public partial class EntityTracker : MonoBehaviour
     private void SpawnBulkEntity()
     {
         Vessel vessel = FlightGlobals.ActiveVessel;
-        if (vessel == null || vessel.mainBody == null || vessel.heightFromTerrain >= 10f)
+        if (vessel == null || vessel.mainBody == null || vessel.heightFromTerrain >= GroundIgnoreAltitudeMetres)
         {
             bulkEntityStatus = "REQUIRES GROUND";
             return;
@@ -508,7 +508,7 @@ public partial class EntityTracker : MonoBehaviour
         bulkEntityBody = vessel.mainBody;
         Vector3d spawnPosition;
         // A failure here clears the body so no bulk state is left referring to it.
-        if (!TryFindLandSpawnPosition(vessel, bulkEntityBody, 6000f, 18000f, out spawnPosition))
+        if (!TryFindLandSpawnPosition(vessel, bulkEntityBody, BulkSpawnMinimumMetres, BulkSpawnMaximumMetres, out spawnPosition))
         {
             bulkEntityBody = null;
             bulkEntityStatus = "NO LAND SPAWN POSITION";

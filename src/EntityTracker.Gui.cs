@@ -119,14 +119,14 @@ public partial class EntityTracker : MonoBehaviour
             // Land spawns need a vessel that is not splashed and is less than 10 m above terrain.
             // Only the body check differs between the creatures.
             bool canSpawnGroundEntity = activeVessel != null && activeVessel.mainBody != null && string.Equals(activeVessel.mainBody.bodyName, "Kerbin", StringComparison.OrdinalIgnoreCase)
-                && !activeVessel.Splashed && activeVessel.heightFromTerrain < 10f;
+                && !activeVessel.Splashed && activeVessel.heightFromTerrain < GroundIgnoreAltitudeMetres;
             bool canSpawnBulkEntity = activeVessel != null && activeVessel.mainBody != null && IsBulkEntityBody(activeVessel.mainBody)
-                && !activeVessel.Splashed && activeVessel.heightFromTerrain < 10f;
+                && !activeVessel.Splashed && activeVessel.heightFromTerrain < GroundIgnoreAltitudeMetres;
             bool canSpawnSeaEntity = CanSeaEntityTarget(activeVessel);
             bool canSpawnBloop = activeVessel != null && activeVessel.mainBody != null && string.Equals(activeVessel.mainBody.bodyName, "Laythe", StringComparison.OrdinalIgnoreCase);
             // This builds on canSpawnBloop, so it requires Laythe as well as being landed.
             bool canSpawnLaytheCreature = canSpawnBloop
-                && activeVessel != null && !activeVessel.Splashed && activeVessel.heightFromTerrain < 10f;
+                && activeVessel != null && !activeVessel.Splashed && activeVessel.heightFromTerrain < GroundIgnoreAltitudeMetres;
             bool canSpawnEye = activeVessel != null && activeVessel.mainBody != null
                 && (string.Equals(activeVessel.mainBody.bodyName, "Jool", StringComparison.OrdinalIgnoreCase) || string.Equals(activeVessel.mainBody.bodyName, "Bop", StringComparison.OrdinalIgnoreCase));
             bool canSpawnGrabber = IsEligibleForGrabberEncounter(activeVessel);
@@ -273,7 +273,7 @@ public partial class EntityTracker : MonoBehaviour
         float flat = new Vector2(offset.x, offset.z).magnitude;
         // Linear scale: 72 px at 18 km, so 9 km gives 36 px. Anything beyond that stays pinned at
         // the 72 px edge.
-        float radarScale = Mathf.Min(72f, flat * 72f / 18000f);
+        float radarScale = Mathf.Min(72f, flat * 72f / GroundSpawnMaximumMetres);
         // Below 0.01 m of flat offset, normalizing would be unstable, so the dot sits on the
         // centre cross.
         Vector2 heading = flat > 0.01f ? new Vector2(offset.x, offset.z).normalized : Vector2.zero;
@@ -306,7 +306,7 @@ public partial class EntityTracker : MonoBehaviour
         GUI.Label(new Rect(center.x - 8f, center.y - 8f, 16f, 16f), "+");
         float flat = new Vector2(offset.x, offset.z).magnitude;
         // The Dres radar fills its 72 px radius at 10 km instead of 18 km.
-        float radarScale = Mathf.Min(72f, flat * 72f / 10000f);
+        float radarScale = Mathf.Min(72f, flat * 72f / DresSomethingSpawnMaximumMetres);
         Vector2 heading = flat > 0.01f ? new Vector2(offset.x, offset.z).normalized : Vector2.zero;
         Vector2 dot = center + new Vector2(heading.x * radarScale, -heading.y * radarScale);
         GUIStyle dotStyle = new GUIStyle(GUI.skin.label);
@@ -337,7 +337,7 @@ public partial class EntityTracker : MonoBehaviour
         Vector2 center = new Vector2(rect.x + 95f, rect.y + 106f);
         GUI.Label(new Rect(center.x - 8f, center.y - 8f, 16f, 16f), "+");
         float flat = new Vector2(offset.x, offset.z).magnitude;
-        float radarScale = Mathf.Min(72f, flat * 72f / 18000f);
+        float radarScale = Mathf.Min(72f, flat * 72f / BulkSpawnMaximumMetres);
         Vector2 heading = flat > 0.01f ? new Vector2(offset.x, offset.z).normalized : Vector2.zero;
         Vector2 dot = center + new Vector2(heading.x * radarScale, -heading.y * radarScale);
         GUIStyle dotStyle = new GUIStyle(GUI.skin.label);
@@ -367,7 +367,7 @@ public partial class EntityTracker : MonoBehaviour
         Vector2 center = new Vector2(rect.x + 95f, rect.y + 106f);
         GUI.Label(new Rect(center.x - 8f, center.y - 8f, 16f, 16f), "+");
         float flat = new Vector2(offset.x, offset.z).magnitude;
-        float radarScale = Mathf.Min(72f, flat * 72f / 18000f);
+        float radarScale = Mathf.Min(72f, flat * 72f / LaytheCreatureSpawnMaximumMetres);
         Vector2 heading = flat > 0.01f ? new Vector2(offset.x, offset.z).normalized : Vector2.zero;
         Vector2 dot = center + new Vector2(heading.x * radarScale, -heading.y * radarScale);
         GUIStyle dotStyle = new GUIStyle(GUI.skin.label);

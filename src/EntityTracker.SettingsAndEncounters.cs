@@ -243,7 +243,7 @@ public partial class EntityTracker : MonoBehaviour
     {
         // Kerbin only, not splashed, and within 10 m of the terrain, which in practice means
         // landed or skimming the ground.
-        bool eligibleByBody = vessel != null && vessel.mainBody != null && !vessel.Splashed && vessel.heightFromTerrain < 10f && string.Equals(vessel.mainBody.bodyName, "Kerbin", StringComparison.OrdinalIgnoreCase);
+        bool eligibleByBody = vessel != null && vessel.mainBody != null && !vessel.Splashed && vessel.heightFromTerrain < GroundIgnoreAltitudeMetres && string.Equals(vessel.mainBody.bodyName, "Kerbin", StringComparison.OrdinalIgnoreCase);
         if (!eligibleByBody)
             return false;
 
@@ -255,17 +255,17 @@ public partial class EntityTracker : MonoBehaviour
 
     private static bool IsEligibleForAnyGroundVariant(Vessel vessel)
     {
-        return vessel != null && vessel.mainBody != null && !vessel.Splashed && vessel.heightFromTerrain < 10f && string.Equals(vessel.mainBody.bodyName, "Kerbin", StringComparison.OrdinalIgnoreCase);
+        return vessel != null && vessel.mainBody != null && !vessel.Splashed && vessel.heightFromTerrain < GroundIgnoreAltitudeMetres && string.Equals(vessel.mainBody.bodyName, "Kerbin", StringComparison.OrdinalIgnoreCase);
     }
 
     private static bool IsEligibleForBulkEncounter(Vessel vessel)
     {
-        return vessel != null && vessel.mainBody != null && !vessel.Splashed && vessel.heightFromTerrain < 10f && IsBulkEntityBody(vessel.mainBody);
+        return vessel != null && vessel.mainBody != null && !vessel.Splashed && vessel.heightFromTerrain < GroundIgnoreAltitudeMetres && IsBulkEntityBody(vessel.mainBody);
     }
 
     private static bool IsEligibleForLaytheCreature(Vessel vessel)
     {
-        return vessel != null && vessel.mainBody != null && !vessel.Splashed && vessel.heightFromTerrain < 10f && string.Equals(vessel.mainBody.bodyName, "Laythe", StringComparison.OrdinalIgnoreCase);
+        return vessel != null && vessel.mainBody != null && !vessel.Splashed && vessel.heightFromTerrain < GroundIgnoreAltitudeMetres && string.Equals(vessel.mainBody.bodyName, "Laythe", StringComparison.OrdinalIgnoreCase);
     }
 
     private static string GetCurrentBiomeName(Vessel vessel)

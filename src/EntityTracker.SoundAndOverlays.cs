@@ -352,7 +352,7 @@ public partial class EntityTracker : MonoBehaviour
         dresSomethingBillboardMaterial.mainTexture = texture;
         // While dropping, opacity rises linearly from 0 to 1 over the first 7 seconds of the fade
         // timer.
-        float opacity = dresSomethingDropping ? Mathf.Clamp01(dresSomethingFadeTimer / 7.0f) : 1.0f;
+        float opacity = dresSomethingDropping ? Mathf.Clamp01(dresSomethingFadeTimer / DresSomethingFadeSeconds) : 1.0f;
         dresSomethingBillboardMaterial.color = new Color(1.0f, 1.0f, 1.0f, opacity);
         Vector3d position = dresSomethingBody.position + dresSomethingRelativePosition;
         // Unscaled time keeps the sway moving while the game is paused or time-warped. The sway is
@@ -367,7 +367,7 @@ public partial class EntityTracker : MonoBehaviour
         if (toCamera.sqrMagnitude > 0.001f)
             dresSomethingBillboardObject.transform.rotation = Quaternion.LookRotation(toCamera.normalized, camera.transform.up)
                 * Quaternion.Euler(0.0f, 0.0f, Mathf.Sin(idleMotionTimer * 3.5f) * 1.2f);
-        dresSomethingBillboardObject.transform.localScale = new Vector3(10.0f, 10.0f, 1.0f);
+        dresSomethingBillboardObject.transform.localScale = new Vector3(DresSomethingWorldSizeMetres, DresSomethingWorldSizeMetres, 1.0f);
     }
 
     /// <summary>
@@ -680,7 +680,7 @@ public partial class EntityTracker : MonoBehaviour
         // gives the on-screen size of a 6 m object; at 60° FOV on a 1080 px screen, 100 m away
         // comes to about 56 px.
         float worldToScreen = Screen.height / (2.0f * Mathf.Tan(camera.fieldOfView * Mathf.Deg2Rad * 0.5f));
-        float visualSize = 6.0f * worldToScreen / Mathf.Max(0.01f, position.z);
+        float visualSize = EyeVisualWorldSizeMetres * worldToScreen / Mathf.Max(0.01f, position.z);
         visualSize = Mathf.Min(visualSize, 900.0f);
         // Culls only when the image is fully off-screen, allowing half its size as margin.
         if (position.x < -visualSize * 0.5f || position.x > Screen.width + visualSize * 0.5f
@@ -723,7 +723,7 @@ public partial class EntityTracker : MonoBehaviour
         var screen = camera.WorldToScreenPoint(position);
         if (screen.z <= 0.0f) return;
         float worldToScreen = Screen.height / (2.0f * Mathf.Tan(camera.fieldOfView * Mathf.Deg2Rad * 0.5f));
-        float visualSize = 10.0f * worldToScreen / Mathf.Max(0.01f, screen.z);
+        float visualSize = DresSomethingWorldSizeMetres * worldToScreen / Mathf.Max(0.01f, screen.z);
         visualSize = Mathf.Min(visualSize, 900.0f);
         // Keeps the texture's aspect ratio. Max(1, ...) guards against a zero width.
         float ratio = (float)texture.height / Mathf.Max(1, texture.width);
@@ -731,7 +731,7 @@ public partial class EntityTracker : MonoBehaviour
         if (screen.x < -visualSize * 0.5f || screen.x > Screen.width + visualSize * 0.5f
             || screen.y < -visualHeight * 0.5f || screen.y > Screen.height + visualHeight * 0.5f) return;
         var idleMotion = Vector2.zero;
-        float opacity = dresSomethingDropping ? Mathf.Clamp01(dresSomethingFadeTimer / 7.0f) : 1.0f;
+        float opacity = dresSomethingDropping ? Mathf.Clamp01(dresSomethingFadeTimer / DresSomethingFadeSeconds) : 1.0f;
         // GUI.color is global state, so it is restored after drawing to keep the tint from
         // affecting later GUI calls.
         var oldColor = GUI.color;

@@ -77,10 +77,10 @@ public partial class EntityTracker : MonoBehaviour
         Vector3d entityUp = (entityPosition - body.position).normalized;
         Vector3d vesselUp = (vesselPosition - body.position).normalized;
 
-        Vector3d endpointA = entityPosition + entityUp * 35.0;
+        Vector3d endpointA = entityPosition + entityUp * GroundSightHeightMetres;
         // Both ends are lifted along their local up vectors, by 35 m at the entity and 6 m at the
         // vessel, so that the rough ground right at either end does not block the line by itself.
-        Vector3d endpointB = vesselPosition + vesselUp * 6.0;
+        Vector3d endpointB = vesselPosition + vesselUp * VesselSightHeightMetres;
 
         double sightLineLength = (endpointB - endpointA).magnitude;
 
@@ -517,7 +517,7 @@ public partial class EntityTracker : MonoBehaviour
 
         // Spawn much farther away when the vessel is in interplanetary orbit.
         currentSpawnDistanceMetres =
-            IsInterplanetaryOrbit(vessel) ? 1000000f : 50000.0f;
+            IsInterplanetaryOrbit(vessel) ? InterplanetarySpawnDistanceMetres : SpawnDistanceMetres;
 
         entityPosition =
             vessel.GetWorldPos3D() +
