@@ -105,7 +105,7 @@ public sealed class BDArmoryDamageBridge
     {
         var property = type.GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static);
         return property != null ? (MemberInfo)property
-             : (MemberInfo)type.GetField(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static);
+             : type.GetField(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static);
     }
 
     private static object GetMemberValue(MemberInfo member, object instance)

@@ -19,7 +19,7 @@ public partial class EntityTracker : MonoBehaviour
         // Any existing creature is removed first, so at most one is ever active.
         DespawnBloopEntity();
         bloopEntityBody = vessel.mainBody;
-        Vector3 radialUp = (Vector3)(vessel.GetWorldPos3D() - bloopEntityBody.position).normalized;
+        Vector3 radialUp = (vessel.GetWorldPos3D() - bloopEntityBody.position).normalized;
         // The vessel's forward vector has its vertical part removed, so the spawn offset runs
         // along the horizon; if the vessel points almost straight up or down, a fixed horizontal
         // axis is used instead.
@@ -50,7 +50,7 @@ public partial class EntityTracker : MonoBehaviour
         Rigidbody[] rigidbodies = bloopEntityObject.GetComponentsInChildren<Rigidbody>(true);
         for (int i = 0; i < rigidbodies.Length; i++) Destroy(rigidbodies[i]);
         bloopEntityRelativePosition = spawnPosition - bloopEntityBody.position;
-        bloopEntityObject.transform.position = (Vector3)spawnPosition;
+        bloopEntityObject.transform.position = spawnPosition;
         bloopBurrowAudio = ConfigureGroundAudioSource(bloopEntityObject.AddComponent<AudioSource>(), 6000f, 0.9f);
         bloopBurrowAudio.loop = false;
         StartCoroutine(LoadBloopBurrowSound());
@@ -84,7 +84,7 @@ public partial class EntityTracker : MonoBehaviour
             HandleEntityCatch(vessel);
             return;
         }
-        Vector3 radialUp = (Vector3)(entityPosition - bloopEntityBody.position).normalized;
+        Vector3 radialUp = (entityPosition - bloopEntityBody.position).normalized;
         // Movement stops while the game is paused; TimeWarp.deltaTime scales the step under time
         // warp.
         if (eligible && bloopEntityChasing && Time.timeScale > 0f)
@@ -98,11 +98,11 @@ public partial class EntityTracker : MonoBehaviour
             bloopEntityStatus = "CHASING";
             bloopAnimationPhase += TimeWarp.deltaTime * 0.65f;
         }
-        radialUp = (Vector3)(entityPosition - bloopEntityBody.position).normalized;
+        radialUp = (entityPosition - bloopEntityBody.position).normalized;
         // Below 0.1 m the direction to the vessel is undefined, so the previous rotation is kept.
         if (toVessel.sqrMagnitude > 0.01)
         {
-            Vector3 gelatinousForward = (Vector3)toVessel;
+            Vector3 gelatinousForward = toVessel;
             gelatinousForward -= radialUp * Vector3.Dot(gelatinousForward, radialUp);
             if (gelatinousForward.sqrMagnitude > 0.01f)
                 bloopEntityObject.transform.rotation = Quaternion.LookRotation(gelatinousForward.normalized, radialUp) * Quaternion.Euler(0f, 180f, 0f) * BloopModelAxisCorrection * Quaternion.Euler(0f, 90f, 0f) * Quaternion.Euler(0f, 0f, -90f);
@@ -115,7 +115,7 @@ public partial class EntityTracker : MonoBehaviour
     private void PositionBloopVisual(Vector3d logicalPosition, Vector3 radialUp, float swim)
     {
         if (bloopEntityObject == null) return;
-        Vector3 target = (Vector3)(logicalPosition + (radialUp * (BloopVisualElevationMetres + swim)));
+        Vector3 target = logicalPosition + (radialUp * (BloopVisualElevationMetres + swim));
         bloopEntityObject.transform.position = target;
         Renderer[] renderers = bloopEntityObject.GetComponentsInChildren<Renderer>(true);
         if (renderers.Length == 0) return;
@@ -142,7 +142,7 @@ public partial class EntityTracker : MonoBehaviour
             if (!found) { bounds = renderer.bounds; found = true; }
             else bounds.Encapsulate(renderer.bounds);
         }
-        return found ? (Vector3d)bounds.center : (Vector3d)bloopEntityObject.transform.position;
+        return found ? bounds.center : bloopEntityObject.transform.position;
     }
 
     private void DespawnBloopEntity()
@@ -320,7 +320,7 @@ public partial class EntityTracker : MonoBehaviour
             // within 0.35 m.
             dresDroppedPartPosition -= droppedRadialUp * 5d * TimeWarp.deltaTime;
             if ((dresDroppedPartPosition - droppedTarget).magnitude <= 0.35) { dresDroppedPartPosition = droppedTarget; dresDroppedPartLanded = true; }
-            dresDroppedPartObject.transform.position = (Vector3)dresDroppedPartPosition;
+            dresDroppedPartObject.transform.position = dresDroppedPartPosition;
             dresDroppedPartObject.transform.Rotate(21f * TimeWarp.deltaTime, 37f * TimeWarp.deltaTime, 13f * TimeWarp.deltaTime, Space.Self);
         }
         Vector3d hoverPosition = dresSomethingBody.position + dresSomethingRelativePosition;
@@ -462,7 +462,7 @@ public partial class EntityTracker : MonoBehaviour
         Vector3d radialUp = (position - dresSomethingBody.position).normalized;
         // The falling copy starts 3 m below the hover point.
         dresDroppedPartPosition = position - radialUp * 3d;
-        dresDroppedPartObject.transform.position = (Vector3)dresDroppedPartPosition;
+        dresDroppedPartObject.transform.position = dresDroppedPartPosition;
         dresDroppedPartObject.transform.rotation = UnityEngine.Random.rotation;
         dresDroppedPartLanded = false;
         ScreenMessages.PostScreenMessage("Something falls out of it.", 4f, ScreenMessageStyle.UPPER_LEFT);

@@ -165,7 +165,7 @@ public partial class EntityTracker : MonoBehaviour
             // vertical.
             faceDirection -= radialUp * Vector3d.Dot(faceDirection, radialUp);
             if (faceDirection.sqrMagnitude > 0.01)
-                visualRotation = Quaternion.LookRotation((Vector3)faceDirection.normalized, (Vector3)radialUp) * Quaternion.Euler(0f, 180f, 0f);
+                visualRotation = Quaternion.LookRotation(faceDirection.normalized, radialUp) * Quaternion.Euler(0f, 180f, 0f);
         }
 
         // Only an active chase counts as running. Standing down and retreating play the idle pose.
@@ -191,11 +191,11 @@ public partial class EntityTracker : MonoBehaviour
             bulkEntityObject.transform.localScale = Vector3.one * BulkVisualScale;
         }
 
-        bulkEntityObject.transform.position = (Vector3)(entityPosition + radialUp * bodyBob);
+        bulkEntityObject.transform.position = entityPosition + radialUp * bodyBob;
         bulkEntityObject.transform.rotation = visualRotation;
         // The ground point includes the bob, so the feet alignment keeps the lift instead of
         // cancelling it.
-        AlignBulkEntityFeetToGround(entityPosition + radialUp * bodyBob, (Vector3)radialUp);
+        AlignBulkEntityFeetToGround(entityPosition + radialUp * bodyBob, radialUp);
 
         if (bulkEntityBoneAnimation != null)
             bulkEntityBoneAnimation.SetChasing(bulkVisuallyRunning);
@@ -233,7 +233,7 @@ public partial class EntityTracker : MonoBehaviour
             return;
 
         const float footClearance = 0.03f;
-        float targetLowest = Vector3.Dot((Vector3)groundPosition, radialUp) + footClearance;
+        float targetLowest = Vector3.Dot(groundPosition, radialUp) + footClearance;
         // Shifting along radialUp only moves the lowest point to 3 cm above the ground and leaves
         // the horizontal position alone.
         bulkEntityObject.transform.position += radialUp * (targetLowest - lowestAlongUp);
@@ -322,7 +322,7 @@ public partial class EntityTracker : MonoBehaviour
         ConfigureLitEntityMaterials(laytheCreatureObject);
 
         laytheCreatureRelativePosition = spawnPosition - laytheCreatureBody.position;
-        laytheCreatureObject.transform.position = (Vector3)spawnPosition;
+        laytheCreatureObject.transform.position = spawnPosition;
 
         // The model is animated procedurally rather than through imported clips.
         laytheCreatureBoneAnimation = laytheCreatureObject.AddComponent<LaytheCreatureBoneAnimation>();
@@ -460,12 +460,12 @@ public partial class EntityTracker : MonoBehaviour
             // When the target is almost straight up or down, the current forward is kept so
             // LookRotation gets no zero vector.
             Vector3 forwardDirection = facing.sqrMagnitude > 0.01 ? (Vector3)facing.normalized : laytheCreatureObject.transform.forward;
-            Quaternion visualRotation = Quaternion.LookRotation(forwardDirection, (Vector3)radialUp) * LaytheCreatureModelAxisCorrection;
+            Quaternion visualRotation = Quaternion.LookRotation(forwardDirection, radialUp) * LaytheCreatureModelAxisCorrection;
             laytheCreatureObject.transform.rotation = visualRotation;
             laytheCreatureObject.transform.localScale = LaytheCreatureVisualScaleVector;
             // Lift slightly off the ground before bounds alignment.
-            laytheCreatureObject.transform.position = (Vector3)(entityPosition + radialUp * 0.02d);
-            AlignVisualFeetToGround(laytheCreatureObject, entityPosition, (Vector3)radialUp, 0.02f);
+            laytheCreatureObject.transform.position = entityPosition + radialUp * 0.02d;
+            AlignVisualFeetToGround(laytheCreatureObject, entityPosition, radialUp, 0.02f);
 
             if (laytheCreatureBoneAnimation != null)
                 laytheCreatureBoneAnimation.SetState(laytheCreatureChasing, !laytheCreatureChasing);
@@ -501,7 +501,7 @@ public partial class EntityTracker : MonoBehaviour
         // When no enabled renderer is found, the position set by the caller stands.
         if (lowestAlongUp != float.MaxValue)
         {
-            float target = Vector3.Dot((Vector3)groundPosition, radialUp) + clearance;
+            float target = Vector3.Dot(groundPosition, radialUp) + clearance;
             visual.transform.position += radialUp * (target - lowestAlongUp);
         }
     }
@@ -597,7 +597,7 @@ public partial class EntityTracker : MonoBehaviour
             UnityEngine.Object.Destroy(rigidbodies[i]);
 
         seaEntityRelativePosition = visualPosition - seaEntityBody.position;
-        seaEntityObject.transform.position = (Vector3)visualPosition;
+        seaEntityObject.transform.position = visualPosition;
 
         // The growl carries 2500 m.
         seaGrowlAudio = ConfigureGroundAudioSource(seaEntityObject.AddComponent<AudioSource>(), 2500f, 0.8f);
@@ -668,17 +668,17 @@ public partial class EntityTracker : MonoBehaviour
         up = (seaSurfacePosition - seaEntityBody.position).normalized;
         if (toVessel.sqrMagnitude > 0.01)
         {
-            Vector3 horizontalToVessel = (Vector3)toVessel;
+            Vector3 horizontalToVessel = toVessel;
             horizontalToVessel -= (Vector3)up * Vector3.Dot(horizontalToVessel, (Vector3)up);
             if (horizontalToVessel.sqrMagnitude > 0.01f)
-                seaEntityObject.transform.rotation = Quaternion.LookRotation(horizontalToVessel.normalized, (Vector3)up) *
+                seaEntityObject.transform.rotation = Quaternion.LookRotation(horizontalToVessel.normalized, up) *
                                                      Quaternion.Euler(0f, 180f, 0f) * SeaModelAxisCorrection;
         }
 
         // The bob of ±0.14 m applies only while chasing. An idle entity sits still at
         // SeaVisualElevationMetres.
         float bob = seaEntityChasing ? Mathf.Sin(seaAnimationPhase) * 0.14f : 0f;
-        seaEntityObject.transform.position = (Vector3)(seaSurfacePosition + up * (SeaVisualElevationMetres + bob));
+        seaEntityObject.transform.position = seaSurfacePosition + up * (SeaVisualElevationMetres + bob);
         UpdateSeaGrowl();
     }
 

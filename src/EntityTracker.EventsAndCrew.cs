@@ -488,7 +488,7 @@ public partial class EntityTracker : MonoBehaviour
         if (vessel == null || body == null)
             return Vector3d.zero;
         Vector3d up = (vessel.GetWorldPos3D() - body.position).normalized;
-        Vector3d forward = (Vector3d)vessel.transform.forward;
+        Vector3d forward = vessel.transform.forward;
         forward -= up * Vector3d.Dot(forward, up);
         // When the nose points nearly straight up or down, the projected forward is under 0.1 m
         // long, so the vessel's right axis is projected instead.

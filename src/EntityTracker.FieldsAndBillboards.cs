@@ -123,7 +123,7 @@ public partial class EntityTracker : MonoBehaviour
         // time-warped.
         bool blinking = Mathf.Repeat(Time.realtimeSinceStartup, 3f) < 0.3f;
         eyeBillboardMaterial.mainTexture = blinking && eyeBlinkTexture != null ? eyeBlinkTexture : eyeTexture;
-        eyeBillboardObject.transform.position = (Vector3)eyeEntityPosition;
+        eyeBillboardObject.transform.position = eyeEntityPosition;
         Vector3 toCamera = camera.transform.position - eyeBillboardObject.transform.position;
         // The camera's up vector is passed as the up hint so the billboard stays upright relative
         // to the view rather than world up.
@@ -172,7 +172,7 @@ public partial class EntityTracker : MonoBehaviour
         // The grab texture is used only while grabbing and only if it loaded; otherwise the idle
         // texture stays.
         grabberBillboardMaterial.mainTexture = grabberEntityGrabbing && grabberGrabTexture != null ? grabberGrabTexture : grabberIdleTexture;
-        grabberBillboardObject.transform.position = (Vector3)grabberEntityPosition;
+        grabberBillboardObject.transform.position = grabberEntityPosition;
         Vector3 toCamera = camera.transform.position - grabberBillboardObject.transform.position;
         if (toCamera.sqrMagnitude > 0.001f)
         {
@@ -225,7 +225,7 @@ public partial class EntityTracker : MonoBehaviour
         Camera camera = FlightCamera.fetch != null ? FlightCamera.fetch.mainCamera : Camera.main;
         if (camera == null) { return; }
 
-        Vector3 screenPoint = camera.WorldToScreenPoint((Vector3)entityPosition);
+        Vector3 screenPoint = camera.WorldToScreenPoint(entityPosition);
         // A point behind the camera has z <= 0 and would still project onto the screen mirrored,
         // so it is skipped.
         if (screenPoint.z <= 0f) { return; }

@@ -65,7 +65,7 @@ public partial class EntityTracker : MonoBehaviour
             grabberEntityPosition = activeVessel.GetWorldPos3D();
             grabberVisualPosition = grabberEntityPosition;
 
-            Vector3d orbitalVelocity = (Vector3d)activeVessel.GetObtVelocity();
+            Vector3d orbitalVelocity = activeVessel.GetObtVelocity();
 
             // Below 0.1 m/s nothing is drained, which also keeps the divide by startingSpeed
             // further down away from zero.
@@ -311,7 +311,7 @@ public partial class EntityTracker : MonoBehaviour
 
         // The eye appears 50 m from the vessel in a random direction. The vessel's right axis is
         // the fallback if the random vector is near zero.
-        eyeWatchDirection = (Vector3d)UnityEngine.Random.onUnitSphere;
+        eyeWatchDirection = UnityEngine.Random.onUnitSphere;
 
         if (eyeWatchDirection.sqrMagnitude < 0.01)
         {
@@ -571,7 +571,7 @@ public partial class EntityTracker : MonoBehaviour
 
         // Anchor the visual to the body frame.
         rakeEntityRelativePosition = spawnPosition - rakeEntityBody.position;
-        rakeEntityObject.transform.position = (Vector3)spawnPosition;
+        rakeEntityObject.transform.position = spawnPosition;
 
         rakeEntityAnimation = rakeEntityObject.AddComponent<RakeEntityAnimation>();
         rakeEntityAnimation.Configure(rakeEntityObject);
@@ -805,9 +805,8 @@ public partial class EntityTracker : MonoBehaviour
             }
             else
             {
-                Vector3d chaseDirection = toVessel;
-                Vector3d tangentialChase = chaseDirection -
-                    upDirection * Vector3d.Dot(chaseDirection, upDirection);
+                Vector3d tangentialChase = toVessel -
+                    upDirection * Vector3d.Dot(toVessel, upDirection);
 
                 if (tangentialChase.sqrMagnitude > 1.0)
                 {
@@ -834,8 +833,8 @@ public partial class EntityTracker : MonoBehaviour
         rakeAnimationPhase += chasingUnseen ? TimeWarp.deltaTime * 11f : 0f;
         float gaitBob = chasingUnseen ? Mathf.Abs(Mathf.Sin(rakeAnimationPhase)) * 0.22f : 0f;
         // The root is lowered by its offset below the feet, plus a bob of up to 0.22 m.
-        rakeEntityObject.transform.position = (Vector3)(entityPosition + upDirection * (gaitBob -
-            RakeModelRootBelowFeetMetres));
+        rakeEntityObject.transform.position = entityPosition + upDirection * (gaitBob -
+            RakeModelRootBelowFeetMetres);
 
         if (toVessel.sqrMagnitude > 0.01)
         {
@@ -847,7 +846,7 @@ public partial class EntityTracker : MonoBehaviour
             if (horizontalHeading.sqrMagnitude > 0.01)
             {
                 Quaternion rotation = Quaternion.LookRotation(
-                    (Vector3)horizontalHeading.normalized, (Vector3)upDirection) *
+                    horizontalHeading.normalized, upDirection) *
                     Quaternion.Euler(0f, 180f, 0f) * RakeModelAxisCorrection;
 
                 if (chasingUnseen)

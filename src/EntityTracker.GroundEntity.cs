@@ -366,7 +366,7 @@ public partial class EntityTracker : MonoBehaviour
             Vector3d toTarget = groundEntityRetreating ? entityPosition - vessel.GetWorldPos3D() : vessel.GetWorldPos3D() - entityPosition;
             Vector3d targetGroundNormal = (entityPosition - groundEntityBody.position).normalized;
             toTarget -= targetGroundNormal * Vector3d.Dot(toTarget, targetGroundNormal);
-            if (toTarget.sqrMagnitude > 0.01) groundEntityObject.transform.LookAt((Vector3)(entityPosition + toTarget), (Vector3)targetGroundNormal);
+            if (toTarget.sqrMagnitude > 0.01) groundEntityObject.transform.LookAt(entityPosition + toTarget, targetGroundNormal);
         }
         // A mimic animation takes priority. The glitch animation only shows roaming when the
         // entity is neither chasing nor standing down.
@@ -457,7 +457,7 @@ public partial class EntityTracker : MonoBehaviour
         {
             Vector3d heading = groundEntityFleeing ? -toVessel : toVessel;
             heading -= groundNormal * Vector3d.Dot(heading, groundNormal);
-            if (heading.sqrMagnitude > 0.01) groundEntityObject.transform.LookAt(groundEntityObject.transform.position + (Vector3)heading, (Vector3)groundNormal);
+            if (heading.sqrMagnitude > 0.01) groundEntityObject.transform.LookAt(groundEntityObject.transform.position + (Vector3)heading, groundNormal);
         }
         if (groundEntityAnimation != null)
         {
@@ -479,7 +479,7 @@ public partial class EntityTracker : MonoBehaviour
         groundEntityStatus = "TOURIST: IGNORING YOU";
         groundEntityObject.transform.position = entityPosition;
         Vector3d normal = (entityPosition - groundEntityBody.position).normalized;
-        if (groundRoamDirection.sqrMagnitude > 0.001) groundEntityObject.transform.LookAt((Vector3)(entityPosition + groundRoamDirection), (Vector3)normal);
+        if (groundRoamDirection.sqrMagnitude > 0.001) groundEntityObject.transform.LookAt(entityPosition + groundRoamDirection, normal);
         if (groundEntityAnimation != null)
         {
             groundEntityAnimation.SetChasing(false);

@@ -261,7 +261,7 @@ public partial class EntityTracker : MonoBehaviour
         Vector3d groundPosition = groundEntityBody.position + groundEntityRelativePosition;
         // The offset is turned into vessel-local axes, so the dot's bearing is relative to where
         // the vessel points, not to the world.
-        Vector3 offset = activeVessel.transform.InverseTransformDirection((Vector3)(groundPosition - activeVessel.GetWorldPos3D()));
+        Vector3 offset = activeVessel.transform.InverseTransformDirection(groundPosition - activeVessel.GetWorldPos3D());
         // The range is the full 3D distance. The dot position uses only the flat part, so the
         // readout can be larger than the dot suggests.
         double range = (groundPosition - activeVessel.GetWorldPos3D()).magnitude;
@@ -298,7 +298,7 @@ public partial class EntityTracker : MonoBehaviour
         Vessel activeVessel = FlightGlobals.ActiveVessel;
         if (activeVessel == null || dresSomethingBody == null) return;
         Vector3d targetPosition = dresSomethingBody.position + dresSomethingRelativePosition;
-        Vector3 offset = activeVessel.transform.InverseTransformDirection((Vector3)(targetPosition - activeVessel.GetWorldPos3D()));
+        Vector3 offset = activeVessel.transform.InverseTransformDirection(targetPosition - activeVessel.GetWorldPos3D());
         double range = (targetPosition - activeVessel.GetWorldPos3D()).magnitude;
         Rect rect = new Rect(Screen.width - 190f - 18f, Screen.height - 190f - 18f, 190f, 190f);
         GUI.Box(rect, "DRES ANOMALY DEBUG RADAR");
@@ -330,7 +330,7 @@ public partial class EntityTracker : MonoBehaviour
         if (activeVessel == null || bulkEntityBody == null) return;
 
         Vector3d entityPosition = bulkEntityBody.position + bulkEntityRelativePosition;
-        Vector3 offset = activeVessel.transform.InverseTransformDirection((Vector3)(entityPosition - activeVessel.GetWorldPos3D()));
+        Vector3 offset = activeVessel.transform.InverseTransformDirection(entityPosition - activeVessel.GetWorldPos3D());
         double range = (entityPosition - activeVessel.GetWorldPos3D()).magnitude;
         Rect rect = new Rect(Screen.width - 190f - 18f, Screen.height - 190f - 18f, 190f, 190f);
         GUI.Box(rect, "MOHO/EVE ENTITY DEBUG RADAR");
@@ -360,7 +360,7 @@ public partial class EntityTracker : MonoBehaviour
         if (activeVessel == null || laytheCreatureBody == null) return;
 
         Vector3d creaturePosition = laytheCreatureBody.position + laytheCreatureRelativePosition;
-        Vector3 offset = activeVessel.transform.InverseTransformDirection((Vector3)(creaturePosition - activeVessel.GetWorldPos3D()));
+        Vector3 offset = activeVessel.transform.InverseTransformDirection(creaturePosition - activeVessel.GetWorldPos3D());
         double range = (creaturePosition - activeVessel.GetWorldPos3D()).magnitude;
         Rect rect = new Rect(Screen.width - 190f - 18f, Screen.height - 190f - 18f, 190f, 190f);
         GUI.Box(rect, "LAYTHE LAND CREATURE RADAR");
@@ -390,7 +390,7 @@ public partial class EntityTracker : MonoBehaviour
         if (activeVessel == null || seaEntityBody == null) return;
 
         Vector3d entityPosition = seaEntityBody.position + seaEntityRelativePosition;
-        Vector3 offset = activeVessel.transform.InverseTransformDirection((Vector3)(entityPosition - activeVessel.GetWorldPos3D()));
+        Vector3 offset = activeVessel.transform.InverseTransformDirection(entityPosition - activeVessel.GetWorldPos3D());
         double range = (entityPosition - activeVessel.GetWorldPos3D()).magnitude;
         Rect rect = new Rect(Screen.width - 190f - 18f, Screen.height - 190f - 18f, 190f, 190f);
         GUI.Box(rect, "EVE OCEAN ENTITY RADAR");

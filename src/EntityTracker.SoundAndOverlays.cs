@@ -357,7 +357,7 @@ public partial class EntityTracker : MonoBehaviour
         Vector3d position = dresSomethingBody.position + dresSomethingRelativePosition;
         // Unscaled time keeps the sway moving while the game is paused or time-warped. The sway is
         // at most 0.06 m sideways and 0.04 m vertically.
-        float idleMotionTimer = (float)Time.unscaledTime;
+        float idleMotionTimer = Time.unscaledTime;
         var idleMotion = camera.transform.right * (Mathf.Sin(idleMotionTimer * 2.1f) * 0.06f)
             + camera.transform.up * (Mathf.Cos(idleMotionTimer * 2.7f) * 0.04f);
         dresSomethingBillboardObject.transform.position = (Vector3)position + idleMotion;
@@ -730,14 +730,13 @@ public partial class EntityTracker : MonoBehaviour
         float visualHeight = visualSize * ratio;
         if (screen.x < -visualSize * 0.5f || screen.x > Screen.width + visualSize * 0.5f
             || screen.y < -visualHeight * 0.5f || screen.y > Screen.height + visualHeight * 0.5f) return;
-        var idleMotion = Vector2.zero;
         float opacity = dresSomethingDropping ? Mathf.Clamp01(dresSomethingFadeTimer / DresSomethingFadeSeconds) : 1.0f;
         // GUI.color is global state, so it is restored after drawing to keep the tint from
         // affecting later GUI calls.
         var oldColor = GUI.color;
         GUI.color = new Color(1.0f, 1.0f, 1.0f, opacity);
         GUI.DrawTexture(
-            new Rect(screen.x - visualSize * 0.5f + idleMotion.x, Screen.height - screen.y - visualHeight * 0.5f + idleMotion.y, visualSize, visualHeight),
+            new Rect(screen.x - visualSize * 0.5f, Screen.height - screen.y - visualHeight * 0.5f, visualSize, visualHeight),
             texture, ScaleMode.ScaleToFit, true);
         GUI.color = oldColor;
     }

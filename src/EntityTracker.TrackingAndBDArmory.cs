@@ -96,7 +96,7 @@ public partial class EntityTracker : MonoBehaviour
         // tested; only the points between them are.
         for (int index = 1; index < steps; index++)
         {
-            double fraction = (double)index / (double)steps;
+            double fraction = (double)index / steps;
 
             Vector3d linePosition = Vector3d.Lerp(endpointA, endpointB, fraction);
 
