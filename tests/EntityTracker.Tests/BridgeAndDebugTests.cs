@@ -24,7 +24,7 @@ public class BridgeAndDebugTests
 
     static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
 
-    // Job 17: a creature is a "KK" GPS target and a radar contact that follow it, and guns destroy it.
+    // A creature is a "KK" GPS target and a radar contact that follow it, and guns destroy it.
     [Fact]
     public void BdArmorySeesFollowsAndDestroysACreature()
     {
@@ -163,7 +163,7 @@ public class BridgeAndDebugTests
         Assert.Equal(damage, Host.Entity("Mimic") == null);
     }
 
-    // Job 18: creature radar, spawn debug panel, sky beacon, water fog off, teleport (immortality: its own test).
+    // Creature radar, spawn debug panel, sky beacon, water fog off, teleport (immortality: its own test).
     [Fact]
     public void DebugToolsShowRadarSpawnPanelBeaconFogAndTeleport()
     {

@@ -66,7 +66,7 @@ public class CreatureTests
 
     static int LoopsPlaying(string entity) => Host.Entity(entity).GetComponents<AudioSource>().Count(s => s.isPlaying && s.loop && s.clip != null);
 
-    // Job 4: a mimic chase survived for survivalEscapeSeconds ends in standing still, a retreat and a despawn.
+    // A mimic chase survived for survivalEscapeSeconds ends in standing still, a retreat and a despawn.
     [Fact]
     public void SurvivedMimicStandsStillRetreatsAndDespawns()
     {
@@ -82,7 +82,7 @@ public class CreatureTests
         Assert.NotNull(host.Vessel);
     }
 
-    // Job 4: a Pilot mimic stalks, aggroes inside 150 m, chases with its sounds and destroys a small vessel.
+    // A Pilot mimic stalks, aggroes inside 150 m, chases with its sounds and destroys a small vessel.
     [Fact]
     public void GroundMimicStalksAggroesChasesAndDestroysTheVessel()
     {
@@ -103,7 +103,7 @@ public class CreatureTests
         Assert.Contains("Label: GROUND: SEEKING NEXT TARGET", host.Screen);
     }
 
-    // Job 4: the other variants: the Engineer is a mimic too, the Scientist follows then flees and despawns, the Tourist wanders.
+    // The other variants: the Engineer is a mimic too, the Scientist follows then flees and despawns, the Tourist wanders.
     [Fact]
     public void GroundVariantsEngineerScientistAndTourist()
     {
@@ -135,7 +135,7 @@ public class CreatureTests
         Assert.Contains("Label: GROUND: TOURIST: IGNORING YOU", host.Screen);
     }
 
-    // Job 4 (natural spawn): the roll needs night and a biome that is not blocked, then spawns 6-18 km out.
+    // A natural mimic roll needs night and a biome that is not blocked, then spawns 6-18 km out.
     [Fact]
     public void GroundRollNeedsNightAndAnAllowedBiome()
     {
@@ -172,7 +172,7 @@ public class CreatureTests
         Assert.Contains("Label: GROUND: AGGRO", host.Screen);
     }
 
-    // Job 5: the Moho/Eve creature lands 6-18 km out, wakes only in line of sight, chases with footsteps and catches within 8 m.
+    // The Moho/Eve creature lands 6-18 km out, wakes only in line of sight, chases with footsteps and catches within 8 m.
     [Fact]
     public void MohoEveCreatureChasesOnSightAndCatches()
     {
@@ -192,7 +192,7 @@ public class CreatureTests
         Assert.Contains("Label: MOHO/EVE: SEEKING NEXT TARGET", host.Screen);
     }
 
-    // Job 6: the Laythe land creature roams until the vessel is inside 2.5 km, then chases and catches within 3 m.
+    // The Laythe land creature roams until the vessel is inside 2.5 km, then chases and catches within 3 m.
     [Fact]
     public void LaytheLandCreatureWakesAtTwoAndAHalfKilometres()
     {
@@ -212,7 +212,7 @@ public class CreatureTests
         Assert.Contains("Label: LAYTHE LAND: SEEKING NEXT TARGET", host.Screen);
     }
 
-    // Job 7: the Eve sea creature appears 0.9-2.2 km ahead on the sea, chases inside 1.5 km, growls louder as it nears, catches within 18 m.
+    // The Eve sea creature appears 0.9-2.2 km ahead on the sea, chases inside 1.5 km, growls louder as it nears, catches within 18 m.
     [Fact]
     public void EveSeaCreatureChasesSplashedVesselAndGrowls()
     {
@@ -233,7 +233,7 @@ public class CreatureTests
         Assert.Contains("Label: EVE OCEAN: NONE", host.Screen);
     }
 
-    // Job 8: the Bloop chases a deep vessel inside 8 km, plays its burrow cue inside 1 km and catches within 120 m.
+    // The Bloop chases a deep vessel inside 8 km, plays its burrow cue inside 1 km and catches within 120 m.
     [Fact]
     public void LaytheBloopChasesDeepVesselAndBurrows()
     {
@@ -254,7 +254,7 @@ public class CreatureTests
         Assert.Contains("Label: LAYTHE BLOOP: NONE", host.Screen);
     }
 
-    // Job 9: the Rake rolls in off-sight, chases unseen with its sound, freezes while watched, and catches within 8 m only when unseen.
+    // The Rake rolls in off-sight, chases unseen with its sound, freezes while watched, and catches within 8 m only when unseen.
     [Fact]
     public void RakeChasesUnseenFreezesWhenWatchedAndCatches()
     {
@@ -281,7 +281,7 @@ public class CreatureTests
         Assert.Contains("Label: RAKE: NONE", host.Screen);
     }
 
-    // Job 9: watched without a blocker for 20 s the Rake stands still 3 s, retreats 30 s and despawns; a blocked view does not count.
+    // Watched without a blocker for 20 s the Rake stands still 3 s, retreats 30 s and despawns; a blocked view does not count.
     [Fact]
     public void RakeWatchedTwentySecondsStandsStillRetreatsAndDespawns()
     {
@@ -308,7 +308,7 @@ public class CreatureTests
         Assert.NotNull(host.Vessel);
     }
 
-    // Jobs 5 and 9: a creature goes when the vessel leaves its body.
+    // A creature goes when the vessel leaves its body.
     [Theory]
     [InlineData("vessel Moho landed", "click Spawn Moho/Eve entity", "MOHO/EVE")]
     [InlineData("vessel Ike landed", "camera away Rake", "RAKE")]

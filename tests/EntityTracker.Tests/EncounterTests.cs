@@ -43,7 +43,7 @@ public class EncounterTests
         }
     }
 
-    // Job 3: a forced black box closes in from 50 km on the tracker, its sounds grow, and arrival glitches TUFX and loads the main menu.
+    // A forced black box closes in from 50 km on the tracker, its sounds grow, and arrival glitches TUFX and loads the main menu.
     [Fact]
     public void BlackBoxApproachesLouderAndArrivalGlitchesIntoMainMenu()
     {
@@ -159,7 +159,7 @@ public class EncounterTests
         Assert.InRange(start - Distance(solar), 55000, 60000);
     }
 
-    // Job 10: the Jool Eye watches about 50 m off with its warning for 10 s, then chases around Bop and a catch destroys the vessel.
+    // The Jool Eye watches about 50 m off with its warning for 10 s, then chases around Bop and a catch destroys the vessel.
     [Fact]
     public void JoolEyeWatchesWarnsThenChasesAroundBopAndDestroysVessel()
     {
@@ -212,7 +212,7 @@ public class EncounterTests
         Assert.Equal(GameScenes.MAINMENU, HighLogic.LoadedScene);
     }
 
-    // Job 11: the Grabber comes from 50 km, grabs within 28 m, drains orbital speed, lets go after 300 m/s and flees for 7 s.
+    // The Grabber comes from 50 km, grabs within 28 m, drains orbital speed, lets go after 300 m/s and flees for 7 s.
     [Fact]
     public void GrabberGrabsDrainsOrbitalSpeedLetsGoAndFlees()
     {
@@ -259,7 +259,7 @@ public class EncounterTests
         host.Run("frames 1");
     }
 
-    // Job 12: the anomaly hovers 24 m up 3-10 km out; a vessel within 30 m opens it, a part drops as an "Unclaimed" vessel, and it fades in 7 s.
+    // The anomaly hovers 24 m up 3-10 km out; a vessel within 30 m opens it, a part drops as an "Unclaimed" vessel, and it fades in 7 s.
     [Fact]
     public void DresAnomalyOpensDropsPartAndFades()
     {

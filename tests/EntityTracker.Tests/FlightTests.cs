@@ -21,7 +21,7 @@ public class FlightTests
 
     static KerbalEVA Eva(Host host) => host.Vessel.parts[0].FindModuleImplementing<KerbalEVA>();
 
-    // Job 1: entering flight loads every asset, adds one button and one set of handlers, and a re-entry keeps a single instance.
+    // Entering flight loads every asset, adds one button and one set of handlers, and a re-entry keeps a single instance.
     [Fact]
     public void StartInFlightLoadsEveryAssetAndStaysSingleAcrossReentry()
     {
@@ -39,7 +39,7 @@ public class FlightTests
         Assert.Single(host.Screen, "Label: NO ACTIVE SIGNAL");
     }
 
-    // Job 2 (rules): the panel offers each body's spawn buttons only where they fit, and the credit buttons open their addresses.
+    // The panel offers each body's spawn buttons only where they fit, and the credit buttons open their addresses.
     [Fact]
     public void PanelOffersSpawnButtonsByBodyAndSituationAndCreditsOpenTheirPages()
     {
@@ -69,7 +69,7 @@ public class FlightTests
             Engine.Log.Where(l => l.StartsWith("OpenURL: ")));
     }
 
-    // Job 13: with map view open, four "?" contacts show, each for 30 s of every 210 s; none with the map closed.
+    // With map view open, four "?" contacts show, each for 30 s of every 210 s; none with the map closed.
     [Fact]
     public void MapViewShowsFourUnknownContactsThirtySecondsInEvery210()
     {
@@ -86,7 +86,7 @@ public class FlightTests
         Assert.DoesNotContain("Label: ?", host.Screen);
     }
 
-    // Job 14: a seismic scan deployed near a chasing Moho/Eve creature pays 10 science with its report on screen.
+    // A seismic scan deployed near a chasing Moho/Eve creature pays 10 science with its report on screen.
     [Fact]
     public void SeismicScanNearChasingCreaturePaysBonusWithReport()
     {
@@ -98,7 +98,7 @@ public class FlightTests
         Assert.Contains("You should really be running instead of doing science scans.\n+10 science", host.Messages);
     }
 
-    // Job 14 (rules): no creature, no bonus; an EVA report near the black box pays once whether received or deployed; a seismic scan needs the Moho/Eve creature.
+    // No creature, no bonus; an EVA report near the black box pays once whether received or deployed; a seismic scan needs the Moho/Eve creature.
     [Fact]
     public void ScienceBonusNeedsACreatureAndIsPaidOnce()
     {
@@ -111,7 +111,7 @@ public class FlightTests
         Assert.Single(host.Messages, m => m.StartsWith("EVA REPORT\nTo mission control, I see something. It's like a... black box?") && m.EndsWith("\n+8 science"));
     }
 
-    // Job 15: while the black box closes in, crew courage is 0, faces panic and EVA speed is 1.5x; all restored once it ends.
+    // While the black box closes in, crew courage is 0, faces panic and EVA speed is 1.5x; all restored once it ends.
     [Fact]
     public void ChasingThreatTerrifiesCrewAndSpeedsUpEvaUntilItEnds()
     {
@@ -129,7 +129,7 @@ public class FlightTests
         Assert.Equal((2.2f, 1.3f), (Eva(host).runSpeed, Eva(host).boundSpeed));
     }
 
-    // Job 15 (rules): a dormant creature speeds up EVA without terror, and repeated checks do not compound the speed.
+    // A dormant creature speeds up EVA without terror, and repeated checks do not compound the speed.
     [Fact]
     public void DormantCreatureSpeedsUpEvaOnceWithoutTerror()
     {
@@ -141,7 +141,7 @@ public class FlightTests
         Assert.Equal(0f, host.Vessel.parts[0].GetComponent<kerbalExpressionSystem>().panicLevel);
     }
 
-    // Job 16: the forced ambient sound plays on Kerbin, Laythe and Eve, pauses with the game and resumes after.
+    // The forced ambient sound plays on Kerbin, Laythe and Eve, pauses with the game and resumes after.
     [Fact]
     public void ForcedNightAmbiencePlaysOnEachBodyAndFollowsPause()
     {
@@ -160,7 +160,7 @@ public class FlightTests
         }
     }
 
-    // Job 16 (rules): the horror music roll (2.5% per 30 s) mutes "music" sources and restores them; the night roll (6% per 45 s) plays ambience.
+    // The horror music roll (2.5% per 30 s) mutes "music" sources and restores them; the night roll (6% per 45 s) plays ambience.
     [Fact]
     public void RareHorrorMusicMutesMusicAndNightAmbienceRollsOnItsTimer()
     {
@@ -181,7 +181,7 @@ public class FlightTests
         Assert.True(music.isPlaying);
     }
 
-    // Job 19: destroying the add-on despawns everything, clears GPS targets, restores crew and EVA speed, and removes button and handlers.
+    // Destroying the add-on despawns everything, clears GPS targets, restores crew and EVA speed, and removes button and handlers.
     [Fact]
     public void DestroyingTheAddonCleansUpEverything()
     {
@@ -202,7 +202,7 @@ public class FlightTests
         Assert.Empty(host.Screen);
     }
 
-    // Job 19 (rules): loading a game ends the encounter and despawns creatures; leaving flight does too and takes the button.
+    // Loading a game ends the encounter and despawns creatures; leaving flight does too and takes the button.
     [Fact]
     public void LoadingAGameOrLeavingFlightDespawnsEverything()
     {
@@ -231,7 +231,7 @@ public class FlightTests
         Assert.Single(ApplicationLauncher.Instance.Buttons);
     }
 
-    // Job 20: P starts an encounter when none runs, then hides and shows its tracker; it is ignored while typing.
+    // P starts an encounter when none runs, then hides and shows its tracker; it is ignored while typing.
     [Fact]
     public void PKeyStartsEncounterThenTogglesTrackerUnlessTyping()
     {
@@ -248,7 +248,7 @@ public class FlightTests
         Assert.Contains("Label: STATUS: APPROACHING", host.Screen);
     }
 
-    // Job 1 (rules): a bad float keeps its default, a bad bool turns its option off, a good value overrides the default.
+    // A bad float keeps its default, a bad bool turns its option off, a good value overrides the default.
     [Fact]
     public void SettingsKeepDefaultOnBadFloatTurnOffOnBadBoolAndOverrideOtherwise()
     {
@@ -275,7 +275,7 @@ public class FlightTests
         finally { CultureInfo.CurrentCulture = culture; }
     }
 
-    // Job 3 (rules): body lists are trimmed and case-blind: " KERBIN " in immuneBodies blocks a certain roll that the default lists allow.
+    // Body lists are trimmed and case-blind: " KERBIN " in immuneBodies blocks a certain roll that the default lists allow.
     [Fact]
     public void ImmuneBodyListIsTrimmedAndCaseBlind()
     {
